@@ -1,0 +1,150 @@
+using System;
+using UnityEngine;
+
+namespace Wormhole
+{
+    [Serializable]
+    public class JsonVec2
+    {
+        public float x;
+        public float y;
+    }
+
+    public class DispJsonVec2ToLocalPos : DisplayBase
+    {
+        [Header("驱动平面：Vec2 写入该平面的两个轴")]
+        public Plane targetPlane;
+
+        [Header("要驱动的目标 Transform；为空则按名称查找，再找不到则用自身")]
+        public Transform targetTransform;
+
+        [Header("targetTransform 为空时，用 GameObject.Find 按该名字查找（仅能找到激活物体）")]
+        public string targetTransformName;
+
+        [Header("写入 localPosition 前对 Vec2.x 和 Vec2.y 的缩放")]
+        public Vector2 scaleRatio = Vector2.one;
+
+        private Vector3 oriValue;
+        private bool hasOriValue;
+
+        public string TargetTransformName
+        {
+            get => targetTransformName;
+            set => targetTransformName = value;
+        }
+
+        private void Awake()
+        {
+            ResolveTarget();
+            CacheOriginal();
+        }
+
+        private void ResolveTarget()
+        {
+            if (targetTransform != null)
+            {
+                return;
+            }
+
+            if (!string.IsNullOrEmpty(targetTransformName))
+            {
+                GameObject found = GameObject.Find(targetTransformName);
+                if (found != null)
+                {
+                    targetTransform = found.transform;
+                }
+            }
+
+            if (targetTransform == null)
+            {
+                targetTransform = transform;
+            }
+        }
+
+        private void CacheOriginal()
+        {
+            if (targetTransform == null)
+            {
+                hasOriValue = false;
+                return;
+            }
+
+            oriValue = targetTransform.localPosition;
+            hasOriValue = true;
+        }
+
+        public void Show(string jsonValue)
+        {
+            OnStartShow();
+
+            ResolveTarget();
+            if (targetTransform == null)
+            {
+                Debug.LogWarning($"{name} 的 DispJsonVec2ToLocalPos 没有可用的 targetTransform", this);
+                OnEndShow();
+                return;
+            }
+
+            if (!hasOriValue)
+            {
+                CacheOriginal();
+            }
+
+            if (string.IsNullOrWhiteSpace(jsonValue))
+            {
+                Debug.LogWarning($"{name} 的 DispJsonVec2ToLocalPos.Show 收到空 JSON", this);
+                OnEndShow();
+                return;
+            }
+
+            string trimmed = jsonValue.Trim();
+            if (trimmed[0] != '{')
+            {
+                Debug.LogWarning($"{name} 的 DispJsonVec2ToLocalPos JSON 格式无效（期望对象）: {jsonValue}", this);
+                OnEndShow();
+                return;
+            }
+
+            JsonVec2 jsonData = JsonUtility.FromJson<JsonVec2>(trimmed);
+            if (jsonData == null)
+            {
+                Debug.LogWarning($"{name} 的 DispJsonVec2ToLocalPos JSON 解析失败: {jsonValue}", this);
+                OnEndShow();
+                return;
+            }
+
+            float v1 = jsonData.x * scaleRatio.x;
+            float v2 = jsonData.y * scaleRatio.y;
+
+            Vector3 pos = targetTransform.localPosition;
+            switch (targetPlane)
+            {
+                case Plane.XY:
+                    pos.x = v1;
+                    pos.y = v2;
+                    break;
+                case Plane.YZ:
+                    pos.y = v1;
+                    pos.z = v2;
+                    break;
+                default:
+                    pos.x = v1;
+                    pos.z = v2;
+                    break;
+            }
+
+            targetTransform.localPosition = pos;
+            OnEndShow();
+        }
+
+        public override void Reset()
+        {
+            if (targetTransform == null || !hasOriValue)
+            {
+                return;
+            }
+
+            targetTransform.localPosition = oriValue;
+        }
+    }
+}

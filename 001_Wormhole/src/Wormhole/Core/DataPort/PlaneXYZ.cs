@@ -1,0 +1,9 @@
+namespace Wormhole
+{
+    public enum PlaneXYZ
+    {
+        XZ,
+        XY,
+        YZ
+    }
+}
