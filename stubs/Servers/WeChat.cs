@@ -1,0 +1,89 @@
+// Stand-in for the WeChat API: /cgi-bin/token and /tcb/invokecloudfunction running SpacePlayer's cloud function "spaceplayercloud".
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using static Servers.SpacePlayerServers;
+
+namespace Servers;
+
+class WeChat
+{
+    readonly ConcurrentDictionary<string, DateTime> tokens = new();
+    readonly Dictionary<string, JsonObject> orgData = new();
+    readonly Dictionary<(string, string), JsonObject> orders = new();
+    readonly List<JsonObject> actions = new();
+
+    static IResult Err(int code, string msg) => Json(new JsonObject { ["errcode"] = code, ["errmsg"] = msg });
+
+    public void Map(WebApplication app)
+    {
+        app.MapGet("/cgi-bin/token", (HttpRequest r) =>
+        {
+            if (r.Query["grant_type"] != "client_credential") return Err(40002, "invalid grant_type");
+            if (string.IsNullOrEmpty(r.Query["appid"])) return Err(41002, "appid missing");
+            if (string.IsNullOrEmpty(r.Query["secret"])) return Err(41004, "appsecret missing");
+            var tok = NewId() + NewId();
+            tokens[tok] = DateTime.UtcNow.AddSeconds(7200);
+            return Json(new JsonObject { ["access_token"] = tok, ["expires_in"] = 7200 });
+        });
+        app.MapPost("/tcb/invokecloudfunction", async (HttpRequest r) =>
+        {
+            string tok = r.Query["access_token"];
+            if (string.IsNullOrEmpty(tok)) return Err(41001, "access_token missing");
+            if (!tokens.TryGetValue(tok, out var exp)) return Err(40001, "invalid credential, access_token is invalid or not latest");
+            if (exp < DateTime.UtcNow) return Err(42001, "access_token expired");
+            if (string.IsNullOrEmpty(r.Query["env"]) || string.IsNullOrEmpty(r.Query["name"])) return Err(-501000, "env and name are required");
+            var b = await Body(r);
+            if (b == null) return Err(47001, "data format error");
+            JsonNode data;
+            lock (orgData) data = Call(b);
+            return data == null ? Err(-504002, $"functions execute fail: unknown type '{b["type"]}' or bad data")
+                : Json(new JsonObject { ["errcode"] = 0, ["errmsg"] = "ok", ["resp_data"] = Text(new JsonObject { ["data"] = data }) });
+        });
+    }
+
+    /// <summary>The cloud function: reads and writes the records of one orgID; returns resp_data's "data", or null when refused.</summary>
+    JsonNode Call(JsonObject b)
+    {
+        string S(string k) => b[k]?.ToString() ?? "";
+        string org = S("orgID"), now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        JsonObject Order() => orders.TryGetValue((org, S("mediaID")), out var o) ? o
+            : orders[(org, S("mediaID"))] = new JsonObject { ["mediaID"] = S("mediaID"), ["willPlayNum"] = -2, ["canSetOrder"] = true };
+        switch (S("type"))
+        {
+            case "":
+            case "getOrgData":
+                return orgData.TryGetValue(org, out var d) ? d.DeepClone() : new JsonObject();
+            case "setOrgData":   // {"type":"setOrgData","orgID":..,"data":{..} or its JSON text}: merges the keys
+                var set = b["data"] is JsonValue v ? JsonNode.Parse(v.ToString()) : b["data"];
+                if (set is not JsonObject so) return null;
+                if (!orgData.TryGetValue(org, out var od)) orgData[org] = od = new JsonObject();
+                foreach (var kv in so) od[kv.Key] = kv.Value?.DeepClone();
+                return od.DeepClone();
+            case "getMediaOrder":
+                return Order().DeepClone();
+            case "setOrderableMediaStatus":   // also how an order is placed: willPlayNum >= 0, canSetOrder false
+                var ord = Order();
+                if (Int(b["willPlayNum"]) is int n) ord["willPlayNum"] = n;
+                if (Bool(b["canSetOrder"]) is bool cs) ord["canSetOrder"] = cs;
+                ord["orderID"] = S("orderID");
+                ord["updateTime"] = now;
+                return ord.DeepClone();
+            case "getSPAction":
+                return new JsonArray(actions.Where(a => a["orgID"]?.ToString() == org && (S("orderID") == "" || a["orderID"]?.ToString() == S("orderID")))
+                    .Select(a => a.DeepClone()).ToArray());
+            case "addSPAction":   // a user's click: {"type":"addSPAction","orgID","orderID","userOpenID","nickName","avatarUrl"}
+                if (S("userOpenID") == "") return null;
+                var act = actions.FirstOrDefault(a => a["orgID"]?.ToString() == org && a["orderID"]?.ToString() == S("orderID")
+                    && a["userOpenID"]?.ToString() == S("userOpenID"));
+                if (act == null)
+                    actions.Add(act = new JsonObject { ["_id"] = NewId(), ["orgID"] = org, ["orderID"] = S("orderID"), ["userOpenID"] = S("userOpenID"),
+                        ["clickCount"] = 0, ["startTime"] = now, ["lastTime"] = now });
+                act["nickName"] = S("nickName"); act["avatarUrl"] = S("avatarUrl");
+                act["clickCount"] = (Int(act["clickCount"]) ?? 0) + 1;
+                act["lastStartTime"] = act["lastTime"]?.ToString(); act["lastTime"] = now;
+                return act.DeepClone();
+            default:
+                return null;
+        }
+    }
+}
