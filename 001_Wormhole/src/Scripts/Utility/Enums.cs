@@ -146,7 +146,8 @@ namespace Wormhole
         /// <summary>
         /// 绝对路径
         /// </summary>
-        Absolute
+        Absolute,
+        dataPath = MainSourcePath, Inner = MainSourcePath, Resources_Of_Streaming = MainSourcePath, MainDirPath = MainSourcePath, Same = MainSourcePath, WormholeOut = MainSourcePath, StreamingAssetsPath = MainSourcePath
     }
 
     /// <summary>

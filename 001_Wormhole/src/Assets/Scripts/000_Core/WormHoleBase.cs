@@ -152,7 +152,7 @@ namespace Wormhole
 		/// <summary>
 		/// 带 string 参数的驱动事件
 		/// </summary>
-		protected static void DriveEventWithString(UnityEvent _ue, string _param, out bool _haveDriven)
+		protected static void DriveEventWithString(UnityEventBase _ue, string _param, out bool _haveDriven)
 		{
 			_haveDriven = false;
 			if (_ue == null) return;
@@ -239,7 +239,7 @@ namespace Wormhole
 		/// <param name="_ue">要驱动的事件</param>
 		/// <param name="_param">float类型参数</param>
 		/// <param name="_haveDriven">是否已驱动</param>
-		protected static void DriveEventWithFloat(UnityEvent _ue, float _param, out bool _haveDriven)
+		protected static void DriveEventWithFloat(UnityEventBase _ue, float _param, out bool _haveDriven)
 		{
 			for (int i = 0; i < _ue.GetPersistentEventCount(); i++)
 			{
@@ -258,7 +258,7 @@ namespace Wormhole
 		/// <param name="_ue">要驱动的事件</param>
 		/// <param name="_param">int类型参数</param>
 		/// <param name="_haveDriven">是否已驱动</param>
-		protected static void DriveEventWithInt(UnityEvent _ue, int _param, out bool _haveDriven)
+		protected static void DriveEventWithInt(UnityEventBase _ue, int _param, out bool _haveDriven)
 		{
 			for (int i = 0; i < _ue.GetPersistentEventCount(); i++)
 			{

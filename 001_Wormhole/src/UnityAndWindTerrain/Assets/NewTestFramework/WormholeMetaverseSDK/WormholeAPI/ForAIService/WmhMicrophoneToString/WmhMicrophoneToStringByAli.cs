@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using GeneralUtility;
+using static GeneralUtility;
 using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Events;
