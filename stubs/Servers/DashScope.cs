@@ -10,7 +10,7 @@ namespace Servers;
 
 class DashScope
 {
-    class FileTask { public string Id, Key, FileUrl, Model, Lang, Status = "PENDING", Text, Error; public int Polls, Rate; public long Ms; }
+    class FileTask { public string Id, Key, FileUrl, Model, Lang, Status = "PENDING", Text, Error, Code; public int Polls, Rate; public long Ms; }
 
     readonly ConcurrentDictionary<string, List<string>> sessions = new();
     readonly ConcurrentDictionary<string, FileTask> tasks = new();
@@ -20,9 +20,9 @@ class DashScope
     {
         var g = app.MapGroup("").AddEndpointFilter(async (c, next) => Key(c.HttpContext.Request) == null
             ? Err(401, "InvalidApiKey", "Invalid API-key provided.") : await next(c));
-        g.MapPost("/compatible-mode/v1/chat/completions", Chat);
+        g.MapPost("/compatible-mode/v1/chat/completions", (Delegate)Chat);
         g.MapPost("/api/v1/apps/{appId}/completion", Agent);
-        g.MapPost("/api/v1/services/audio/asr/transcription", Transcribe);
+        g.MapPost("/api/v1/services/audio/asr/transcription", (Delegate)Transcribe);
         g.MapGet("/api/v1/tasks/{id}", Query);
         app.MapGet("/transcripts/{id}.json", (string id) => tasks.TryGetValue(id, out var t) && t.Status == "SUCCEEDED"
             ? Json(new JsonObject { ["file_url"] = t.FileUrl, ["properties"] = new JsonObject { ["audio_format"] = "wav", ["original_sampling_rate"] = t.Rate,
@@ -138,7 +138,7 @@ class DashScope
                 t.Text = (model.StartsWith("sensevoice") ? $"<|{t.Lang}|><|NEUTRAL|><|Speech|>" : "") + Audio.Describe(s.Length / (double)rate, Audio.Rms(s));
                 t.Status = "SUCCEEDED";
             }
-            catch (Exception e) { t.Error = e.Message; t.Status = "FAILED"; }
+            catch (Exception e) { t.Error = e.Message; t.Code = e is InvalidDataException ? "InvalidFile.DecodeFailed" : "InvalidFile.DownloadFailed"; t.Status = "FAILED"; }
         });
         return Json(new JsonObject { ["output"] = new JsonObject { ["task_status"] = "PENDING", ["task_id"] = t.Id }, ["request_id"] = NewId() });
     }
@@ -155,12 +155,14 @@ class DashScope
                 ["transcription_url"] = $"{c.Request.Scheme}://{c.Request.Host}/transcripts/{id}.json" });
         if (st == "FAILED")
         {
-            o["code"] = "InvalidFile.DownloadFailed"; o["message"] = t.Error;
-            o["results"] = new JsonArray(new JsonObject { ["file_url"] = t.FileUrl, ["subtask_status"] = "FAILED", ["code"] = "InvalidFile.DownloadFailed", ["message"] = t.Error });
+            o["code"] = t.Code; o["message"] = t.Error;
+            o["results"] = new JsonArray(new JsonObject { ["file_url"] = t.FileUrl, ["subtask_status"] = "FAILED", ["code"] = t.Code, ["message"] = t.Error });
         }
         if (st is "SUCCEEDED" or "FAILED")
             o["task_metrics"] = new JsonObject { ["TOTAL"] = 1, ["SUCCEEDED"] = st == "SUCCEEDED" ? 1 : 0, ["FAILED"] = st == "FAILED" ? 1 : 0 };
-        return Json(new JsonObject { ["request_id"] = NewId(), ["output"] = o, ["usage"] = new JsonObject { ["duration"] = (t.Ms + 999) / 1000 } });
+        var res = new JsonObject { ["request_id"] = NewId(), ["output"] = o };
+        if (st == "SUCCEEDED") res["usage"] = new JsonObject { ["duration"] = (t.Ms + 999) / 1000 };
+        return Json(res);
     }
 
     /// <summary>run-task / continue-task / finish-task websocket: "tts" speaks with espeak-ng, "asr" measures the PCM it receives.</summary>
@@ -173,7 +175,7 @@ class DashScope
         string taskId = null, kind = null;
         JsonObject pars = null;
         Task chain = Task.CompletedTask;
-        int rate = 0, chars = 0;
+        int rate = 0, chars = 0, sentences = 0;   // JSON frames stay small: the TTS client reads 4096-byte chunks
         long bytes = 0;
         double sumSq = 0;
 
@@ -208,7 +210,7 @@ class DashScope
                         await Send(f, WebSocketMessageType.Binary);
                     }
                     chars += text.Length;
-                    await Event("result-generated", new JsonObject { ["output"] = new JsonObject { ["sentence"] = new JsonObject { ["text"] = text } },
+                    await Event("result-generated", new JsonObject { ["output"] = new JsonObject { ["sentence"] = new JsonObject { ["index"] = sentences++, ["words"] = new JsonArray() } },
                         ["usage"] = new JsonObject { ["characters"] = chars } });
                 }
                 catch (Exception e) { await Fail("InternalError.Synthesis", e.Message); }
@@ -253,7 +255,7 @@ class DashScope
                         pars = payload?["parameters"] as JsonObject ?? new JsonObject();
                         if (kind != "tts" && kind != "asr") { await Fail("InvalidParameter", "payload.task must be tts or asr"); kind = null; break; }
                         rate = Int(pars["sample_rate"]) is int sr && sr > 0 ? sr : kind == "tts" ? 22050 : 16000;
-                        bytes = 0; sumSq = 0; chars = 0;
+                        bytes = 0; sumSq = 0; chars = 0; sentences = 0;
                         await Event("task-started");
                         if (kind == "tts")
                         {

@@ -35,7 +35,7 @@ class WeChat
             var b = await Body(r);
             if (b == null) return Err(47001, "data format error");
             JsonNode data;
-            lock (orgData) data = Call(b);
+            lock (orgData) try { data = Call(b); } catch (System.Text.Json.JsonException) { data = null; }
             return data == null ? Err(-504002, $"functions execute fail: unknown type '{b["type"]}' or bad data")
                 : Json(new JsonObject { ["errcode"] = 0, ["errmsg"] = "ok", ["resp_data"] = Text(new JsonObject { ["data"] = data }) });
         });
