@@ -85,9 +85,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToArray()) DestroyNow(c);
+                foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.SetParentSilently(null);
-                go.destroyed = true;
+                go.destroyed = go.transform.destroyed = true;
                 gameObjects.Remove(go);
             }
             else if (o is Transform t) DestroyNow(t.gameObject);
