@@ -88,6 +88,8 @@ namespace UnityEngine
         public delegate void PCMSetPositionCallback(int position);
         internal float[] data;
         PCMReaderCallback reader;
+        internal bool streamed;          // read through its reader as it plays; keeps no samples
+        internal Action beforeRead;      // brings a microphone clip up to date before its samples are read
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
@@ -96,11 +98,13 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback = null)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels], reader = pcmreadercallback };
+            bool streamed = stream && pcmreadercallback != null;
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[streamed ? 0 : lengthSamples * channels], reader = pcmreadercallback, streamed = streamed };
         }
         /// <summary>Copies samples from offsetSamples on (wrapping around the clip, as Unity does).</summary>
         public bool GetData(float[] buffer, int offsetSamples)
         {
+            beforeRead?.Invoke();
             if (reader != null) { reader(buffer); return true; }
             for (int i = 0; i < buffer.Length && data.Length > 0; i++) buffer[i] = data[(offsetSamples * channels + i) % data.Length];
             return true;

@@ -1,0 +1,48 @@
+// Stand-in for Unity's WebCamTexture and WebCamDevice: one device, "StandIn Camera", whose frames are a pattern of its own making.
+namespace UnityEngine
+{
+    public struct WebCamDevice
+    {
+        public string name { get; internal set; }
+        public bool isFrontFacing { get; internal set; }
+    }
+
+    /// <summary>16x16 until played, then 640x480 frames: a colour gradient crossed by a white bar that moves 8 pixels each engine frame.</summary>
+    public class WebCamTexture : Texture
+    {
+        const string StandIn = "StandIn Camera";
+        readonly string device;
+        bool playing;
+        Color[] frame;
+        int frameNumber = -1;
+
+        public static WebCamDevice[] devices => new[] { new WebCamDevice { name = StandIn } };
+        public WebCamTexture() : this("") { }
+        public WebCamTexture(string deviceName) { device = deviceName ?? ""; width = height = 16; }
+
+        public bool isPlaying => playing;
+        public int videoRotationAngle => 0;
+        public void Play()
+        {
+            if (device != "" && device != StandIn) { Debug.LogError("Could not find a webcam device named " + device); return; }
+            playing = true; width = 640; height = 480;
+        }
+        public void Stop() => playing = false;
+
+        /// <summary>The current frame, rows bottom-up; a new frame each engine frame while playing.</summary>
+        public Color[] GetPixels()
+        {
+            if (frame == null || frame.Length != width * height || (playing && frameNumber != Time.frameCount))
+            {
+                frameNumber = Time.frameCount;
+                frame = new Color[width * height];
+                int bar = frameNumber * 8 % width;
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                        frame[y * width + x] = !playing ? new Color(0f, 0f, 0f, 1f) : (x - bar + width) % width < 16 ? Color.white
+                            : new Color((float)x / width, (float)y / height, 0.5f + 0.5f * (float)System.Math.Sin(frameNumber * 0.1), 1f);
+            }
+            return (Color[])frame.Clone();
+        }
+    }
+}
