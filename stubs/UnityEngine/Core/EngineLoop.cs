@@ -25,6 +25,7 @@ namespace UnityEngine
         {
             float start = (float)clock.Elapsed.TotalSeconds;
             Time.BeginFrame();
+            Input.BeginFrame();
             var behaviours = Live().ToList();
             foreach (var b in behaviours) if (!b.started && b.isActiveAndEnabled) { b.started = true; var r = Call(b, "Start"); if (r is IEnumerator e) b.StartCoroutine(e); }
             foreach (var b in behaviours) if (b.started && b.isActiveAndEnabled) Call(b, "Update");

@@ -61,6 +61,9 @@ namespace UnityEngine
                 var nt = (Transform)Activator.CreateInstance(type, true);
                 nt.gameObject = this;
                 nt.CopyFrom(transform);
+                var (p, sibling) = (transform.parent, transform.GetSiblingIndex());   // the new transform takes the old one's place in the hierarchy
+                transform.SetParentSilently(null); nt.SetParentSilently(p); nt.SetSiblingIndex(sibling);
+                foreach (var child in transform.children.ToArray()) child.SetParentSilently(nt);
                 components[components.IndexOf(transform)] = nt;
                 transform.destroyed = true;
                 transform = nt;
