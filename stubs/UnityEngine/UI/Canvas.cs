@@ -1,6 +1,4 @@
-// Stand-in for Unity's RectTransform, Canvas, CanvasGroup and Sprite: UI rectangles laid out in their parents and on the screen.
-using System;
-
+// Stand-in for Unity's RectTransform, Canvas and CanvasGroup: UI rectangles laid out in their parents and on the screen.
 namespace UnityEngine
 {
     /// <summary>A Transform with a rectangle: anchors in the parent's rect, pivot and size; localPosition holds the pivot's place.</summary>
@@ -82,22 +80,5 @@ namespace UnityEngine
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
-    }
-
-    /// <summary>A rectangle of a texture, as a UI Image shows it.</summary>
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            if (texture == null) throw new ArgumentNullException(nameof(texture));
-            if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
-            {
-                Debug.LogError("Could not create sprite: the rect lies outside the texture.");
-                return null;
-            }
-            return new Sprite { texture = texture, rect = rect, name = texture.name };
-        }
     }
 }
