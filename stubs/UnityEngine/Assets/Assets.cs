@@ -41,6 +41,12 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException($"Texture2D.SetPixels: size of data ({colors.Length}) does not match the texture ({width}x{height})");
             Array.Copy(colors, pixels, colors.Length);
         }
+        /// <summary>Copies the rect of the screen (or active render target) here: nothing is rendered, so it reads as opaque black.</summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, new Color(0f, 0f, 0f, 1f));
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
