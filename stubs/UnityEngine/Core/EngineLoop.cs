@@ -28,6 +28,7 @@ namespace UnityEngine
             Input.BeginFrame();
             var behaviours = Live().ToList();
             foreach (var b in behaviours) if (!b.started && b.isActiveAndEnabled) { b.started = true; var r = Call(b, "Start"); if (r is IEnumerator e) b.StartCoroutine(e); }
+            Physics.Simulate(Time.deltaTime);
             foreach (var b in behaviours) if (b.started && b.isActiveAndEnabled) Call(b, "Update");
             RunScheduled();
             RunRoutines(false);
