@@ -16,7 +16,8 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
-        readonly string url, method;
+        readonly string method;
+        public string url { get; }
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         CancellationTokenSource cts;
         Task<(Result, string)> task;
@@ -188,6 +189,40 @@ namespace UnityEngine.Networking
             if (!(www.downloadHandler is DownloadHandlerAssetBundle h)) throw new InvalidOperationException("The UnityWebRequest has no DownloadHandlerAssetBundle");
             return h.bundle;
         }
+    }
+
+    /// <summary>Decodes a PCM WAV file (16-bit integer or 32-bit float) into an AudioClip.</summary>
+    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    {
+        AudioClip clip;
+        internal override string Complete(string url)
+        {
+            var b = data;
+            if (b.Length < 12 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE") return "Not a WAV file";
+            int channels = 0, rate = 0, bits = 0, format = 0;
+            for (int p = 12; p + 8 <= b.Length; p += 8 + BitConverter.ToInt32(b, p + 4) + (BitConverter.ToInt32(b, p + 4) & 1))
+            {
+                string id = Encoding.ASCII.GetString(b, p, 4);
+                int size = Math.Min(BitConverter.ToInt32(b, p + 4), b.Length - p - 8);
+                if (id == "fmt ") { format = BitConverter.ToInt16(b, p + 8); channels = BitConverter.ToInt16(b, p + 10); rate = BitConverter.ToInt32(b, p + 12); bits = BitConverter.ToInt16(b, p + 22); }
+                if (id != "data" || channels == 0) continue;
+                int bytesPer = bits / 8, count = size / bytesPer / channels;
+                if (count == 0 || !(format == 1 && bits == 16 || format == 3 && bits == 32)) return "Unsupported WAV format";
+                var samples = new float[count * channels];
+                for (int i = 0; i < samples.Length; i++)
+                    samples[i] = bits == 16 ? BitConverter.ToInt16(b, p + 8 + i * 2) / 32768f : BitConverter.ToSingle(b, p + 8 + i * 4);
+                clip = AudioClip.Create(System.IO.Path.GetFileNameWithoutExtension(url), count, channels, rate, false);
+                clip.SetData(samples, 0);
+                return null;
+            }
+            return "WAV file has no data";
+        }
+        public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.clip;
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip() };
     }
 
     public static class UnityWebRequestAssetBundle

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 
@@ -57,7 +56,7 @@ public class MQTTManager : MonoBehaviour
         try
         {
             // 创建 MQTT 工厂和客户端
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             mqttClient = factory.CreateMqttClient();
             
             // 配置连接选项

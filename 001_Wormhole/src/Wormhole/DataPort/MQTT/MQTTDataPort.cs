@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using MQTTnet.Exceptions;
@@ -287,7 +286,7 @@ namespace Wormhole
                 mqttClient.DisconnectedAsync -= OnDisconnectedAsync;
             }
 
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             mqttClient = factory.CreateMqttClient();
 
             // 配置连接选项
