@@ -25,12 +25,12 @@ namespace SpacePlayer.Tests
         public object Last => got.LastOrDefault();
     }
 
-    /// <summary>A scene test that keeps the warnings and errors logged while it runs.</summary>
+    /// <summary>A scene test that keeps the logs (and apart the warnings and errors) written while it runs.</summary>
     public abstract class WormholeSceneTest : SceneTest
     {
-        protected readonly List<string> errors = new List<string>();
+        protected readonly List<string> errors = new List<string>(), logs = new List<string>();
         protected WormholeSceneTest() => Application.logMessageReceived += OnLog;
-        void OnLog(string message, string stack, LogType type) { if (type != LogType.Log) errors.Add(message); }
+        void OnLog(string message, string stack, LogType type) { logs.Add(message); if (type != LogType.Log) errors.Add(message); }
         public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
         protected static Probe NewProbe(string name = "Probe") => new GameObject(name).AddComponent<Probe>();
         protected static T New<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();

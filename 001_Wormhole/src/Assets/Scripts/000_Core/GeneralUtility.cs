@@ -23,8 +23,8 @@ public static class GeneralUtility
             case DirType.StreamingAssets: return Application.streamingAssetsPath;
             case DirType.AppPersistantPath: return Application.persistentDataPath;
             case DirType.AppRootPath: return Path.GetDirectoryName(Application.dataPath);
-            case DirType.Desktop: return Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            case DirType.Document: return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            case DirType.Desktop: return Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify);
+            case DirType.Document: return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
             case DirType.Absolute: return "";
             default: return Application.dataPath;
         }
