@@ -41,6 +41,12 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException($"Texture2D.SetPixels: size of data ({colors.Length}) does not match the texture ({width}x{height})");
             Array.Copy(colors, pixels, colors.Length);
         }
+        /// <summary>Copies the rect of the screen (or active render target) here: nothing is rendered, so it reads as opaque black.</summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, new Color(0f, 0f, 0f, 1f));
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
@@ -88,6 +94,8 @@ namespace UnityEngine
         public delegate void PCMSetPositionCallback(int position);
         internal float[] data;
         PCMReaderCallback reader;
+        internal bool streamed;          // read through its reader as it plays; keeps no samples
+        internal Action beforeRead;      // brings a microphone clip up to date before its samples are read
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
@@ -96,11 +104,13 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback = null)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels], reader = pcmreadercallback };
+            bool streamed = stream && pcmreadercallback != null;
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[streamed ? 0 : lengthSamples * channels], reader = pcmreadercallback, streamed = streamed };
         }
         /// <summary>Copies samples from offsetSamples on (wrapping around the clip, as Unity does).</summary>
         public bool GetData(float[] buffer, int offsetSamples)
         {
+            beforeRead?.Invoke();
             if (reader != null) { reader(buffer); return true; }
             for (int i = 0; i < buffer.Length && data.Length > 0; i++) buffer[i] = data[(offsetSamples * channels + i) % data.Length];
             return true;

@@ -25,8 +25,10 @@ namespace UnityEngine
         {
             float start = (float)clock.Elapsed.TotalSeconds;
             Time.BeginFrame();
+            Input.BeginFrame();
             var behaviours = Live().ToList();
             foreach (var b in behaviours) if (!b.started && b.isActiveAndEnabled) { b.started = true; var r = Call(b, "Start"); if (r is IEnumerator e) b.StartCoroutine(e); }
+            Physics.Simulate(Time.deltaTime);
             foreach (var b in behaviours) if (b.started && b.isActiveAndEnabled) Call(b, "Update");
             RunScheduled();
             RunRoutines(false);
@@ -85,9 +87,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToArray()) DestroyNow(c);
+                foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.SetParentSilently(null);
-                go.destroyed = true;
+                go.destroyed = go.transform.destroyed = true;
                 gameObjects.Remove(go);
             }
             else if (o is Transform t) DestroyNow(t.gameObject);
