@@ -13,7 +13,7 @@ using Xunit;
 namespace SpacePlayer.Tests
 {
     /// <summary>A scene object whose methods the wormholes' events are wired to; it keeps what arrives.</summary>
-    public class Probe : MonoBehaviour
+    public class WmhProbe : MonoBehaviour
     {
         public readonly List<object> got = new List<object>();
         public void OnFloat(float v) => got.Add(v);
@@ -32,7 +32,7 @@ namespace SpacePlayer.Tests
         protected WormholeSceneTest() => Application.logMessageReceived += OnLog;
         void OnLog(string message, string stack, LogType type) { logs.Add(message); if (type != LogType.Log) errors.Add(message); }
         public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
-        protected static Probe NewProbe(string name = "Probe") => new GameObject(name).AddComponent<Probe>();
+        protected static WmhProbe NewProbe(string name = "WmhProbe") => new GameObject(name).AddComponent<WmhProbe>();
         protected static T New<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
     }
 
@@ -99,7 +99,7 @@ namespace SpacePlayer.Tests
                 [DistributionType.Exp10] = 10f, [DistributionType.Exp2] = 10f, [DistributionType.ExpE] = 10f,
                 [DistributionType.Log10] = 1 + 99 * Mathf.Log10(5.5f), [DistributionType.Log2] = 1 + 99 * Mathf.Log10(5.5f), [DistributionType.Ln] = 1 + 99 * Mathf.Log10(5.5f),
             };
-            var probes = new Dictionary<DistributionType, Probe>();
+            var probes = new Dictionary<DistributionType, WmhProbe>();
             var maps = new Dictionary<DistributionType, WmhFloatToFloat>();
             foreach (var type in expected.Keys)
             {
