@@ -35,7 +35,7 @@ public class TipsWinManager : TFStaticWindow
     }
     void Start()
     {
-        CloseWindow(true);
+        if (!isOpen) CloseWindow(true); // 唤醒阶段已显示的提示（如许可证提示）不关闭
     }
 
     private void Update()
