@@ -105,17 +105,18 @@ static class Program
         controlCanvas.SetParent(player.transform, false);
         player.SetActive(true);
 
-        float seconds = 3f;
+        // A second of frames, what the screen shows then, then frames until a few seconds have passed (longer while a
+        // file dialog waits for a path on standard input).
         float start = Time.realtimeSinceStartup;
-        EngineLoop.RunUntil(() => Application.isQuitting || (!FileBrowser.IsOpen && Time.realtimeSinceStartup - start > seconds), 3600f);
-
-        // What the screen shows now.
+        EngineLoop.RunUntil(() => Time.realtimeSinceStartup - start > 1f, 10f);
         Console.WriteLine("---- screen ----");
         foreach (var win in new StaticWindow[] { TipsWinManager.Instance, MsgWinManager.Instance, ProgressWin.Instance, listWin, paraWin })
             Console.WriteLine($"{win.name}: {(win.GetComponent<CanvasGroup>().alpha > 0.5f ? "open" : "closed")}");
         Console.WriteLine("Tips: " + TipsWinManager.Instance.tipsText.text);
         Console.WriteLine("ParaWin tab: " + string.Join(", ", paraWin.subWins.Where(w => w.activeSelf).Select(w => w.name)));
         Console.WriteLine("本机代码 (machine code): " + paraWin.machineCodeIF.text);
+        Console.WriteLine("----------------");
+        EngineLoop.RunUntil(() => Application.isQuitting || (!FileBrowser.IsOpen && Time.realtimeSinceStartup - start > 4f), 3600f);
     }
 
     /// <summary>A prefab asset: a GameObject with the components, registered under its Resources path.</summary>
