@@ -94,7 +94,7 @@ namespace Wormhole
             int inputLen = inputValues.Length;
             if (averageToTarget)
             {
-                float step = (float)inputLen / targetCount;
+                float step = targetCount > 1 ? (float)(inputLen - 1) / (targetCount - 1) : 0f;
                 for (int i = 0; i < targetCount; i++)
                 {
                     int idx = Mathf.Clamp(Mathf.RoundToInt(step * i), 0, inputLen - 1);
