@@ -93,14 +93,14 @@ namespace SpacePlayer.Tests
         public void FloatToFloatMapsByEachDistribution()
         {
             // input [1,10] to output [1,100]: every distribution passes through both ends
-            var expected = new Dictionary<DistributionType, float>
+            var expected = new Dictionary<Wormhole.DistributionType, float>
             {
-                [DistributionType.Linear] = 50.5f, [DistributionType.Power] = 30.25f,
-                [DistributionType.Exp10] = 10f, [DistributionType.Exp2] = 10f, [DistributionType.ExpE] = 10f,
-                [DistributionType.Log10] = 1 + 99 * Mathf.Log10(5.5f), [DistributionType.Log2] = 1 + 99 * Mathf.Log10(5.5f), [DistributionType.Ln] = 1 + 99 * Mathf.Log10(5.5f),
+                [Wormhole.DistributionType.Linear] = 50.5f, [Wormhole.DistributionType.Power] = 30.25f,
+                [Wormhole.DistributionType.Exp10] = 10f, [Wormhole.DistributionType.Exp2] = 10f, [Wormhole.DistributionType.ExpE] = 10f,
+                [Wormhole.DistributionType.Log10] = 1 + 99 * Mathf.Log10(5.5f), [Wormhole.DistributionType.Log2] = 1 + 99 * Mathf.Log10(5.5f), [Wormhole.DistributionType.Ln] = 1 + 99 * Mathf.Log10(5.5f),
             };
-            var probes = new Dictionary<DistributionType, WmhProbe>();
-            var maps = new Dictionary<DistributionType, WmhFloatToFloat>();
+            var probes = new Dictionary<Wormhole.DistributionType, WmhProbe>();
+            var maps = new Dictionary<Wormhole.DistributionType, WmhFloatToFloat>();
             foreach (var type in expected.Keys)
             {
                 var map = New<WmhFloatToFloat>(type.ToString());
