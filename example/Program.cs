@@ -42,9 +42,12 @@ static class Program
         UI(rootPanel, "BG", typeof(Image));
         new GameObject("PresetLights").transform.SetParent(player.transform);
         new GameObject("Directional Light", typeof(Light)).transform.SetParent(player.transform.Find("PresetLights"));
-        var handGO = new GameObject("MouseHand", typeof(Camera));
+        var interactiveCam = new GameObject("InteractiveCam", typeof(Camera));
+        interactiveCam.transform.SetParent(player.transform);
+        var handGO = new GameObject("MouseHand");
         handGO.transform.SetParent(player.transform);
         manager.mainHand = handGO.AddComponent<MouseHand>();
+        manager.mainHand.myRayRootTran = interactiveCam.transform;
 
         var eventSystem = new GameObject("EventSystem");
         eventSystem.SetActive(false);

@@ -367,7 +367,7 @@ namespace SpacePlayer
                 }
                 _spaceObjData.visible = true;
             }
-            doneAction?.Invoke();
+            else doneAction?.Invoke(); // 加载时由LoadSpace在成功后调用
             loadedSpaceObj = true;
         }
 
@@ -1093,7 +1093,7 @@ namespace SpacePlayer
                 localEulerAngles = Vector3.zero,
                 localPosition = Vector3.zero,
                 localScale = Vector3.one,
-                fixedSpaceID = $"CS{tag}",
+                fixedSpaceID = "",
                 name = Path.GetFileNameWithoutExtension(path),
                 url = path
             };

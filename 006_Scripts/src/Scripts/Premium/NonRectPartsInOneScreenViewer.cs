@@ -62,7 +62,7 @@ namespace SpacePlayer
                 renderTextureDescriptor.autoGenerateMips = true;
                 renderTextureDescriptor.colorFormat = RenderTextureFormat.ARGB32;
                 renderTextureDescriptor.width = _space.pixelWidth;
-                renderTextureDescriptor.height = _space.pixelWidth;
+                renderTextureDescriptor.height = _space.pixelsHeight;
                 renderTextureDescriptor.depthBufferBits = 24;
                 renderTextureDescriptor.volumeDepth = 1;
                 renderTextureDescriptor.msaaSamples = 4;

@@ -42,7 +42,7 @@ namespace SpacePlayer
                 Button item = CreateItem(spaceObjItemTemplate, spaceObj.name, spaceObjItems);
                 item.onClick.AddListener(() =>
                 {
-                    if (spaceObj.visible)
+                    if (spaceObj.spaceGO != null)
                     {
                         SpacePlayerManager.Instance.DestroySpaceObj(spaceObj);
                     }

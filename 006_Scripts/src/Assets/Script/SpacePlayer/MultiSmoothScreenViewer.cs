@@ -7,7 +7,7 @@ namespace SpacePlayer
 {
     /// <summary>
     /// 多块屏平滑拼接成的弯屏的渲染输出：
-    /// 渲染相机按整块屏的四角做离轴投影(MatrixEyes)画到渲染纹理，
+    /// 本物体即视点上的渲染相机，按整块屏的四角做离轴投影(MatrixEyes)画到渲染纹理，
     /// 输出相机看着平铺的屏幕网格(OutputScreenGrid)，网格的UV是各屏幕竖边在渲染相机中的位置
     /// </summary>
     public class MultiSmoothScreenViewer : SpacePlayerViewer
@@ -20,20 +20,13 @@ namespace SpacePlayer
 
         protected override void InitializeViewerBody(BaseSpace _space)
         {
-            // 视点放在观看位置
-            transform.localPosition = _space.cameraPosition;
-            transform.localEulerAngles = _space.cameraLocalEulur;
-
+            // 视点（渲染相机）放在观看位置，朝向两端竖边围成的平面，离轴投影
             EdgeVector3 first = _space.screenEdgesInWorld[0];
             EdgeVector3 last = _space.screenEdgesInWorld[_space.screenEdgesInWorld.Count - 1];
-
-            // 渲染相机：朝向两端竖边围成的平面，离轴投影
-            GameObject renderCamGO = new GameObject("RenderCam");
-            renderCamGO.transform.SetParent(transform);
-            renderCamGO.transform.localPosition = Vector3.zero;
+            transform.localPosition = _space.cameraPosition;
             Vector3 up = (first.point1 - first.point2).normalized;
-            renderCamGO.transform.rotation = Quaternion.LookRotation(Vector3.Cross(last.point2 - first.point2, up), up);
-            renderCam = renderCamGO.AddComponent<Camera>();
+            transform.rotation = Quaternion.LookRotation(Vector3.Cross(last.point2 - first.point2, up), up);
+            renderCam = gameObject.AddComponent<Camera>();
             renderCam.cullingMask = ~((1 << 6) | (1 << 7));
             renderTexture = new RenderTexture(new RenderTextureDescriptor
             {
@@ -47,7 +40,7 @@ namespace SpacePlayer
                 dimension = UnityEngine.Rendering.TextureDimension.Tex2D
             });
             renderCam.targetTexture = renderTexture;
-            MatrixEyes eyes = renderCamGO.AddComponent<MatrixEyes>();
+            MatrixEyes eyes = gameObject.AddComponent<MatrixEyes>();
             eyes.corner_TL = CreateCorner("ScreenCornerTL", first.point1);
             eyes.corner_BL = CreateCorner("ScreenCornerBL", first.point2);
             eyes.corner_TR = CreateCorner("ScreenCornerTR", last.point1);
