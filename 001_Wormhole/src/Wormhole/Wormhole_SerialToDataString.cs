@@ -194,9 +194,6 @@ namespace Wormhole
                 StopCoroutine(processInfoCoroutine);
                 processInfoCoroutine = null;
             }
-            SerialDataPortBase activePort = ActivePort;
-            if (activePort != null)
-                activePort.StopReceiveLoop();
         }
 
         void OnDestroy()

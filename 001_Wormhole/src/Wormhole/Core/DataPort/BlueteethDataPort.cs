@@ -44,5 +44,10 @@ namespace Wormhole
         void Update()
         {
         }
+
+        public override void ClosePort()
+        {
+            if (serialPort != null && serialPort.IsOpen) serialPort.Close();
+        }
     }
 }

@@ -86,7 +86,13 @@ namespace Wormhole
                     if (!serialPort.IsOpen) {
                         serialPort.DtrEnable = true;
                         serialPort.RtsEnable = true;
-                        serialPort.Open();
+                        try {
+                            serialPort.Open();
+                        } catch (System.IO.IOException) {
+                            // 无调制解调器控制线的串口（如虚拟串口 pty）拒绝 DTR/RTS，关掉后重开
+                            serialPort.DtrEnable = serialPort.RtsEnable = false;
+                            serialPort.Open();
+                        }
                         try {
                             serialPort.DiscardInBuffer();
                             serialPort.DiscardOutBuffer();

@@ -225,9 +225,6 @@ namespace Wormhole
                 StopCoroutine(processInfoCoroutine);
                 processInfoCoroutine = null;
             }
-            SerialDataPortBase activePort = ActivePort;
-            if (activePort != null)
-                activePort.StopReceiveLoop();
         }
 
         private void OnDestroy()
