@@ -226,10 +226,12 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         bool _isDone;
-        public virtual bool isDone { get => _isDone; protected internal set { _isDone = value; if (value) completed?.Invoke(this); } }
+        Action<AsyncOperation> onCompleted;
+        public virtual bool isDone { get => _isDone; protected internal set { _isDone = value; if (value) onCompleted?.Invoke(this); } }
         public virtual float progress => isDone ? 1f : 0f;
         public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
+        /// <summary>As in Unity, a handler added after the operation completed runs at once.</summary>
+        public event Action<AsyncOperation> completed { add { if (_isDone) value?.Invoke(this); else onCompleted += value; } remove => onCompleted -= value; }
     }
 }

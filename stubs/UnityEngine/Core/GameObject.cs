@@ -19,6 +19,8 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public Scene scene => SceneManager.GetActiveScene();
+        /// <summary>The scene that was active when it was made: unloading that scene destroys it (as a root).</summary>
+        internal readonly int sceneHandle = SceneManager.GetActiveScene().handle;
         public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }

@@ -1,4 +1,5 @@
-// Stand-in for Unity's SceneManager, Resources and PlayerPrefs: scenes and assets are engine data, registered by the host.
+// Stand-in for Unity's SceneManager, Resources and PlayerPrefs: scenes and assets are engine data, registered by the host;
+// objects made while a loaded scene is active belong to it and go when it is unloaded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,6 +39,7 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             scenes.RemoveAll(s => s.handle == scene.handle);
+            foreach (var go in scene.GetRootGameObjects()) if (go.sceneHandle == scene.handle) Object.Destroy(go);
             if (active.handle == scene.handle) active = scenes[0];
             var op = new AsyncOperation();
             op.isDone = true;

@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GeneralBehaviour;
+using SimpleJSON;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using Xunit;
+
+namespace SpacePlayer.Tests
+{
+    /// <summary>
+    /// SpacePlayer's main scene as the example builds it (the player with its canvases and lights, the windows of 003 and 005,
+    /// the viewer and VideoPlayer prefabs), with the app's folders and HOME in a temporary folder. The licence check refuses as the
+    /// scene wakes; a test that works behind it hands a BaseSpace to what runs after the check (EnterBehindGate).
+    /// </summary>
+    public abstract class SpacePlayerSceneTest : SceneTest
+    {
+        static readonly string[] envNames = { "UNITY_STREAMING_ASSETS_PATH", "UNITY_PERSISTENT_DATA_PATH", "HOME", "XDG_CONFIG_HOME" };
+        readonly string[] envSaved = envNames.Select(Environment.GetEnvironmentVariable).ToArray();
+        readonly Display[] displaysSaved = Display.displays;
+        protected readonly string tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sp-" + Guid.NewGuid().ToString("N"))).FullName;
+        protected readonly List<string> logs = new List<string>();
+        readonly List<string> exceptions = new List<string>();
+
+        protected SpacePlayerManager manager;
+        protected UIManager uiManager;
+        protected ListWin listWin;
+        protected ParaWin paraWin;
+        protected Transform rootPanel;
+
+        protected string Streaming => Path.Combine(tmp, "Streaming");
+        protected string Persistent => Path.Combine(tmp, "Persistent");
+        protected string Desktop => Path.Combine(tmp, "Home", "Desktop");
+
+        protected SpacePlayerSceneTest()
+        {
+            string[] dirs = { "Streaming", "Persistent", "Home", "Home/.config" };
+            for (int i = 0; i < envNames.Length; i++)
+                Environment.SetEnvironmentVariable(envNames[i], Directory.CreateDirectory(Path.Combine(tmp, dirs[i])).FullName);
+            Directory.CreateDirectory(Desktop);
+            Display.displays = new[] { new Display(320, 180) };
+            Application.logMessageReceived += OnLog;
+        }
+
+        void OnLog(string text, string stack, LogType type)
+        {
+            logs.Add(text);
+            if (type == LogType.Exception) exceptions.Add(text);
+        }
+
+        public override void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            base.Dispose();
+            while (SceneManager.sceneCount > 1) SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(1));
+            SceneManager.SetActiveScene(SceneManager.GetSceneAt(0));
+            for (int i = 0; i < envNames.Length; i++) Environment.SetEnvironmentVariable(envNames[i], envSaved[i]);
+            Display.displays = displaysSaved;
+            Directory.Delete(tmp, true);
+            Assert.Empty(exceptions);
+        }
+
+        /// <summary>The main scene, built inactive, its inspector fields set, then woken as the example does (the licence check runs in Awake).</summary>
+        protected void BuildScene()
+        {
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            Prefab(prefabs, "MultiSmoothScreenViewer", typeof(MultiSmoothScreenViewer));
+            Prefab(prefabs, "MultiSplitScreenViewer", typeof(MultiSplitScreenViewer));
+            Prefab(prefabs, "MultiNonRectPartsScreenViewer", typeof(NonRectPartsInOneScreenViewer));
+            Prefab(prefabs, "VideoPlayer", typeof(VideoPlayer), typeof(AudioSource));
+            RectTransform srcSettingPrefab = SourceSettingPrefab(prefabs.transform);
+
+            var player = new GameObject("SpacePlayer");
+            player.SetActive(false);
+            manager = player.AddComponent<SpacePlayerManager>();
+            manager.inPlayer = true;
+            var extendCanvas = UI(player.transform, "ExtendCanvas", typeof(Canvas));
+            UI(extendCanvas, "VideoPanel", typeof(RawImage)).gameObject.SetActive(false);
+            UI(extendCanvas, "FadingPanel", typeof(Image)).gameObject.SetActive(false);
+            var controlCanvas = UI(null, "ControlCanvas", typeof(Canvas), typeof(CanvasGroup));
+            controlCanvas.gameObject.SetActive(false);
+            rootPanel = UI(controlCanvas, "RootPanel");
+            UI(rootPanel, "BG", typeof(Image));
+            new GameObject("PresetLights").transform.SetParent(player.transform);
+            new GameObject("InteractiveCam", typeof(Camera)).transform.SetParent(player.transform);
+            var eventSystem = new GameObject("EventSystem");
+            eventSystem.SetActive(false);
+            eventSystem.AddComponent<EventSystem>();
+
+            var tips = UI(rootPanel, "TipsWin");
+            Text(UI(tips, "Content"), "Text", "");
+            tips.gameObject.AddComponent<TipsWinManager>();
+            var msg = UI(rootPanel, "MsgWin");
+            Text(msg, "Text", "");
+            var bottom = UI(msg, "Bottom");
+            Btn(bottom, "ButtonA", "确定");
+            Btn(bottom, "ButtonB", "否");
+            Btn(bottom, "CancelBtn", "取消");
+            msg.gameObject.AddComponent<MsgWinManager>();
+
+            var listWinRT = UI(rootPanel, "ListWin");
+            var listPanel = UI(listWinRT, "ListPanel");
+            listWin = listWinRT.gameObject.AddComponent<ListWin>();
+            listWin.subWins = new[] { listPanel.gameObject };
+            listWin.spaceObjItemTemplate = Btn(UI(listPanel, "SpaceObjsList"), "Item", "");
+            listWin.srcItemTemplate = Btn(UI(listPanel, "SrcsList"), "Item", "");
+
+            var paraWinRT = UI(rootPanel, "ParaWin");
+            var srcPanel = UI(paraWinRT, "SrcParamsPanel");
+            var sysPanel = UI(paraWinRT, "SystemPanel");
+            paraWin = paraWinRT.gameObject.AddComponent<ParaWin>();
+            paraWin.subWins = new[] { srcPanel.gameObject, sysPanel.gameObject };
+            paraWin.sourceSettingRTPrefab = srcSettingPrefab;
+            paraWin.sourceSettingParent = UI(srcPanel, "Content");
+            paraWin.bgCanvasGroup = UI(rootPanel, "ParaWinBG", typeof(CanvasGroup)).GetComponent<CanvasGroup>();
+            paraWin.switchInterCamBtn = Btn(sysPanel, "SwitchInterCamBtn", "点击切到输出画面");
+            paraWin.saveEffectImgBtn = Btn(sysPanel, "SaveEffectImgBtn", "保存效果图");
+            paraWin.orgNameIF = Field(sysPanel, "OrgNameIF");
+            paraWin.playerNameIF = Field(sysPanel, "PlayerNameIF");
+            paraWin.machineCodeIF = Field(sysPanel, "MachineCodeIF");
+            paraWin.verifyBtn = Btn(sysPanel, "VerifyBtn", "导入授权");
+            paraWin.helpBtn = Btn(sysPanel, "HelpBtn", "帮助");
+            paraWin.webSiteBtn = Btn(sysPanel, "WebSiteBtn", "官网");
+            paraWin.updateBtn = Btn(sysPanel, "UpdateBtn", "更新");
+            paraWin.helpUrl = "http://127.0.0.1/help";
+            paraWin.webSiteUrl = "http://127.0.0.1/";
+            paraWin.updateUrl = "http://127.0.0.1/update";
+
+            uiManager = rootPanel.gameObject.AddComponent<UIManager>();
+            uiManager.platformText = Text(rootPanel, "PlatformText", "SpacePlayer");
+            uiManager.listWin = listWin;
+            uiManager.paraWin = paraWin;
+            uiManager.quitBtn = Btn(rootPanel, "QuitBtn", "退出");
+
+            eventSystem.SetActive(true);
+            controlCanvas.gameObject.SetActive(true);
+            controlCanvas.SetParent(player.transform, false);
+            player.SetActive(true);
+        }
+
+        /// <summary>What runs after a passed licence check (InitializePlayerConfig and the rest of Awake, in the player), with this space.</summary>
+        protected void EnterBehindGate(BaseSpace space)
+        {
+            Set(manager, "space", space);
+            Call(manager, "InitializePlayer");
+            string customUrl = Path.Combine(Application.persistentDataPath, "Custom.json");
+            Set(manager, "customUrl", customUrl);
+            if (File.Exists(customUrl))
+            {
+                Set(manager, "customExist", true);
+                Call(manager, "InitializeCustomList");
+            }
+            Call(manager, "InitializeSpaceObjsList");
+            manager.InitializeAssistantCamera();
+        }
+
+        /// <summary>A space whose pivot stands 1 m up, turned 90° about y; the eye is at the pivot. Screens, in pivot space, 2 m ahead:
+        /// smooth: one curved screen of three upright edges; split: two flat screens (edges 0-1 and 2-3), the second angled; non-rect:
+        /// two parts with their output UVs.</summary>
+        protected static BaseSpace Space(SPScreenType type)
+        {
+            EdgeVector3 E(float x, float z) => new EdgeVector3 { point1 = new Vector3(x, 1, z), point2 = new Vector3(x, -1, z) };
+            var space = new BaseSpace
+            {
+                machineCode = "TEST-0000", orgName = "Org", playerName = "Hall", screenType = type,
+                position = new Vector3(0, 1, 0), localEulur = new Vector3(0, 90, 0), size = new Vector3(4, 2, 6),
+                cameraPosition = new Vector3(0, 1, 0), cameraLocalEulur = new Vector3(0, 90, 0), camFOV = 50,
+                pixelWidth = 320, pixelsHeight = 180,
+                spaceObjs = new List<SpaceObj> { new SpaceObj { ID = "S1", name = "Hall frame", url = "hall.spo" } },
+            };
+            switch (type)
+            {
+                case SPScreenType.MultiSmoothScreen:
+                    space.screenlocalEdgesList = new[] { E(-1, 2), E(0, 2.5f), E(1, 2) };
+                    break;
+                case SPScreenType.MultiSplitScreen:
+                    space.screenlocalEdgesList = new[] { E(-1, 2), E(0, 2), E(0, 2), E(1.5f, 1) };
+                    space.camRects = new[] { new Rect(0, 0, 0.5f, 1), new Rect(0.5f, 0, 0.5f, 1) };
+                    break;
+                default:
+                    space.screenlocalEdgesList = new[] { E(-1, 0), E(0, 0), E(0, 30), E(1, 30) };
+                    space.camRects = new[] { new Rect(-0.5f, 0, 0, -20), new Rect(0.5f, 0, 0, 20) };
+                    space.screenMeshEdgeUV = new[] { new Vector4(0, 1, 0, 0), new Vector4(0.5f, 1, 0.5f, 0), new Vector4(0.5f, 1, 0.5f, 0), new Vector4(1, 1, 1, 0) };
+                    break;
+            }
+            return space;
+        }
+
+        // ---- input as a person gives it ----
+        protected static void Click(Button button) =>
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+
+        /// <summary>Selects the field, types the text, then selects nothing (the field ends its edit).</summary>
+        protected static void Type(InputField field, string text)
+        {
+            EventSystem.current.SetSelectedGameObject(field.gameObject);
+            field.text = text;
+            EventSystem.current.SetSelectedGameObject(null);
+        }
+
+        protected static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            EngineLoop.Step();
+            Input.SetKey(key, false);
+            EngineLoop.Step();
+        }
+
+        protected static bool Open(StaticWindow win) => win.GetComponent<CanvasGroup>().interactable;
+
+        protected string WriteFile(string path, string text = "bundle")
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        // ---- members the code after the licence check reaches ----
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        protected static void Set(object o, string name, object value)
+        {
+            var p = o.GetType().GetProperty(name, Any);
+            if (p != null) p.SetValue(o, value); else FieldOf(o, name).SetValue(o, value);
+        }
+        protected static T Get<T>(object o, string name) => (T)(o.GetType().GetProperty(name, Any)?.GetValue(o) ?? FieldOf(o, name).GetValue(o));
+        protected static object Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, Any).Invoke(o, args);
+        static FieldInfo FieldOf(object o, string name)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+                if (t.GetField(name, Any | BindingFlags.DeclaredOnly) is FieldInfo f) return f;
+            throw new MissingFieldException(o.GetType().Name, name);
+        }
+
+        // ---- the example's scene pieces ----
+        static void Prefab(GameObject root, string path, params Type[] components)
+        {
+            var go = new GameObject(path, components);
+            go.transform.SetParent(root.transform);
+            Resources.Register(path, go);
+        }
+
+        static RectTransform SourceSettingPrefab(Transform root)
+        {
+            var rt = UI(root, "SourceSettingPanel");
+            foreach (var item in new[] { "NameItem", "PathItem" }) Field(UI(UI(rt, item), "Panel"), "InputField");
+            foreach (var item in new[] { "PosItem", "RotationItem", "ScaleItem" })
+            {
+                var panel = UI(UI(rt, item), "Panel");
+                foreach (var axis in new[] { "X", "Y", "Z" }) Field(panel, "InputField" + axis);
+            }
+            UI(UI(UI(rt, "SpaceObjItem"), "Panel"), "Dropdown", typeof(Dropdown));
+            Btn(rt, "SaveParaBtn", "保存");
+            Btn(rt, "DeleteButton", "删除");
+            return rt;
+        }
+
+        protected static RectTransform UI(Transform parent, string name, params Type[] components)
+        {
+            var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+            go.transform.SetParent(parent, false);
+            return (RectTransform)go.transform;
+        }
+
+        static Text Text(Transform parent, string name, string text)
+        {
+            var t = UI(parent, name, typeof(Text)).GetComponent<Text>();
+            t.text = text;
+            return t;
+        }
+
+        static Button Btn(Transform parent, string name, string label)
+        {
+            var b = UI(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
+            Text(b.transform, "Text", label);
+            return b;
+        }
+
+        static InputField Field(Transform parent, string name)
+        {
+            var f = UI(parent, name, typeof(Image), typeof(InputField)).GetComponent<InputField>();
+            Text(f.transform, "Text", "");
+            return f;
+        }
+    }
+
+    /// <summary>SpacePlayerManager's jobs behind the licence check, its viewers and the source root, as a scene author runs them.</summary>
+    public class SpacePlayerTests : SpacePlayerSceneTest
+    {
+        static void Near(Vector3 expected, Vector3 actual, float eps = 1e-3f) =>
+            Assert.True((expected - actual).magnitude < eps, $"expected {expected}, got {actual}");
+        static void NearXY(Vector2 expected, Vector3 actual, float eps = 1e-3f) =>
+            Assert.True((expected - new Vector2(actual.x, actual.y)).magnitude < eps, $"expected {expected}, got {actual}");
+
+        [Fact]
+        public void DisplayInfoComesFromCustomConfigAndSetsTheCanvasesAndCameras()
+        {
+            Display.displays = new[] { new Display(320, 180), new Display(320, 180), new Display(320, 180) };
+            File.WriteAllText(Path.Combine(Streaming, "CustomConfig.json"), "{\"AssistantDisplay\":1,\"RenderingDisplayLeft\":5,\"RenderingDisplayRight\":2}");
+            BuildScene();
+            Assert.Equal(1, manager.assistantDisplay);
+            Assert.Equal(2, manager.renderingDisplayLeft); // clamped to the last display
+            Assert.Equal(2, manager.renderingDisplayRight);
+            Assert.Equal(2, manager.transform.Find("ExtendCanvas").GetComponent<Canvas>().targetDisplay);
+
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            Assert.Equal(1, manager.InteractiveCam.targetDisplay);
+            Assert.True(manager.InteractiveCam.enabled); // the assistant display is not the rendering one
+            Assert.Equal(1, manager.transform.Find("ControlCanvas").GetComponent<Canvas>().targetDisplay);
+            Assert.All(manager.SpaceViewer.GetComponentsInChildren<Camera>(), c => Assert.Equal(2, c.targetDisplay));
+            EngineLoop.Step();
+            Assert.All(Display.displays, d => Assert.True(d.active)); // Start activates every display
+        }
+
+        [Theory]
+        [InlineData(SPScreenType.MultiSmoothScreen, typeof(MultiSmoothScreenViewer))]
+        [InlineData(SPScreenType.MultiSplitScreen, typeof(MultiSplitScreenViewer))]
+        [InlineData(SPScreenType.MultiNonRectPartsScreen, typeof(NonRectPartsInOneScreenViewer))]
+        public void InitializePlayerPosesTheSpaceAndMakesTheViewerOfItsScreenType(SPScreenType type, Type viewerType)
+        {
+            BuildScene();
+            var space = Space(type);
+            EnterBehindGate(space);
+            var pivot = GameObject.Find("SpacePivotRoot").transform;
+            Near(new Vector3(0, 1, 0), pivot.position);
+            Near(new Vector3(0, 90, 0), pivot.eulerAngles);
+            // pivot space (x, y, z) is world (z, y + 1, -x)
+            Assert.Equal(space.screenlocalEdgesList.Length, space.screenEdgesInWorld.Count);
+            for (int i = 0; i < space.screenlocalEdgesList.Length; i++)
+            {
+                Vector3 p1 = space.screenlocalEdgesList[i].point1, p2 = space.screenlocalEdgesList[i].point2;
+                Near(new Vector3(p1.z, p1.y + 1, -p1.x), space.screenEdgesInWorld[i].point1);
+                Near(new Vector3(p2.z, p2.y + 1, -p2.x), space.screenEdgesInWorld[i].point2);
+            }
+            Assert.IsType(viewerType, manager.SpaceViewer);
+            Assert.Same(manager.transform, manager.SpaceViewer.transform.parent);
+            Assert.NotNull(manager.SpaceViewer.GetComponent<Head>());
+            var param = Assert.Single(Get<RequestParamKeyValue[]>(manager, "webRequestBaseParams"));
+            Assert.Equal(("machineCode", "TEST-0000"), (param.key, param.value));
+            Assert.Equal(new[] { "Hall frame" }, manager.SpaceObjsList.Select(o => o.name));
+            // the eye: the interactive camera at the space's camera pose
+            Near(new Vector3(0, 1, 0), manager.InteractiveCam.transform.position);
+            Assert.Equal(50, manager.InteractiveCam.fieldOfView);
+        }
+
+        [Fact]
+        public void SmoothViewerProjectsTheCurvedScreenOffAxisAndUnrollsItOntoTheOutputGrid()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSmoothScreen));
+            EngineLoop.Run(2);
+            var viewer = (MultiSmoothScreenViewer)manager.SpaceViewer;
+            var cam = viewer.GetComponent<Camera>();
+            Near(new Vector3(0, 1, 0), viewer.transform.position);
+            Near(Vector3.right, viewer.transform.forward); // facing the screen (world x = 2)
+            Assert.Equal(new Vector2(320, 180), new Vector2(cam.targetTexture.width, cam.targetTexture.height));
+            // the ends of the screen fill the render camera's view; the farther middle edge is shorter
+            var edges = manager.space.screenEdgesInWorld;
+            NearXY(new Vector2(0, 1), cam.WorldToViewportPoint(edges[0].point1));
+            NearXY(new Vector2(0, 0), cam.WorldToViewportPoint(edges[0].point2));
+            NearXY(new Vector2(1, 1), cam.WorldToViewportPoint(edges[2].point1));
+            NearXY(new Vector2(1, 0), cam.WorldToViewportPoint(edges[2].point2));
+            NearXY(new Vector2(0.5f, 0.9f), cam.WorldToViewportPoint(edges[1].point1));
+            // the output grid: the screen unrolled to the output camera's view 1 m ahead, UVs where each edge is in the render
+            var grid = viewer.GetComponentInChildren<OutputScreenGrid>();
+            Assert.Equal(6, grid.gameObject.layer);
+            Assert.Same(cam.targetTexture, grid.GetComponent<MeshRenderer>().material.mainTexture);
+            var mesh = grid.GetComponent<MeshFilter>().mesh;
+            float y = Mathf.Tan(30 * Mathf.Deg2Rad), x = y * 320 / 180;
+            Vector3[] v = mesh.vertices;
+            Vector2[] uv = mesh.uv;
+            Assert.Equal(v.Length, uv.Length);
+            Assert.Equal((v.Length / 2 - 1) * 6, mesh.triangles.Length);
+            Near(new Vector3(-x, y, 0), v[0]);
+            Near(new Vector3(-x, -y, 0), v[1]);
+            Near(new Vector3(x, y, 0), v[v.Length - 2]);
+            Near(new Vector3(x, -y, 0), v[v.Length - 1]);
+            NearXY(new Vector2(0, 1), uv[0]);
+            NearXY(new Vector2(1, 0), uv[uv.Length - 1]);
+            Assert.Contains(uv, u => (u - new Vector2(0.5f, 0.9f)).magnitude < 1e-3f);
+            for (int i = 2; i < v.Length; i += 2) Assert.True(v[i].x >= v[i - 2].x - 1e-5f);
+        }
+
+        [Fact]
+        public void SplitViewerGivesEachScreenACameraProjectingOntoItsRect()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Run(2);
+            var viewer = (MultiSplitScreenViewer)manager.SpaceViewer;
+            Near(new Vector3(0, 1, 0), viewer.transform.position);
+            var edges = manager.space.screenEdgesInWorld;
+            for (int i = 0; i < 2; i++)
+            {
+                var cam = viewer.transform.Find("ScreenCam" + i).GetComponent<Camera>();
+                Assert.Equal(manager.space.camRects[i], cam.rect);
+                Near(viewer.transform.position, cam.transform.position);
+                NearXY(new Vector2(0, 1), cam.WorldToViewportPoint(edges[i * 2].point1));
+                NearXY(new Vector2(0, 0), cam.WorldToViewportPoint(edges[i * 2].point2));
+                NearXY(new Vector2(1, 1), cam.WorldToViewportPoint(edges[i * 2 + 1].point1));
+                NearXY(new Vector2(1, 0), cam.WorldToViewportPoint(edges[i * 2 + 1].point2));
+            }
+            Near(new Vector3(1.5f, 0, -1).normalized, viewer.transform.Find("ScreenCam1").forward); // the angled screen's normal
+        }
+
+        [Fact]
+        public void NonRectViewerPlacesPartCamerasAndBuildsEachPartsQuad()
+        {
+            BuildScene();
+            var space = Space(SPScreenType.MultiNonRectPartsScreen);
+            EnterBehindGate(space);
+            var viewer = (NonRectPartsInOneScreenViewer)manager.SpaceViewer;
+            var units = Get<SubScreenUnit[]>(viewer, "subScreenUnits");
+            var camsRoot = viewer.transform.Find("CamsRoot");
+            Near(new Vector3(0, 1, 0), camsRoot.position);
+            Assert.Equal(2, units.Length);
+            for (int i = 0; i < 2; i++)
+            {
+                var unit = units[i];
+                Rect r = space.camRects[i];
+                Near(new Vector3(r.x, 0, r.y), unit.subScreenCam.transform.localPosition);
+                Near(Quaternion.Euler(r.width, r.height, 0) * Vector3.forward, unit.subScreenCam.transform.localRotation * Vector3.forward);
+                Assert.Equal(50, unit.subScreenCam.fieldOfView);
+                Assert.Equal((320, 180), (unit.subRenderTexture.width, unit.subRenderTexture.height));
+                Assert.Same(unit.subRenderTexture, unit.subScreenCam.targetTexture);
+                Assert.NotNull(unit.subScreenCam.GetComponent<EPOOutline.Outliner>());
+                Assert.Equal(6, unit.screenGridTran.gameObject.layer);
+                Assert.Same(unit.subRenderTexture, unit.screenGridTran.GetComponent<MeshRenderer>().material.mainTexture);
+            }
+            var quad0 = units[0].screenGridTran.GetComponent<MeshFilter>().mesh;
+            Assert.Equal(new[] { new Vector3(-1, 1, 0), new Vector3(-1, -1, 0), new Vector3(0, -1, 0), new Vector3(0, 1, 0) }, quad0.vertices);
+            Assert.Equal(new[] { new Vector2(0, 1), new Vector2(0, 0), new Vector2(0.5f, 0), new Vector2(0.5f, 1) }, quad0.uv);
+            Assert.Equal(new[] { 0, 1, 2, 2, 3, 0 }, quad0.triangles);
+            var quad1 = units[1].screenGridTran;
+            Assert.Equal(new[] { new Vector2(0.5f, 1), new Vector2(0.5f, 0), new Vector2(1, 0), new Vector2(1, 1) }, quad1.GetComponent<MeshFilter>().mesh.uv);
+            Assert.Equal(30, quad1.localEulerAngles.z, 3); // a part turns by its first edge's z
+            var output = viewer.transform.Find("OutScreenRoot/OutputCam").GetComponent<Camera>();
+            Assert.True(output.orthographic);
+            Assert.Equal(3, output.orthographicSize); // size.z / 2
+            Assert.Equal(1 << 6, output.cullingMask);
+            Near(new Vector3(0, 1, -2), output.transform.position);
+        }
+    }
+}
