@@ -447,5 +447,279 @@ namespace SpacePlayer.Tests
             Assert.Equal(1 << 6, output.cullingMask);
             Near(new Vector3(0, 1, -2), output.transform.position);
         }
+
+        [Fact]
+        public void CustomListLoadsFromCustomJsonAndSavesImportsAndRemovals()
+        {
+            string customPath = Path.Combine(Persistent, "Custom.json");
+            File.WriteAllText(customPath, "{\"spaceObjs\":[{\"ID\":\"C1\",\"name\":\"Cave\",\"url\":\"cave.spo\",\"visible\":false}],"
+                + "\"srcs\":[{\"name\":\"Intro\",\"url\":\"intro.sps\",\"fixedSpaceID\":\"C1\",\"mediaID\":\"M1\",\"active\":true,"
+                + "\"localPosition\":{\"x\":1,\"y\":2,\"z\":3},\"localEulerAngles\":{\"x\":0,\"y\":45,\"z\":0},\"localScale\":{\"x\":2,\"y\":2,\"z\":2}}],\"playMode\":2}");
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            Assert.True(manager.customExist);
+            Assert.Equal(PlayMode.Random, manager.customList.playMode);
+            var intro = Assert.Single(manager.customList.srcs);
+            Assert.Equal(("Intro", "intro.sps", "C1", "M1", true), (intro.name, intro.url, intro.fixedSpaceID, intro.mediaID, intro.active));
+            Near(new Vector3(1, 2, 3), intro.localPosition);
+            Near(new Vector3(2, 2, 2), intro.localScale);
+            Assert.Equal(new[] { "Hall frame", "Cave" }, manager.SpaceObjsList.Select(o => o.name)); // the licence's spaces, then the list's
+
+            manager.ImportSpaceObjToCustomList(Path.Combine(tmp, "frames", "dome.spo"));
+            manager.ImportSourceToCustomList("clips/show.mp4");
+            var saved = JSONNode.Parse(File.ReadAllText(customPath));
+            var dome = saved["spaceObjs"][1];
+            Assert.StartsWith("CSO", dome["ID"].Value);
+            Assert.Equal(("dome", Path.Combine(tmp, "frames", "dome.spo"), false), (dome["name"].Value, dome["url"].Value, dome["visible"].AsBool));
+            var show = saved["srcs"][1];
+            Assert.Equal(("show", "clips/show.mp4", "", true, 1f), (show["name"].Value, show["url"].Value, show["fixedSpaceID"].Value, show["active"].AsBool, show["localScale"]["x"].AsFloat));
+            Assert.Equal(2, saved["playMode"].AsInt);
+
+            bool done = false;
+            string failed = null;
+            manager.RemoveSrc(intro, () => done = true, e => failed = e);
+            Assert.True(done);
+            saved = JSONNode.Parse(File.ReadAllText(customPath));
+            Assert.Equal((1, "show"), (saved["srcs"].Count, saved["srcs"][0]["name"].Value));
+            manager.RemoveSrc(intro, () => { }, e => failed = e);
+            Assert.Equal("移除失败", failed);
+        }
+
+        [Fact]
+        public void LoadSourcePlacesAPrefabBundleThenSwitchesToASceneBundleWithFades()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSmoothScreen));
+            EngineLoop.Step();
+            string failed = null;
+            manager.LoadSource(new SpaceSrc { url = "none.sps" }, null, e => failed = e);
+            Assert.Equal(Path.Combine(Persistent, "none.sps") + "不存在", failed);
+
+            WriteFile(Path.Combine(Persistent, "show.sps"));
+            WriteFile(Path.Combine(Persistent, "tour.spss"));
+            var show = new SpaceSrc { name = "Show", url = "show.sps", mediaID = "M-SHOW", localPosition = new Vector3(0, 0.5f, 2), localEulerAngles = new Vector3(0, 30, 0), localScale = Vector3.one * 2 };
+            var progress = new List<float>();
+            show.progressAction = progress.Add;
+            int done = 0;
+            manager.LoadSource(show, () => done++);
+            Assert.True(EngineLoop.RunUntil(() => done == 1, 2));
+            var root = show.srcGO;
+            Assert.Equal(("SpaceSourceObj", "SpacePivotRoot"), (root.name, root.transform.parent.name));
+            Near(show.localPosition, root.transform.localPosition);
+            Near(show.localEulerAngles, root.transform.localEulerAngles);
+            Near(show.localScale, root.transform.localScale);
+            var sso = root.GetComponent<SpaceSourceObj>();
+            Assert.Equal("M-SHOW", sso.mediaID);
+            Assert.Same(show, Get<SpaceSrc>(sso, "sourse"));
+            Assert.NotNull(Get<Action>(sso, "switchNextAction"));
+            Assert.False(Get<bool>(sso, "isSceneSrc"));
+            // fade in to the 3D output: background off, output grid on, the black panel fades away; preset lights on
+            var fading = manager.transform.Find("ExtendCanvas/FadingPanel").gameObject;
+            Assert.False(rootPanel.Find("BG").gameObject.activeSelf);
+            Assert.True(manager.SpaceViewer.GetComponentInChildren<OutputScreenGrid>(true).gameObject.activeSelf);
+            Assert.True(fading.activeSelf);
+            Assert.True(manager.transform.Find("PresetLights").gameObject.activeSelf);
+            Assert.True(EngineLoop.RunUntil(() => !fading.activeSelf, 2));
+            Assert.Equal(0, fading.GetComponent<Image>().color.a, 3);
+            Assert.True(progress.Count > 2 && progress.Last() > progress.First() && progress.Last() <= 1);
+
+            // to the scene bundle: the prefab fades out and goes, the scene loads additively and becomes active
+            var tour = new SpaceSrc { name = "Tour", url = "tour.spss", localPosition = new Vector3(0, 0, 1), localScale = Vector3.one };
+            manager.LoadSource(tour, () => done++);
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 3));
+            Assert.Equal(-1, progress.Last());
+            Assert.Null(show.srcGO);
+            Assert.Equal("tour", SceneManager.GetActiveScene().name);
+            Assert.False(manager.transform.Find("PresetLights").gameObject.activeSelf); // the scene brings its own light
+            var content = new GameObject("SpaceSrcSample").AddComponent<SpaceSourceObj>(); // the scene's root, as the bundle's scene holds it
+            content.mediaID = "M-TOUR";
+            Assert.True(EngineLoop.RunUntil(() => done == 2, 2));
+            Assert.True(root == null);
+            Assert.Same(content.gameObject, tour.srcGO);
+            Assert.Equal("M-TOUR", tour.mediaID); // the source takes the root's media id when it has none
+            Assert.True(Get<bool>(content, "isSceneSrc"));
+            Near(new Vector3(0, 0, 1), content.transform.localPosition);
+
+            // back to a prefab: the scene is unloaded with its objects, the preset lights return
+            manager.LoadSource(show, () => done++);
+            Assert.True(EngineLoop.RunUntil(() => done == 3, 3));
+            Assert.Equal(1, SceneManager.sceneCount);
+            Assert.True(content == null);
+            Assert.True(manager.transform.Find("PresetLights").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void LoadSourcePlaysAVideoOnTheVideoPanelThenFadesItOutForTheNextSource()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            string clipPath = WriteFile(Path.Combine(tmp, "media", "clip.mp4"));
+            WriteFile(Path.Combine(Persistent, "show.sps"));
+            var clip = new SpaceSrc { name = "Clip", url = clipPath };
+            var progress = new List<float>();
+            clip.progressAction = progress.Add;
+            manager.LoadSource(clip);
+            EngineLoop.Run(3);
+            var player = manager.SpaceViewer.GetComponentInChildren<VideoPlayer>();
+            var panel = manager.transform.Find("ExtendCanvas/VideoPanel").gameObject;
+            Assert.Equal(clipPath, player.url);
+            Assert.True(player.isPlaying);
+            Assert.True(panel.activeSelf);
+            Assert.Same(player.targetTexture, panel.GetComponent<RawImage>().texture);
+            Assert.Equal((320, 180), (player.targetTexture.width, player.targetTexture.height));
+            Assert.False(rootPanel.Find("BG").gameObject.activeSelf);
+            Assert.InRange(progress.Last(), 0.0001f, 0.05f); // over the 60 s a video is given until its length is known
+
+            bool done = false;
+            var show = new SpaceSrc { name = "Show", url = "show.sps", localScale = Vector3.one };
+            manager.LoadSource(show, () => done = true);
+            Assert.True(EngineLoop.RunUntil(() => done, 2));
+            Assert.Equal(-1, progress.Last());
+            Assert.False(player.isPlaying);
+            Assert.False(panel.activeSelf);
+            Assert.NotNull(show.srcGO.GetComponent<SpaceSourceObj>());
+        }
+
+        [Fact]
+        public void EachEndedSourceSwitchesToTheNextByThePlayMode()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            foreach (var n in new[] { "a", "b", "c" })
+            {
+                WriteFile(Path.Combine(Persistent, n + ".sps"));
+                manager.ImportSourceToCustomList(n + ".sps");
+            }
+            WriteFile(Path.Combine(Persistent, "hall.spo"));
+            var srcs = manager.customList.srcs;
+            srcs[1].active = false;
+            srcs[2].fixedSpaceID = "S1"; // c plays in the hall frame
+            var played = new List<int>();
+            var seen = new HashSet<GameObject>();
+            // each source's root ends after 0.1 s and fades in 0.05 s, as its prefab would set them
+            bool Pump(Func<bool> until, float seconds) => EngineLoop.RunUntil(() =>
+            {
+                for (int i = 0; i < srcs.Count; i++)
+                {
+                    if (srcs[i].srcGO == null || !seen.Add(srcs[i].srcGO)) continue;
+                    var sso = srcs[i].srcGO.GetComponent<SpaceSourceObj>();
+                    sso.duration = 0.1f;
+                    sso.fadeOutTime = 0.05f;
+                    played.Add(i);
+                }
+                return until();
+            }, seconds);
+
+            manager.SetPlayMode(0); // LoopList: skips the inactive b, wraps round
+            manager.CurPlayingNum = 0;
+            manager.LoadSource(srcs[0]);
+            Assert.True(Pump(() => played.Count == 3, 3));
+            Assert.Equal(new[] { 0, 2, 0 }, played);
+            Assert.Equal("SpaceFrame", GameObject.Find("SpacePivotRoot").GetComponentInChildren<SimpleSpaceObj>().name);
+
+            manager.SetPlayMode(1); // LoopOne: the same root replays
+            var a = srcs[0].srcGO;
+            Assert.False(Pump(() => played.Count > 3, 0.35f));
+            Assert.True(a != null);
+            Assert.Equal(0, manager.CurPlayingNum);
+
+            manager.SetPlayMode(3); // ListOnce: to the end, then the last fades out
+            Assert.True(Pump(() => manager.CurPlayingNum == -1, 2));
+            Assert.Equal(new[] { 0, 2, 0, 2 }, played);
+            Assert.True(EngineLoop.RunUntil(() => srcs[2].srcGO == null, 1));
+
+            manager.SetPlayMode(2); // Random: only active sources
+            manager.CurPlayingNum = 0;
+            manager.LoadSource(srcs[0]);
+            var picked = new HashSet<int>();
+            Pump(() => { picked.Add(manager.CurPlayingNum); return false; }, 0.6f);
+            Assert.Subset(new HashSet<int> { 0, 2 }, picked);
+            Assert.DoesNotContain(1, played);
+        }
+
+        [Fact]
+        public void CreateSpaceObjLoadsTheSpaceBundleIntoThePivotAndDestroySpaceObjRemovesIt()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            var hall = manager.SpaceObjsList[0];
+            string failed = null;
+            int done = 0;
+            manager.CreateSpaceObj(new SpaceObj { name = "Nowhere" }, () => done++, e => failed = e);
+            Assert.Equal("背景空间URL为空", failed);
+            manager.CreateSpaceObj(hall, () => done++, e => failed = e);
+            Assert.True(EngineLoop.RunUntil(() => failed.EndsWith("加载失败"), 2));
+            Assert.Equal(Path.Combine(Persistent, "hall.spo") + "加载失败", failed);
+
+            WriteFile(Path.Combine(Persistent, "hall.spo"));
+            manager.CreateSpaceObj(hall, () => done++, e => failed = e);
+            Assert.True(EngineLoop.RunUntil(() => done == 1, 2));
+            EngineLoop.Run(2);
+            Assert.Equal(1, done); // once, when loaded
+            var frame = hall.spaceGO;
+            Assert.Equal(("SpaceFrame", "SpacePivotRoot"), (frame.name, frame.transform.parent.name));
+            Near(Vector3.zero, frame.transform.localPosition);
+            Assert.NotNull(frame.GetComponent<SimpleSpaceObj>());
+            Assert.True(hall.visible && manager.loadedSpaceObj);
+            manager.CreateSpaceObj(new SpaceObj { url = "other.spo" }, () => done++); // a space is up: done at once, nothing loaded
+            Assert.Equal(2, done);
+
+            manager.DestroySpaceObj(hall);
+            EngineLoop.Step();
+            Assert.True(frame == null);
+            Assert.Null(hall.spaceGO);
+            Assert.False(hall.visible);
+        }
+
+        [Fact]
+        public void OrdersOfTheCurrentSourceRunByPageKeysAndByCallOrder()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            WriteFile(Path.Combine(Persistent, "tour.spss"));
+            var tour = new SpaceSrc { name = "Tour", url = "tour.spss", mediaID = "M-TOUR", localScale = Vector3.one };
+            int done = 0;
+            manager.LoadSource(tour, () => done++);
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 2));
+            // the scene's content: its root with two orderable behaviours (open the door; light the lamp and close the door)
+            var root = new GameObject("SpaceSrcSample");
+            var sso = root.AddComponent<SpaceSourceObj>();
+            Transform Part(string name) { var t = new GameObject(name).transform; t.SetParent(root.transform); t.gameObject.SetActive(false); return t; }
+            Transform door = Part("Door"), lamp = Part("Lamp");
+            SpaceSrcBehaviour Behaviour(string name, Transform[] show, Transform[] hide)
+            {
+                var b = new GameObject(name).AddComponent<SpaceSrcBehaviour>();
+                b.transform.SetParent(root.transform);
+                b.willShowTransforms = show;
+                b.willHideTransforms = hide;
+                return b;
+            }
+            sso.orderableBehaviors = new[] { Behaviour("OpenDoor", new[] { door }, null), Behaviour("LightLamp", new[] { lamp }, new[] { door }) };
+            Assert.True(EngineLoop.RunUntil(() => done == 1, 2));
+            Assert.Equal("M-TOUR", sso.mediaID); // the source's media id names its root
+
+            Press(KeyCode.PageDown);
+            Assert.True(door.gameObject.activeSelf && !lamp.gameObject.activeSelf);
+            Press(KeyCode.PageDown);
+            Assert.True(lamp.gameObject.activeSelf && !door.gameObject.activeSelf);
+            Press(KeyCode.PageUp);
+            Assert.True(door.gameObject.activeSelf);
+
+            lamp.gameObject.SetActive(false);
+            bool orderDone = false;
+            manager.CallOrder("M-TOUR", 1, () => orderDone = true);
+            Assert.True(lamp.gameObject.activeSelf && !door.gameObject.activeSelf);
+            Assert.True(EngineLoop.RunUntil(() => orderDone, 2)); // after the behaviour's time
+
+            door.gameObject.SetActive(true);
+            manager.CallOrder("M-OTHER", 0);
+            Assert.Equal("当前播放资源的ID与指令所要控制的ID不一致，不执行该命令", TipsWinManager.Instance.tipsText.text);
+            sso.ExecuteOrder(-2, null); // out of range (a remote idle order): ignored
+            Assert.True(lamp.gameObject.activeSelf && door.gameObject.activeSelf);
+        }
     }
 }
