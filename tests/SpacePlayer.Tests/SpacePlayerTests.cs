@@ -721,5 +721,152 @@ namespace SpacePlayer.Tests
             sso.ExecuteOrder(-2, null); // out of range (a remote idle order): ignored
             Assert.True(lamp.gameObject.activeSelf && door.gameObject.activeSelf);
         }
+
+        [Fact]
+        public void SwitchInteractiveCameraTogglesTheEyeCameraOnlyWithoutASecondDisplay()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            var cam = manager.InteractiveCam;
+            Assert.False(cam.enabled); // assistant and output on the one display
+            Click(paraWin.switchInterCamBtn);
+            Assert.True(cam.enabled);
+            Assert.Equal("没有副屏，切换回输出屏幕模式", TipsWinManager.Instance.tipsText.text);
+            Assert.Equal("点击切到交互画面", paraWin.switchInterCamBtn.GetComponentInChildren<Text>().text);
+            Press(KeyCode.F11);
+            Assert.False(cam.enabled);
+
+            Display.displays = new[] { new Display(320, 180), new Display(320, 180) }; // a second display shows the eye camera
+            Press(KeyCode.F11);
+            Assert.False(cam.enabled);
+        }
+
+        static (int w, int h) PngSize(string path)
+        {
+            byte[] b = File.ReadAllBytes(path);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, b.Take(4));
+            return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
+        }
+
+        [Fact]
+        public void CaptureOfTheSmoothScreenShowsTheVirtualScreenAndSavesAPngToTheDesktop()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSmoothScreen));
+            EngineLoop.Run(2);
+            var canvasGroup = manager.transform.Find("ControlCanvas").GetComponent<CanvasGroup>();
+            Click(paraWin.saveEffectImgBtn);
+            Assert.Equal(0, canvasGroup.alpha); // the control UI is hidden while capturing
+            Assert.True(EngineLoop.RunUntil(() => Directory.GetFiles(Desktop, "SpacePlayerScreenShot_*.png").Length == 1, 2));
+            Assert.Equal((320, 180), PngSize(Directory.GetFiles(Desktop)[0]));
+            Assert.Equal(1, canvasGroup.alpha);
+            Assert.False(manager.InteractiveCam.enabled); // as it was
+            // the virtual screen: the real screen's shape in the pivot, textured where each edge is in the render
+            var screen = GameObject.Find("SpacePivotRoot").transform.Find("VirtualScreen");
+            Assert.Equal(7, screen.gameObject.layer);
+            var mesh = screen.GetComponent<MeshFilter>().mesh;
+            Near(new Vector3(-1, 1, 2), mesh.vertices[0]);
+            Near(new Vector3(1, -1, 2), mesh.vertices.Last());
+            NearXY(new Vector2(0, 1), mesh.uv[0]);
+            NearXY(new Vector2(1, 0), mesh.uv.Last());
+            var effectCam = manager.SpaceViewer.transform.Find("EffectCam").GetComponent<Camera>();
+            Assert.Equal((50f, 1 << 7, false), (effectCam.fieldOfView, effectCam.cullingMask, effectCam.enabled));
+        }
+
+        [Fact]
+        public void CaptureOfSplitScreensBuildsTheVirtualScreenBodyAndSavesAPngToTheDesktop()
+        {
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            Press(KeyCode.F12);
+            Assert.True(EngineLoop.RunUntil(() => Directory.GetFiles(Desktop, "SpacePlayerScreenShot_*.png").Length == 1, 2));
+            Assert.Equal((320, 180), PngSize(Directory.GetFiles(Desktop)[0]));
+            Assert.Equal(Desktop, Application.lastOpenedURL);
+            Assert.True(EngineLoop.RunUntil(() => manager.transform.Find("ControlCanvas").GetComponent<CanvasGroup>().alpha == 1, 1));
+            var body = GameObject.Find("SpacePivotRoot").transform.Find("VirtualScreenBody");
+            Assert.Equal(7, body.gameObject.layer);
+            var mesh = body.GetComponent<MeshFilter>().mesh;
+            var edges = manager.space.screenlocalEdgesList;
+            Assert.Equal(edges.SelectMany(e => new[] { e.point1, e.point2 }), mesh.vertices);
+            Assert.Equal(new[] { new Vector2(0, 1), new Vector2(0, 0), new Vector2(0.5f, 1), new Vector2(0.5f, 0),
+                new Vector2(0.5f, 1), new Vector2(0.5f, 0), new Vector2(1, 1), new Vector2(1, 0) }, mesh.uv); // each screen's camera rect
+            Assert.Equal(new[] { 0, 2, 1, 1, 2, 3, 4, 6, 5, 5, 6, 7 }, mesh.triangles);
+        }
+
+        [Fact]
+        public void ListWinListsSpacesAndSourcesAndStartsThem()
+        {
+            File.WriteAllText(Path.Combine(Persistent, "Custom.json"), "{\"srcs\":[{\"name\":\"Intro\",\"url\":\"intro.sps\",\"active\":true},{\"name\":\"Tour\",\"url\":\"tour.sps\",\"active\":true}]}");
+            WriteFile(Path.Combine(Persistent, "hall.spo"));
+            WriteFile(Path.Combine(Persistent, "tour.sps"));
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            Button[] Items(Button template) => template.transform.parent.GetComponentsInChildren<Button>().Where(b => b != template).ToArray();
+            string Name(Button b) => b.GetComponentInChildren<Text>().text;
+            Assert.Equal(new[] { "Hall frame" }, Items(listWin.spaceObjItemTemplate).Select(Name));
+            Assert.Equal(new[] { "Intro", "Tour" }, Items(listWin.srcItemTemplate).Select(Name));
+
+            var hall = manager.SpaceObjsList[0];
+            Click(Items(listWin.spaceObjItemTemplate)[0]);
+            Assert.True(EngineLoop.RunUntil(() => hall.spaceGO != null, 2));
+            Click(Items(listWin.spaceObjItemTemplate)[0]);
+            Assert.Null(hall.spaceGO);
+
+            var tour = manager.customList.srcs[1];
+            Click(Items(listWin.srcItemTemplate)[1]);
+            Assert.Equal(1, manager.CurPlayingNum);
+            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 2));
+            var panel = paraWin.sourceSettingParent.GetChild(0);
+            Assert.Equal(("Tour", "tour.sps"), (panel.Find("NameItem/Panel/InputField").GetComponent<InputField>().text, panel.Find("PathItem/Panel/InputField").GetComponent<InputField>().text));
+
+            Click(Items(listWin.srcItemTemplate)[0]); // a missing file: the tip says so
+            Assert.Equal(Path.Combine(Persistent, "intro.sps") + "不存在", TipsWinManager.Instance.tipsText.text);
+        }
+
+        [Fact]
+        public void SourceParameterPanelMovesTheSourceSavesAndDeletesIt()
+        {
+            string customPath = Path.Combine(Persistent, "Custom.json");
+            File.WriteAllText(customPath, "{\"srcs\":[{\"name\":\"Tour\",\"url\":\"tour.sps\",\"fixedSpaceID\":\"\",\"active\":true}]}");
+            WriteFile(Path.Combine(Persistent, "tour.sps"));
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            var tour = manager.customList.srcs[0];
+            Click(listWin.srcItemTemplate.transform.parent.GetChild(1).GetComponent<Button>());
+            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 2));
+            var panel = paraWin.sourceSettingParent.GetChild(0);
+            InputField F(string path) => panel.Find(path).GetComponent<InputField>();
+            Assert.Equal(("0", "1"), (F("PosItem/Panel/InputFieldX").text, F("ScaleItem/Panel/InputFieldX").text));
+
+            Type(F("PosItem/Panel/InputFieldX"), "1.5");
+            Type(F("RotationItem/Panel/InputFieldY"), "90");
+            Type(F("ScaleItem/Panel/InputFieldZ"), "3");
+            Near(new Vector3(1.5f, 0, 0), tour.localPosition);
+            Near(new Vector3(1.5f, 0, 0), tour.srcGO.transform.localPosition); // the source moves as it is edited
+            Near(new Vector3(0, 90, 0), tour.srcGO.transform.localEulerAngles);
+            Near(new Vector3(1, 1, 3), tour.srcGO.transform.localScale);
+            var spaces = panel.Find("SpaceObjItem/Panel/Dropdown").GetComponent<Dropdown>();
+            Assert.Equal(new[] { "不指定", "Hall frame" }, spaces.options.Select(o => o.text));
+            spaces.value = 1;
+            Assert.Equal("S1", tour.fixedSpaceID);
+
+            Click(panel.Find("SaveParaBtn").GetComponent<Button>());
+            var saved = JSONNode.Parse(File.ReadAllText(customPath))["srcs"][0];
+            Assert.Equal((1.5f, 90f, 3f, "S1"), (saved["localPosition"]["x"].AsFloat, saved["localEulerAngles"]["y"].AsFloat, saved["localScale"]["z"].AsFloat, saved["fixedSpaceID"].Value));
+            Click(panel.Find("SaveParaBtn").GetComponent<Button>());
+            Assert.Equal("没有参数改变，无需保存", TipsWinManager.Instance.tipsText.text);
+
+            Click(panel.Find("DeleteButton").GetComponent<Button>());
+            Assert.True(Open(MsgWinManager.Instance));
+            Click(MsgWinManager.Instance.transform.Find("Bottom/ButtonA").GetComponent<Button>());
+            EngineLoop.Step();
+            Assert.Equal(0, JSONNode.Parse(File.ReadAllText(customPath))["srcs"].Count);
+            Assert.Equal(0, paraWin.sourceSettingParent.childCount);
+            Assert.Single(listWin.srcItemTemplate.transform.parent.GetComponentsInChildren<Button>(true)); // only the template is left
+        }
     }
 }
