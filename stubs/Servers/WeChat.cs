@@ -1,4 +1,5 @@
-// Stand-in for the WeChat API: /cgi-bin/token and /tcb/invokecloudfunction running SpacePlayer's cloud function "spaceplayercloud".
+// Stand-in for the WeChat API: /cgi-bin/token (tokens live WeChat:TokenLifetime seconds, 7200 by default) and
+// /tcb/invokecloudfunction running SpacePlayer's one cloud function "spaceplayercloud", each cloud env keeping its own records.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using static Servers.SpacePlayerServers;
@@ -8,22 +9,27 @@ namespace Servers;
 class WeChat
 {
     readonly ConcurrentDictionary<string, DateTime> tokens = new();
-    readonly Dictionary<string, JsonObject> orgData = new();
-    readonly Dictionary<(string, string), JsonObject> orders = new();
-    readonly List<JsonObject> actions = new();
+    class CloudEnv
+    {
+        public readonly Dictionary<string, JsonObject> orgData = new();
+        public readonly Dictionary<(string, string), JsonObject> orders = new();
+        public readonly List<JsonObject> actions = new();
+    }
+    readonly Dictionary<string, CloudEnv> envs = new();
 
     static IResult Err(int code, string msg) => Json(new JsonObject { ["errcode"] = code, ["errmsg"] = msg });
 
     public void Map(WebApplication app)
     {
+        int lifetime = app.Configuration.GetValue("WeChat:TokenLifetime", 7200);
         app.MapGet("/cgi-bin/token", (HttpRequest r) =>
         {
             if (r.Query["grant_type"] != "client_credential") return Err(40002, "invalid grant_type");
             if (string.IsNullOrEmpty(r.Query["appid"])) return Err(41002, "appid missing");
             if (string.IsNullOrEmpty(r.Query["secret"])) return Err(41004, "appsecret missing");
             var tok = NewId() + NewId();
-            tokens[tok] = DateTime.UtcNow.AddSeconds(7200);
-            return Json(new JsonObject { ["access_token"] = tok, ["expires_in"] = 7200 });
+            tokens[tok] = DateTime.UtcNow.AddSeconds(lifetime);
+            return Json(new JsonObject { ["access_token"] = tok, ["expires_in"] = lifetime });
         });
         app.MapPost("/tcb/invokecloudfunction", async (HttpRequest r) =>
         {
@@ -31,19 +37,26 @@ class WeChat
             if (string.IsNullOrEmpty(tok)) return Err(41001, "access_token missing");
             if (!tokens.TryGetValue(tok, out var exp)) return Err(40001, "invalid credential, access_token is invalid or not latest");
             if (exp < DateTime.UtcNow) return Err(42001, "access_token expired");
-            if (string.IsNullOrEmpty(r.Query["env"]) || string.IsNullOrEmpty(r.Query["name"])) return Err(-501000, "env and name are required");
+            string env = r.Query["env"];
+            if (string.IsNullOrEmpty(env) || string.IsNullOrEmpty(r.Query["name"])) return Err(-501000, "env and name are required");
+            if (r.Query["name"] != "spaceplayercloud") return Err(-501000, $"FunctionName parameter could not be found: {r.Query["name"]}");
             var b = await Body(r);
             if (b == null) return Err(47001, "data format error");
             JsonNode data;
-            lock (orgData) try { data = Call(b); } catch (System.Text.Json.JsonException) { data = null; }
+            lock (envs)
+            {
+                if (!envs.TryGetValue(env, out var e)) envs[env] = e = new CloudEnv();
+                try { data = Call(e, b); } catch (System.Text.Json.JsonException) { data = null; }
+            }
             return data == null ? Err(-504002, $"functions execute fail: unknown type '{b["type"]}' or bad data")
                 : Json(new JsonObject { ["errcode"] = 0, ["errmsg"] = "ok", ["resp_data"] = Text(new JsonObject { ["data"] = data }) });
         });
     }
 
-    /// <summary>The cloud function: reads and writes the records of one orgID; returns resp_data's "data", or null when refused.</summary>
-    JsonNode Call(JsonObject b)
+    /// <summary>The cloud function: reads and writes the records of one orgID in the env; returns resp_data's "data", or null when refused.</summary>
+    static JsonNode Call(CloudEnv e, JsonObject b)
     {
+        var (orgData, orders, actions) = (e.orgData, e.orders, e.actions);
         string S(string k) => b[k]?.ToString() ?? "";
         string org = S("orgID"), now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         JsonObject Order() => orders.TryGetValue((org, S("mediaID")), out var o) ? o

@@ -78,9 +78,11 @@ namespace SpacePlayer
                 }
             }
 
-            if (!string.IsNullOrEmpty(WeChatRequestUtility.token) && string.IsNullOrEmpty(_requestUrl))
+            if (!string.IsNullOrEmpty(WeChatRequestUtility.token) && (string.IsNullOrEmpty(_requestUrl) || !_requestUrl.Contains(WeChatRequestUtility.token)))
             {
-                _requestUrl = "/tcb/invokecloudfunction?access_token=" + WeChatRequestUtility.token + "&env=YOUR_CLOUD_ENV_ID&name=spaceplayercloud";
+                _requestUrl = "/tcb/invokecloudfunction?access_token=" + WeChatRequestUtility.token +
+                    "&env=" + (string.IsNullOrEmpty(WeChatRequestManager.Instance.env) ? "YOUR_CLOUD_ENV_ID" : WeChatRequestManager.Instance.env) +
+                    "&name=" + (string.IsNullOrEmpty(WeChatRequestManager.Instance.functionName) ? "spaceplayercloud" : WeChatRequestManager.Instance.functionName);
             }
             if (frequence > 0)
             {

@@ -76,6 +76,8 @@ namespace SpacePlayer
                         if (json.HasKey("access_token"))
                         {
                             WeChatRequestUtility.token = json["access_token"].Value;
+                            //token在expires_in秒后过期，过半时重新获取
+                            Invoke("GetToken", json["expires_in"].AsFloat / 2);
                         }
                         else
                         {

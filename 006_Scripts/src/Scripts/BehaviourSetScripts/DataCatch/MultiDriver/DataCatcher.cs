@@ -31,6 +31,7 @@ namespace SpacePlayer
         [Header("抓取数据的频率,推荐3秒一次，如果要非自动抓取就设为0，则不会自动抓取")]
         public float frequent = 3;
         bool canCatch = true;
+        float lastCatchTime;
         void Start()
         {
             if (string.IsNullOrEmpty(WebRequestUtility.hostUrl))
@@ -47,8 +48,9 @@ namespace SpacePlayer
 
         void Update()
         {
-            if (frequent > 0f)
+            if (frequent > 0f && Time.time - lastCatchTime >= frequent)
             {
+                lastCatchTime = Time.time;
                 CatchData();
             }
         }
@@ -150,7 +152,7 @@ namespace SpacePlayer
                         Debug.Log("抓取到的数据中不包含ID为【" + unit.dataNodeID + "】的数据");
                     }
                 }
-                else
+                else if (unit != null)
                 {
                     //如果不指定得到的数值基于哪个节点，那么把获取到的值赋予给驱动数据
                     if (unit.drivers != null)
