@@ -62,7 +62,7 @@ namespace Wormhole
             if (string.IsNullOrEmpty(brokerKey))
                 brokerKey = "default";
 
-            if (dicBrokerToMQTTDataPorts.TryGetValue(brokerKey, out var mqtt)) {
+            if (dicBrokerToMQTTDataPorts.TryGetValue(brokerKey, out var mqtt) && mqtt != null) {
                 return mqtt;
             }
 
@@ -71,7 +71,7 @@ namespace Wormhole
                 mqttDataPort = gameObject.AddComponent<MQTTDataPort>();
             }
 
-            dicBrokerToMQTTDataPorts.Add(brokerKey, mqttDataPort);
+            dicBrokerToMQTTDataPorts[brokerKey] = mqttDataPort;
             return mqttDataPort;
         }
 
@@ -133,7 +133,11 @@ namespace Wormhole
 
             suppressReconnect = false;
             try {
-                await mqttClient.ConnectAsync(options);
+                var connectResult = await mqttClient.ConnectAsync(options);
+                if (connectResult.ResultCode != MqttClientConnectResultCode.Success) {
+                    Debug.LogError($"[MQTTDataPort] 连接失败: {connectResult.ResultCode}");
+                    return;
+                }
                 Debug.Log($"[MQTTDataPort] 成功连接到 Broker: {brokerAddress}:{brokerPort}");
             } catch (MqttProtocolViolationException ex) {
                 Debug.LogError($"[MQTTDataPort] 协议错误: {ex.Message}");
@@ -213,8 +217,12 @@ namespace Wormhole
         /// 获取队列中最新的消息（自动出队）
         /// </summary>
         public (string topic, string payload)? GetLatestMessage() {
-            if (messageQueue.Count > 0) {
-                return messageQueue.Dequeue();
+            lock (messageQueue) {
+                if (messageQueue.Count > 0) {
+                    var latest = messageQueue.ToArray()[messageQueue.Count - 1];
+                    messageQueue.Clear();
+                    return latest;
+                }
             }
             return null;
         }
@@ -346,7 +354,7 @@ namespace Wormhole
 
             Debug.Log($"[MQTTDataPort] 收到消息 | 主题: {topic} | 内容: {payload}");
 
-            messageQueue.Enqueue((topic, payload));
+            lock (messageQueue) messageQueue.Enqueue((topic, payload));
             OnMessageReceived?.Invoke(topic, payload);
 
             return Task.CompletedTask;

@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using MQTTnet;
+using MQTTnet.Protocol;
+using MQTTnet.Server;
+using UnityEditor.Events;
+using UnityEngine;
+using Wormhole;
+using Xunit;
+
+namespace SpacePlayer.Tests
+{
+    /// <summary>An MQTTnet broker in the test process on a free loopback port; it can demand admin/admin and be stopped and restarted.</summary>
+    public sealed class MqttBroker : IDisposable
+    {
+        public readonly int Port;
+        public bool RequireAdmin;
+        public readonly ConcurrentDictionary<string, bool> Subscribed = new ConcurrentDictionary<string, bool>();
+        MqttServer server;
+
+        public MqttBroker() { Port = FreePort(); Start(); }
+        public string Url => "tcp://127.0.0.1:" + Port;
+
+        public void Start()
+        {
+            server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint()
+                .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(Port).Build());
+            server.ValidatingConnectionAsync += e =>
+            {
+                if (RequireAdmin && (e.UserName != "admin" || e.Password != "admin")) e.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
+                return Task.CompletedTask;
+            };
+            server.ClientSubscribedTopicAsync += e => { Subscribed[e.TopicFilter.Topic] = true; return Task.CompletedTask; };
+            server.StartAsync().GetAwaiter().GetResult();
+        }
+        public void Stop() { server.StopAsync().GetAwaiter().GetResult(); server.Dispose(); }
+        public void Dispose() => Stop();
+
+        /// <summary>A plain MQTTnet client of the test's own, connected as admin/admin.</summary>
+        public IMqttClient Client()
+        {
+            var c = new MqttClientFactory().CreateMqttClient();
+            c.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", Port).WithCredentials("admin", "admin").Build()).GetAwaiter().GetResult();
+            return c;
+        }
+        public void Publish(IMqttClient c, string topic, string payload) =>
+            c.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).Build()).GetAwaiter().GetResult();
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+
+    public class MqttTests : SceneTest, IClassFixture<MqttBroker>
+    {
+        readonly MqttBroker broker;
+        readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
+        readonly Application.LogCallback onLog;
+
+        public MqttTests(MqttBroker broker)
+        {
+            this.broker = broker;
+            broker.Subscribed.Clear();
+            onLog = (text, stack, type) => log.Enqueue(text);
+            Application.logMessageReceived += onLog;
+        }
+
+        public override void Dispose()
+        {
+            Application.logMessageReceived -= onLog;
+            base.Dispose();
+            EngineLoop.Step();
+            broker.RequireAdmin = false;
+        }
+
+        /// <summary>A subscribing wormhole wired to a text label, as a scene wires it.</summary>
+        (WmhMqttToDataString wmh, TextMesh label) Subscriber(string topic)
+        {
+            var wmh = new GameObject("Mqtt").AddComponent<WmhMqttToDataString>();
+            wmh.brokerAddress = broker.Url;
+            wmh.topic = topic;
+            var labelGo = new GameObject("Label");
+            var label = labelGo.AddComponent<TextMesh>();
+            var disp = labelGo.AddComponent<DispStringIntFloatToTextComponent>();
+            UnityEventTools.AddPersistentListener(wmh.drivingEventByDataString, disp.ShowString);
+            return (wmh, label);
+        }
+
+        [Fact]
+        public void WormholeDrivesEventWithEachPayloadCutByHeadAndEndUntilEnded()
+        {
+            var (wmh, label) = Subscriber("room/temp");
+            wmh.headStr = "$"; wmh.endStr = "#";
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("room/temp"), 3f));
+            using var pub = broker.Client();
+            broker.Publish(pub, "room/temp", "$21.5#");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "21.5", 2f));
+            broker.Publish(pub, "room/temp", "$22#");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "22", 2f));
+
+            wmh.EndTransData();
+            EngineLoop.Run(5);
+            broker.Publish(pub, "room/temp", "$99#");
+            EngineLoop.RunUntil(() => false, 0.4f);
+            Assert.Equal("22", label.text);
+            Assert.False(wmh.GetComponent<MQTTDataPort>().IsOpen);
+        }
+
+        [Fact]
+        public void BurstOfMessagesShowsTheLatestPromptly()
+        {
+            var (wmh, label) = Subscriber("burst");
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("burst"), 3f));
+            using var pub = broker.Client();
+            for (int i = 1; i <= 30; i++) broker.Publish(pub, "burst", i.ToString());
+            Assert.True(EngineLoop.RunUntil(() => label.text == "30", 1f), "shown: " + label.text);
+        }
+
+        [Fact]
+        public void SettersReinitialiseThePortWithNewBrokerTopicAndCredentials()
+        {
+            broker.RequireAdmin = true;
+            var (wmh, label) = Subscriber("old");
+            wmh.brokerAddress = "tcp://127.0.0.1:" + MqttBroker.FreePort();
+            wmh.username = "guest"; wmh.password = "guest";
+            EngineLoop.Step();
+            wmh.SetBrokerAddress("mqtt://127.0.0.1:" + broker.Port);
+            wmh.SetTopic("new");
+            wmh.SetUsername("admin");
+            wmh.SetPassword("admin");
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("new"), 3f));
+            using var pub = broker.Client();
+            broker.Publish(pub, "old", "stale");
+            broker.Publish(pub, "new", "fresh");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "fresh", 2f));
+            Assert.False(broker.Subscribed.ContainsKey("old"));
+        }
+
+        [Fact]
+        public void BrokerRefusesWrongCredentialsAndTheWormholeGivesUpAfterItsTimeout()
+        {
+            broker.RequireAdmin = true;
+            var (wmh, label) = Subscriber("secret");
+            wmh.password = "wrong";
+            wmh.connectTimeOut = 1f;
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.Contains("MQTT 连接超时")), 3f));
+            Assert.Contains(log, l => l.Contains("连接失败"));
+            Assert.False(wmh.GetComponent<MQTTDataPort>().IsOpen);
+            Assert.False(broker.Subscribed.ContainsKey("secret"));
+        }
+
+        [Fact]
+        public void AddressFormsTcpMqttAndBareHost()
+        {
+            var port = new GameObject("Port").AddComponent<MQTTDataPort>();
+            port.InitializePort("localhost");
+            Assert.Equal(("localhost", 1883), (port.brokerAddress, port.brokerPort));
+            port.InitializePort("tcp://10.1.2.3:1884");
+            Assert.Equal(("10.1.2.3", 1884), (port.brokerAddress, port.brokerPort));
+            port.InitializePort("MQTT://127.0.0.1:" + broker.Port, "admin", "admin", "forms");
+
+            var wmh = port.gameObject.AddComponent<WmhMqttToDataString>();
+            wmh.brokerAddress = "127.0.0.1:" + broker.Port;
+            wmh.topic = "forms";
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => port.IsOpen && broker.Subscribed.ContainsKey("forms"), 3f));
+            Assert.Equal(("127.0.0.1", broker.Port), (port.brokerAddress, port.brokerPort));
+        }
+
+        [Fact]
+        public void OutPublishesHeadDataEndToASubscriber()
+        {
+            var received = new ConcurrentQueue<string>();
+            using var sub = broker.Client();
+            sub.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.Topic + "=" + e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
+            sub.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("out/#").Build()).GetAwaiter().GetResult();
+
+            var wout = new GameObject("Out").AddComponent<WOutDataStringToMQTTBroker>();
+            wout.brokerAddress = broker.Url;
+            wout.topic = "out/a";
+            wout.headStr = "<";
+            EngineLoop.Step();
+            wout.Out("hello");
+            wout.Out("world");
+            Assert.True(EngineLoop.RunUntil(() => received.Count == 2, 3f));
+            Assert.Equal(new[] { "out/a=<hello#", "out/a=<world#" }, received.ToArray());
+        }
+
+        [Fact]
+        public void ManagerConnectsSubscribesPublishesAndRaisesMessages()
+        {
+            var mgr = new GameObject("MQTT").AddComponent<MQTTManager>();
+            mgr.brokerAddress = "127.0.0.1";
+            mgr.brokerPort = broker.Port;
+            mgr.subscribeTopic = "testtopic/#";
+            var got = new ConcurrentQueue<string>();
+            bool connected = false;
+            mgr.OnConnected += () => connected = true;
+            mgr.OnMessageReceived += (t, m) => got.Enqueue(t + "=" + m);
+            Assert.True(EngineLoop.RunUntil(() => connected && broker.Subscribed.ContainsKey("testtopic/#"), 3f));
+            Assert.True(mgr.IsConnected());
+
+            mgr.PublishMessage("testtopic/a", "hi");
+            using var pub = broker.Client();
+            broker.Publish(pub, "testtopic/b", "from outside");
+            Assert.True(EngineLoop.RunUntil(() => got.Count == 2, 2f));
+            Assert.Contains("testtopic/a=hi", got);
+            Assert.Contains("testtopic/b=from outside", got);
+
+            mgr.SubscribeToTopic("other");
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("other"), 2f));
+            mgr.UnsubscribeFromTopic("testtopic/#");
+            EngineLoop.RunUntil(() => false, 0.2f);
+            broker.Publish(pub, "testtopic/c", "ignored");
+            broker.Publish(pub, "other", "kept");
+            Assert.True(EngineLoop.RunUntil(() => got.Count == 3, 2f));
+            Assert.Contains("other=kept", got);
+
+            mgr.Disconnect();
+            Assert.True(EngineLoop.RunUntil(() => !mgr.IsConnected(), 2f));
+        }
+
+        [Fact]
+        public void PortReconnectsWhenTheBrokerComesBack()
+        {
+            var (wmh, label) = Subscriber("live");
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("live"), 3f));
+            var port = wmh.GetComponent<MQTTDataPort>();
+
+            broker.Stop();
+            Assert.True(EngineLoop.RunUntil(() => !port.IsOpen, 2f));
+            broker.Subscribed.Clear();
+            broker.Start();
+            Assert.True(EngineLoop.RunUntil(() => port.IsOpen && broker.Subscribed.ContainsKey("live"), 7f));
+            using var pub = broker.Client();
+            broker.Publish(pub, "live", "back");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "back", 2f));
+        }
+    }
+}
