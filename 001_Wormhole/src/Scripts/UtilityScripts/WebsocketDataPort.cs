@@ -156,7 +156,7 @@ namespace Wormhole
             InterruptReceive();
             receiveCts = new CancellationTokenSource();
             bool onceAtLeast = true;
-            while (loop | onceAtLeast)
+            while (loop | onceAtLeast && webSocket.State == WebSocketState.Open)
             {
                 if (receiveCts == null)
                     break;
