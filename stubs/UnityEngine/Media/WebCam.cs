@@ -1,4 +1,4 @@
-// Stand-in for Unity's WebCamTexture and WebCamDevice: one device, "StandIn Camera", whose frames are a pattern of its own making.
+// Stand-in for Unity's WebCamTexture and WebCamDevice: one device, "StandIn Camera" (tests can unplug it), whose frames are a pattern of its own making.
 namespace UnityEngine
 {
     public struct WebCamDevice
@@ -16,7 +16,9 @@ namespace UnityEngine
         Color[] frame;
         int frameNumber = -1;
 
-        public static WebCamDevice[] devices => new[] { new WebCamDevice { name = StandIn } };
+        /// <summary>Set by tests: false unplugs the camera, so devices is empty and Play finds nothing to start.</summary>
+        public static bool plugged = true;
+        public static WebCamDevice[] devices => plugged ? new[] { new WebCamDevice { name = StandIn } } : new WebCamDevice[0];
         public WebCamTexture() : this("") { }
         public WebCamTexture(string deviceName) { device = deviceName ?? ""; width = height = 16; }
 
@@ -24,7 +26,7 @@ namespace UnityEngine
         public int videoRotationAngle => 0;
         public void Play()
         {
-            if (device != "" && device != StandIn) { Debug.LogError("Could not find a webcam device named " + device); return; }
+            if (!plugged || device != "" && device != StandIn) { Debug.LogError("Could not find a webcam device named '" + device + "'"); return; }
             playing = true; width = 640; height = 480;
         }
         public void Stop() => playing = false;
