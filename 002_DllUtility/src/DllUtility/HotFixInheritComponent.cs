@@ -25,6 +25,7 @@ namespace DllUtility
 
             Debug.Log("创建一个热更实例");
             instance = myAssembly.Instantiate<HotFixClassBase>(namespaceAndClassName);
+            c = instance;
             IType ilType = myAssembly.LoadedTypes[namespaceAndClassName];
             myClass = ilType.ReflectionType;
 

@@ -111,9 +111,9 @@ namespace DllUtility
             Debug.Log(_methodCode);
             string[] arr = _methodCode.Split('|');
             string methodName;
-            if (arr.Length > 1)
+            if (arr.Length > 0)
             {
-                methodName = arr[1];
+                methodName = arr[0];
                 if (string.IsNullOrEmpty(methodName))
                 {
                     Debug.Log("方法名为空");
@@ -126,7 +126,7 @@ namespace DllUtility
                 return;
             }
 
-            if (arr.Length == 2)
+            if (arr.Length == 1)
             {
                 try
                 {
@@ -138,10 +138,10 @@ namespace DllUtility
                     throw;
                 }
             }
-            else if (arr.Length > 2)
+            else if (arr.Length > 1)
             {
-                string classCode = arr[2];
-                for (int i = 3, c = arr.Length; i < c; i++)
+                string classCode = arr[1];
+                for (int i = 2, c = arr.Length; i < c; i++)
                 {
                     classCode += "|";
                     classCode += arr[i];
@@ -195,7 +195,7 @@ namespace DllUtility
                     value += arr[i];
                 }
 
-                fi.SetValue(c, value);
+                fi.SetValue(c, System.Convert.ChangeType(value, fi.FieldType));
                 Debug.Log(fieldName + "值已经重新设置为：" + value);
                 return;
             }

@@ -69,9 +69,10 @@ namespace DllUtility
             catch
             {
                 Debug.LogError("加载热更DLL失败，请确保Dll资源不为空");
+                appDomain.Dispose();
+                appDomain = null;
             }
 
-            appDomain.UnityMainThreadID = Thread.CurrentThread.ManagedThreadId;
             if (appDomain == null)
             {
                 Debug.Log($"没有找到{_dllName}这个程序集");
@@ -79,6 +80,7 @@ namespace DllUtility
             }
             else
             {
+                appDomain.UnityMainThreadID = Thread.CurrentThread.ManagedThreadId;
                 Debug.Log($"{_dllName}程序集已经加载");
             }
 
