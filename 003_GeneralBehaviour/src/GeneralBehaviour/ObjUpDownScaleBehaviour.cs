@@ -25,7 +25,7 @@ namespace GeneralBehaviour
         {
             if (!immediatly)
             {
-                transform.DOMove(-Vector3.up * yDelta, behaviorTime);
+                transform.DOMove(transform.position - Vector3.up * yDelta, behaviorTime);
 
             }
 
@@ -34,7 +34,7 @@ namespace GeneralBehaviour
         public override void Show()
         {
             base.Show();
-            transform.DOMove(Vector3.up * yDelta, behaviorTime);
+            transform.DOMove(transform.position + Vector3.up * yDelta, behaviorTime);
         }
         protected override IEnumerator DelayDisactive()
         {

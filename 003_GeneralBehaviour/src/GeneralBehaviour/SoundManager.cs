@@ -19,8 +19,9 @@ namespace GeneralBehaviour
         public AudioClip victorySound;
         public AudioClip failed;
 
-        private void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             Instance = this;
         }
 

@@ -79,6 +79,7 @@ public class TipsWinManager : TFStaticWindow
 
     public void ShowTips(string str, float duarationTime = 0.0f)
     {
+        dyEllipsis = false;
         tipsString = str;
         if (duarationTime < 0.01f)
         {
