@@ -12,7 +12,6 @@ using Xunit;
 
 namespace SpacePlayer.Tests
 {
-    using DistributionType = Wormhole.DistributionType;
     /// <summary>A scene object whose methods the wormholes' events are wired to; it keeps what arrives.</summary>
     public class WmhProbe : MonoBehaviour
     {
