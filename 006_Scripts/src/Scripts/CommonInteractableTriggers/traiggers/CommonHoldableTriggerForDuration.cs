@@ -48,7 +48,10 @@ namespace SpacePlayer
         protected override void OnEndDrag(Hand hand)
         {
             ProgressWin.Instance?.CloseWindow(false);
-            ExecuteTrigger(hand);
+            if (pressingDuration >= targetHoldingDuration)
+            {
+                ExecuteTrigger(hand);
+            }
             endPressEvent?.Invoke();
         }
     }

@@ -65,6 +65,10 @@ namespace SpacePlayer
 
         protected override void OnHoldingTrigger(Hand hand)
         {
+            if (dragStage != DraggableStage.IsDragging)
+            {
+                return;//已中断，松开之前不再响应
+            }
             if (IsOverDefinedPath(hand))
             {
                 this.transform.position = Vector3.Lerp(this.transform.position, hand.HitInfo.point, Time.deltaTime * 10);
@@ -114,12 +118,15 @@ namespace SpacePlayer
         protected override void OnEndDrag(Hand hand)
         {
             ActiveCols();
-            ExecuteTrigger(hand);
+            if (dragStage == DraggableStage.IsDragging)
+            {
+                ExecuteTrigger(hand);
+            }
         }
 
         /// <summary> 判断完成额外目标要求的代码
         /// </summary>
-        protected bool JudgeSpecialCondition(Hand hand)
+        protected override bool JudgeSpecialCondition(Hand hand)
         {
             if (IsFinishingDefinedPath(hand))
             {

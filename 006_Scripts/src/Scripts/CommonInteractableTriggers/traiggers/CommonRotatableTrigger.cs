@@ -41,12 +41,12 @@ namespace SpacePlayer
                 float offsetAngle = myHand.handDelta.y * rotationSpeed.y * Time.deltaTime;
                 pitchAngle += offsetAngle;
 
-                if (pitchAngle > 80)
+                if (pitchAngle > rotationLimit.y)
                     offsetAngle = Mathf.Min(offsetAngle, 0);
-                else if (pitchAngle < -80)
+                else if (pitchAngle < rotationLimit.x)
                     offsetAngle = Mathf.Max(offsetAngle, 0);
 
-                pitchAngle = Mathf.Clamp(pitchAngle, -80, 80);
+                pitchAngle = Mathf.Clamp(pitchAngle, rotationLimit.x, rotationLimit.y);
                 this.transform.Rotate(myHand.head.transform.right, offsetAngle, Space.Self);
 
             }
