@@ -175,7 +175,7 @@ namespace SpacePlayer.Tests
         [Fact]
         public void ClickTriggersOnReleaseOverTheSameObject()
         {
-            var button = Attach<CommonClickableTrigger>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t => On(t.triggerEvent, "clicked"));
+            Attach<CommonClickableTrigger>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t => On(t.triggerEvent, "clicked"));
             Click(new Vector3(0, 0, 4));
             Assert.Equal("clicked", probe.Text);
 
@@ -229,7 +229,7 @@ namespace SpacePlayer.Tests
         [Fact]
         public void PointerOverUiBlocksTheHand()
         {
-            var button = Attach<CommonClickableTrigger>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t => On(t.triggerEvent, "clicked"));
+            Attach<CommonClickableTrigger>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t => On(t.triggerEvent, "clicked"));
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
             var panel = Child(canvas.transform, "Panel", typeof(Image));
             ((RectTransform)panel.transform).sizeDelta = new Vector2(200, 200);
@@ -437,7 +437,7 @@ namespace SpacePlayer.Tests
         [Fact]
         public void HoldableForDurationLongPress()
         {
-            var button = Attach<CommonHoldableTriggerForDuration>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t =>
+            Attach<CommonHoldableTriggerForDuration>(Box("Button", new Vector3(0, 0, 4), Vector3.one * 0.4f), t =>
             {
                 t.targetHoldingDuration = 0.3f;
                 On(t.startPressEvent, "start"); On(t.triggerEvent, "done"); On(t.endPressEvent, "end");
