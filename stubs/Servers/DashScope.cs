@@ -216,6 +216,12 @@ class DashScope
                 catch (Exception e) { await Fail("InternalError.Synthesis", e.Message); }
             });
         }
+        async Task<bool> TooLong(JsonNode text)   // one text of a tts task holds at most 2000 characters
+        {
+            if ((text?.ToString().Length ?? 0) <= 2000) return false;
+            await Fail("InvalidParameter", "text length must not exceed 2000 characters");
+            return true;
+        }
         Task Sentence(bool end)
         {
             double sec = bytes / 2.0 / rate;
@@ -254,6 +260,9 @@ class DashScope
                         kind = payload?["task"]?.ToString();
                         pars = payload?["parameters"] as JsonObject ?? new JsonObject();
                         if (kind != "tts" && kind != "asr") { await Fail("InvalidParameter", "payload.task must be tts or asr"); kind = null; break; }
+                        var model = payload["model"]?.ToString() ?? "";
+                        if (!model.StartsWith(kind == "tts" ? "cosyvoice" : "paraformer")) { await Fail("ModelNotFound", $"Model not found ({model})!"); kind = null; break; }
+                        if (await TooLong(payload["input"]?["text"])) { kind = null; break; }
                         rate = Int(pars["sample_rate"]) is int sr && sr > 0 ? sr : kind == "tts" ? 22050 : 16000;
                         bytes = 0; sumSq = 0; chars = 0; sentences = 0;
                         await Event("task-started");
@@ -263,14 +272,17 @@ class DashScope
                             if (j["header"]["streaming"]?.ToString() != "duplex") Then(() => Event("task-finished", new JsonObject { ["usage"] = new JsonObject { ["characters"] = chars } }));
                         }
                         break;
+                    case "continue-task" or "finish-task" when kind == null || j["header"]["task_id"]?.ToString() != taskId:
+                        await Fail("InvalidParameter", kind == null ? "no task is running" : $"task {j["header"]["task_id"]} not found");
+                        kind = null;
+                        break;
                     case "continue-task":
-                        if (kind == "tts") Say(payload?["input"]?["text"]?.ToString());
-                        else if (kind == null) await Fail("InvalidParameter", "no task is running");
+                        if (kind == "tts" && await TooLong(payload?["input"]?["text"])) kind = null;
+                        else if (kind == "tts") Say(payload?["input"]?["text"]?.ToString());
                         break;
                     case "finish-task":
                         if (kind == "tts") Then(() => Event("task-finished", new JsonObject { ["usage"] = new JsonObject { ["characters"] = chars } }));
-                        else if (kind == "asr") { await Sentence(true); await Event("task-finished", new JsonObject { ["usage"] = new JsonObject { ["duration"] = bytes / 2 / rate } }); }
-                        else await Fail("InvalidParameter", "no task is running");
+                        else { await Sentence(true); await Event("task-finished", new JsonObject { ["usage"] = new JsonObject { ["duration"] = bytes / 2 / rate } }); }
                         kind = null;
                         break;
                     default:

@@ -45,6 +45,7 @@ namespace SpacePlayer.Tests
             server = Servers.SpacePlayerServers.Build(new[] { "--urls", "http://127.0.0.1:0" });
             server.StartAsync().GetAwaiter().GetResult();
             baseUrl = server.Urls.First();
+            System.IO.Directory.CreateDirectory("/tmp/i9"); Application.logMessageReceived += (c, st, t) => System.IO.File.AppendAllText("/tmp/i9/log.txt", $"{Time.time:F3} {t} {c}\n"); //DEBUG
         }
 
         public override void Dispose()
@@ -55,12 +56,13 @@ namespace SpacePlayer.Tests
         }
 
         /// <summary>A source root with the wormhole under it, configured as WormholeSrc.SetWormholeAPIConfig does after start.</summary>
-        static (T, AiProbe, WormholeSrc) Scene<T>() where T : WormHoleBase
+        static (T, AiProbe, WormholeSrc) Scene<T>(Action<T> inspector = null) where T : WormHoleBase
         {
             var src = new GameObject("Source").AddComponent<WormholeSrc>();
             var go = new GameObject(typeof(T).Name);
             go.transform.SetParent(src.transform);
             var wmh = go.AddComponent<T>();
+            inspector?.Invoke(wmh);
             var probe = new GameObject("Probe").AddComponent<AiProbe>();
             EngineLoop.Step();
             return (wmh, probe, src);
@@ -111,6 +113,76 @@ namespace SpacePlayer.Tests
             Assert.Equal(probe.lasts[0] + probe.lasts[1], string.Concat(probe.parts));
             Assert.Equal(2, records.Count);
             Assert.Equal(("qwen-plus", 4, probe.lasts[1].Length), (records[1].ModelId, records[1].PromptTokens, records[1].CompletionTokens));
+        }
+
+        /// <summary>Runs the body with Application.persistentDataPath in a fresh temp folder; returns that folder's files afterwards.</summary>
+        static string[] WithDataPath(Action body)
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i9-" + Guid.NewGuid().ToString("N"));
+            var old = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+            try
+            {
+                body();
+                return System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories) : new string[0];
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", old);
+                if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>Rate, channels, bits and the samples of a PCM WAV file.</summary>
+        static (int rate, int channels, int bits, float[] samples) ReadWav(string path)
+        {
+            var b = System.IO.File.ReadAllBytes(path);
+            int bits = BitConverter.ToInt16(b, 34), n = (b.Length - 44) / 2;
+            var s = new float[n];
+            for (int i = 0; i < n; i++) s[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
+            return (BitConverter.ToInt32(b, 24), BitConverter.ToInt16(b, 22), bits, s);
+        }
+
+        [Fact]
+        public void TextToSpeechPlaysSpokenPcmAndRecordsWav()
+        {
+            (int rate, int channels, int bits, float[] samples) wav = default;
+            AudioSource source = null;
+            var files = WithDataPath(() =>
+            {
+                var (tts, probe, src) = Scene<WmhStringToSoundByAli>(t => t.voiceRecord = true);
+                UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
+                UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, probe.Clip, null);
+                UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
+                tts.StartTransData("你好世界");
+                source = tts.GetComponent<AudioSource>();
+                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 3));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 4));
+                Assert.Equal(1, probe.firsts);
+                var clip = Assert.Single(probe.clips);
+                var played = new float[clip.samples];
+                clip.GetData(played, 0);
+                Assert.Equal(22050, clip.frequency);
+                Assert.True(played.Max(Math.Abs) > 0.1f);
+                wav = ReadWav(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeRealVoice"))));
+            });
+            Assert.Equal((22050, 1, 16), (wav.rate, wav.channels, wav.bits));
+            Assert.InRange(wav.samples.Length / 22050f, 1f, 3f);
+            Assert.True(wav.samples.Max(Math.Abs) > 0.1f);
+        }
+    
+        [Fact]
+        public void TextToSpeechTaskFailedEndsTheTransfer()
+        {
+            var (tts, probe, src) = Scene<WmhStringToSoundByAli>();
+            UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
+            UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
+            tts.StartTransData(new string('长', 2001));   // the service takes at most 2000 characters in one text
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 3));
+            Assert.Equal(0, probe.firsts);
+            Assert.Null(tts.GetComponent<AudioSource>().clip);
         }
     }
 }

@@ -178,6 +178,7 @@ namespace Wormhole
             if (dataPort != null && !dataPort.IsOpen && !string.IsNullOrEmpty(url))
             {
                 Debug.Log("初始化数据站");
+                headerValueDic["Authorization"] = "bearer " + apiKey;
                 dataPort.InitializePort(url, headerValueDic);
             }
             dataPort.ClearTask();
@@ -253,20 +254,13 @@ namespace Wormhole
                                       taskstarted = true;
                                       break;
                                   case "task-finished":
-                                      ResetEvent();
-                                      if (voiceRecord)
-                                      {
-                                          SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddhhmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
-                                          bytesList.Clear();
-                                          //只有文本是整合的时候才起得到作用
-                                      }
                                       break;
                                   case "result-generated":
                                       ParseResult(json["payload"]);
                                       break;
                                   default:
                                       Debug.Log("task-failed事件：任务失败");
-                                      ResetEvent();
+                                      EndTransData();
                                       break;
                               }
                           }
@@ -304,9 +298,9 @@ namespace Wormhole
             int currentSize = 0;
             int sampleOffset = 0;
             clip = AudioClip.Create("ResultClip", sampleRate * audioLengthSec, channels, sampleRate, false);
+            playingAudioSource.clip = clip;
             yield return new WaitForSeconds(0);
             Debug.Log("floatSampleList.Count:" + floatSampleList.Count);
-            playingAudioSource.clip = clip;
             if (drivingEventAllways != null)
             {
                 DriveEventWithAudioClip(drivingEventAllways, clip, out transferring);
