@@ -51,7 +51,7 @@ namespace SpacePlayer.Tests
         public override void Dispose()
         {
             base.Dispose();
-            server.StopAsync().GetAwaiter().GetResult();
+            server.StopAsync(new System.Threading.CancellationTokenSource(1000).Token).GetAwaiter().GetResult();   // open sockets are cut
             ((IDisposable)server).Dispose();
         }
 
@@ -183,6 +183,71 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 3));
             Assert.Equal(0, probe.firsts);
             Assert.Null(tts.GetComponent<AudioSource>().clip);
+        }
+    
+        [Fact]
+        public void TextToSpeechStreamSpeaksRunAndContinuedText()
+        {
+            float seconds = 0;
+            var files = WithDataPath(() =>
+            {
+                var (tts, probe, src) = Scene<WmhStringToSoundStreamByAliCosy>(t => t.voiceRecord = true);
+                UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
+                UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, probe.Clip, null);
+                UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v2").Replace("http", "ws"));
+                tts.StartTransData("你好世界");
+                var source = tts.GetComponent<AudioSource>();
+                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 3));   // run-task spoke the first text
+                float playing = Time.time;
+                tts.StartTransData("你好");                                        // sent with continue-task 3 s after run-task
+                EngineLoop.RunUntil(() => false, 3.2f);
+                tts.EndTransData();                                              // interrupts: finish-task, playback stops
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 1));
+                Assert.Equal(1, probe.firsts);
+                Assert.Equal(22050, Assert.Single(probe.clips).frequency);
+                seconds = ReadWav(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeStringToVoice")))).samples.Length / 22050f;
+            });
+            Assert.InRange(seconds, 2.3f, 4f);   // both texts' speech (about 1.7 s and 1.1 s) was received
+        }
+
+        [Fact]
+        public void TextToSpeechStreamTaskFailedResetsOnInterrupt()
+        {
+            var (tts, probe, src) = Scene<WmhStringToSoundStreamByAliCosy>();
+            UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+            var errors = new List<string>();
+            Application.LogCallback log = (c, s, t) => { if (t == LogType.Error) errors.Add(c); };
+            Application.logMessageReceived += log;
+            try
+            {
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "qwen-plus").Replace("http", "ws"));
+                tts.StartTransData("你好");
+                Assert.True(EngineLoop.RunUntil(() => errors.Any(e => e.Contains("task-failed")), 3));
+                Assert.Contains("ModelNotFound", errors.Single());
+                Assert.Equal(0, probe.endings);
+                tts.EndTransData();
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
+                Assert.Null(tts.GetComponent<AudioSource>().clip);
+            }
+            finally { Application.logMessageReceived -= log; }
+        }
+    
+        [Fact]
+        public void MicrophoneSpeechIsRecognisedUntilSilence()
+        {
+            var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; });  // the 0.3 tone counts as silence
+            probe.Wire(asr.drivingEventAllways, null, asr.drivingEventByLastDatum);
+            UnityEventTools.AddObjectPersistentListener<AudioClip>(asr.drivingAudioClipEventByEndingTransData, probe.Clip, null);
+            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference").Replace("http", "ws"));
+            asr.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 4));
+            var clip = Assert.Single(probe.clips);
+            Assert.Equal(16000, clip.frequency);
+            Assert.InRange(clip.length, 1f, 2f);
+            Assert.Matches(@"^收到音频 1\.\d0 秒, 平均音量 0\.212$", probe.lasts.Single());
+            Assert.Equal(asr.GetResult(), probe.lasts[0]);
+            Assert.Contains(probe.texts, t => t.StartsWith("收到音频 0.50 秒"));   // running text while it listened
         }
     }
 }

@@ -230,6 +230,7 @@ namespace Wormhole
                 if (string.IsNullOrEmpty(url) == false)
                 {
                     Debug.Log("初始化数据站");
+                    headerValueDic["Authorization"] = "bearer " + apiKey;
                     dataPort.InitializePort(url, headerValueDic);
                 }
             }

@@ -181,6 +181,7 @@ namespace Wormhole
             //非测试模式
             if (dataPort != null && (!dataPort.IsOpen)&&(!String.IsNullOrEmpty(url)))
             {
+                headerValueDic["Authorization"] = "bearer " + apiKey;
                 dataPort.InitializePort(url, headerValueDic);//该通信版块在URL改变的情况下会自动close后打开，所以这行是没啥用的
             }
             result = "";
@@ -632,14 +633,17 @@ namespace Wormhole
         }
 
         #region 发送给阿里端的指令
+        private string taskId = "";//run-task的任务ID，finish-task须用同一个ID
         private string CreateRunTaskInstruction()
         {
-            return JsonUtility.ToJson(new RunTaskInstruction() { header = new RunTaskInstruction.Header(), payload = new RunTaskInstruction.Payload() });
+            RunTaskInstruction instruction = new RunTaskInstruction() { header = new RunTaskInstruction.Header(), payload = new RunTaskInstruction.Payload() };
+            taskId = instruction.header.task_id;
+            return JsonUtility.ToJson(instruction);
         }
 
         private string CreateFinishTaskInstruction()
         {
-            return JsonUtility.ToJson(new FinishTaskInstruction() { header = new FinishTaskInstruction.Header(), payload = new FinishTaskInstruction.Payload() });
+            return JsonUtility.ToJson(new FinishTaskInstruction() { header = new FinishTaskInstruction.Header() { task_id = taskId }, payload = new FinishTaskInstruction.Payload() });
         }
         #endregion
 
