@@ -135,7 +135,7 @@ class DashScope
                 var data = u.IsFile ? await File.ReadAllBytesAsync(u.LocalPath) : await http.GetByteArrayAsync(u);
                 var (s, rate) = Audio.ReadWav(data);
                 t.Rate = rate; t.Ms = s.Length * 1000L / rate;
-                t.Text = (model.StartsWith("sensevoice") ? $"<|{t.Lang}|><|NEUTRAL|><|Speech|>" : "") + Audio.Describe(s.Length / (double)rate, Audio.Rms(s));
+                t.Text = (model.StartsWith("sensevoice") ? $"<|{t.Lang}|><|NEUTRAL|><|Speech|>" : "") + Audio.Describe(s.Length / (double)rate, Audio.Rms(s), t.Lang);
                 t.Status = "SUCCEEDED";
             }
             catch (Exception e) { t.Error = e.Message; t.Code = e is InvalidDataException ? "InvalidFile.DecodeFailed" : "InvalidFile.DownloadFailed"; t.Status = "FAILED"; }
@@ -300,7 +300,9 @@ class DashScope
 /// <summary>Audio for the TTS and transcription stand-ins: espeak-ng speech, WAV reading, resampling, measuring.</summary>
 static class Audio
 {
-    public static string Describe(double sec, double rms) => Inv($"收到音频 {sec:F2} 秒, 平均音量 {rms:F3}");
+    /// <summary>What was heard, in the hinted language (English for "en", else Chinese).</summary>
+    public static string Describe(double sec, double rms, string lang = "zh") =>
+        lang == "en" ? Inv($"heard {sec:F2} s of audio, mean loudness {rms:F3}") : Inv($"收到音频 {sec:F2} 秒, 平均音量 {rms:F3}");
 
     public static double Rms(float[] s) => Math.Sqrt(s.Sum(x => (double)x * x) / Math.Max(1, s.Length));
 

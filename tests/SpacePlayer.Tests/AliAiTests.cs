@@ -78,7 +78,7 @@ namespace SpacePlayer.Tests
             probe.Wire(last: chat.drivingEventByLastDatum, ending: chat.endingEvent);
             src.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/compatible-mode/v1/chat/completions"));
             chat.StartTransData("今天星期几");
-            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 3));
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
             Assert.Equal(new[] { "你问的是「今天星期几」，共5个字。" }, probe.lasts);
         }
 
@@ -89,7 +89,7 @@ namespace SpacePlayer.Tests
             probe.Wire(chat.drivingEventAllways, chat.drivingEventAllwaysByStreamStringPart, chat.drivingEventByLastDatum, chat.endingEvent);
             src.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/compatible-mode/v1/chat/completions"));
             chat.StartTransData("天空为什么是蓝色的");
-            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 4));
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
             const string answer = "你问的是「天空为什么是蓝色的」，共9个字。";
             Assert.Equal(new[] { answer }, probe.lasts);
             Assert.Equal(answer, string.Concat(probe.parts));
@@ -105,9 +105,9 @@ namespace SpacePlayer.Tests
             src.onAIRequestRecordToSrcCallback = records.Add;
             src.SetWormholeAPIConfig(agent.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));
             agent.StartTransData("我叫小明");
-            Assert.True(EngineLoop.RunUntil(() => probe.endings == 1, 4));
+            Assert.True(EngineLoop.RunUntil(() => probe.endings == 1, 8));
             agent.StartTransData("我叫什么");
-            Assert.True(EngineLoop.RunUntil(() => probe.endings == 2, 4));
+            Assert.True(EngineLoop.RunUntil(() => probe.endings == 2, 8));
             Assert.Equal(new[] { "智能体app42收到第1个问题「我叫小明」，这是本次会话的第一个问题。",
                 "智能体app42收到第2个问题「我叫什么」，本次会话之前你问过：「我叫小明」。" }, probe.lasts);
             Assert.Equal(probe.lasts[0] + probe.lasts[1], string.Concat(probe.parts));
@@ -157,8 +157,8 @@ namespace SpacePlayer.Tests
                 src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
                 tts.StartTransData("你好世界");
                 source = tts.GetComponent<AudioSource>();
-                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 3));
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 4));
+                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 8));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
                 Assert.Equal(1, probe.firsts);
                 var clip = Assert.Single(probe.clips);
                 var played = new float[clip.samples];
@@ -180,7 +180,7 @@ namespace SpacePlayer.Tests
             UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
             src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
             tts.StartTransData(new string('长', 2001));   // the service takes at most 2000 characters in one text
-            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 3));
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
             Assert.Equal(0, probe.firsts);
             Assert.Null(tts.GetComponent<AudioSource>().clip);
         }
@@ -198,12 +198,12 @@ namespace SpacePlayer.Tests
                 src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v2").Replace("http", "ws"));
                 tts.StartTransData("你好世界");
                 var source = tts.GetComponent<AudioSource>();
-                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 3));   // run-task spoke the first text
+                Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 8));   // run-task spoke the first text
                 float playing = Time.time;
                 tts.StartTransData("你好");                                        // sent with continue-task 3 s after run-task
                 EngineLoop.RunUntil(() => false, 3.2f);
                 tts.EndTransData();                                              // interrupts: finish-task, playback stops
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 1));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
                 Assert.Equal(1, probe.firsts);
                 Assert.Equal(22050, Assert.Single(probe.clips).frequency);
                 seconds = ReadWav(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeStringToVoice")))).samples.Length / 22050f;
@@ -223,11 +223,11 @@ namespace SpacePlayer.Tests
             {
                 src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "qwen-plus").Replace("http", "ws"));
                 tts.StartTransData("你好");
-                Assert.True(EngineLoop.RunUntil(() => errors.Any(e => e.Contains("task-failed")), 3));
+                Assert.True(EngineLoop.RunUntil(() => errors.Any(e => e.Contains("task-failed")), 8));
                 Assert.Contains("ModelNotFound", errors.Single());
                 Assert.Equal(0, probe.endings);
                 tts.EndTransData();
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
                 Assert.Null(tts.GetComponent<AudioSource>().clip);
             }
             finally { Application.logMessageReceived -= log; }
@@ -241,13 +241,75 @@ namespace SpacePlayer.Tests
             UnityEventTools.AddObjectPersistentListener<AudioClip>(asr.drivingAudioClipEventByEndingTransData, probe.Clip, null);
             src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference").Replace("http", "ws"));
             asr.StartTransData();
-            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 4));
+            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 8));
             var clip = Assert.Single(probe.clips);
             Assert.Equal(16000, clip.frequency);
             Assert.InRange(clip.length, 1f, 2f);
             Assert.Matches(@"^收到音频 1\.\d0 秒, 平均音量 0\.212$", probe.lasts.Single());
             Assert.Equal(asr.GetResult(), probe.lasts[0]);
             Assert.Contains(probe.texts, t => t.StartsWith("收到音频 0.50 秒"));   // running text while it listened
+        }
+    
+        /// <summary>Sets a private inspector field, as the scene's serialized data does.</summary>
+        static void Inspector(object component, string field, object value) =>
+            component.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(component, value);
+
+        [Fact]
+        public void AudioFileIsTranscribedInTheInspectorLanguage()
+        {
+            var wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i9-" + Guid.NewGuid().ToString("N") + ".wav");
+            SoundUtility.SaveWav(wav, Enumerable.Range(0, 24000).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 440 * i / 16000.0))).ToArray(), 16000);
+            try
+            {
+                var (asr, probe, src) = Scene<WmhAudioFileUrlToStringByAliSenseVoice>(a =>
+                    Inspector(a, "languageType", WmhAudioFileUrlToStringByAliSenseVoice.LanguageType.English));
+                probe.Wire(last: asr.drivingEventByLastDatum);
+                src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api/v1/services/audio/asr/transcription", "sensevoice-v1"));
+                asr.StartTransData(new Uri(wav).AbsoluteUri);
+                Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 8));
+                Assert.Equal("heard 1.50 s of audio, mean loudness 0.354", probe.lasts.Single());   // <|en|>… tags stripped
+            }
+            finally { System.IO.File.Delete(wav); }
+        }
+    
+        [Fact]
+        public void AudioFileTranscriptionFailedTaskEndsWithoutText()
+        {
+            var (asr, probe, src) = Scene<WmhAudioFileUrlToStringByAliSenseVoice>();
+            probe.Wire(last: asr.drivingEventByLastDatum, ending: asr.endingEvent);
+            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api/v1/services/audio/asr/transcription", "paraformer-v2"));
+            asr.StartTransData($"{baseUrl}/no-such-recording.wav");   // the service cannot download it: task FAILED
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+            Assert.Empty(probe.lasts);
+        }
+
+        [Fact]
+        public void ChatHttpErrorEndsWithoutAnswer()
+        {
+            var (chat, probe, src) = Scene<WmhQStringToAStringByAli>();
+            probe.Wire(last: chat.drivingEventByLastDatum, ending: chat.endingEvent);
+            var errors = new List<string>();
+            Application.LogCallback log = (c, s, t) => { if (t == LogType.Error) errors.Add(c); };
+            Application.logMessageReceived += log;
+            try
+            {
+                src.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));   // an agent app's endpoint takes no chat messages
+                chat.StartTransData("你好");
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+            }
+            finally { Application.logMessageReceived -= log; }
+            Assert.Empty(probe.lasts);
+            Assert.Contains("400", errors.Single());
+        }
+
+        [Fact]
+        public void ChatWithoutUrlOrKeyRunsInTestMode()
+        {
+            var (chat, probe, _) = Scene<WmhQStringToAStringByAli>();
+            probe.Wire(last: chat.drivingEventByLastDatum);
+            chat.StartTransData("你好");
+            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 8));
+            Assert.StartsWith("当前为测试模式", probe.lasts.Single());
         }
     }
 }

@@ -173,6 +173,7 @@ namespace Wormhole
         protected override void OnLoadConfig()
         {
             base.OnLoadConfig();
+            languageCode = GetLanguageCode();
             TextAsset txtAsset = Resources.Load<TextAsset>("WmhAudioFileUrlToStringByAliSenseVoiceCfg");
             if (txtAsset == null || txtAsset.text == "")
             {
@@ -300,7 +301,7 @@ namespace Wormhole
 
         private IEnumerator QueryTaskStatus(string taskId)
         {
-            string queryUrl = $"https://dashscope.aliyuncs.com/api/v1/tasks/{taskId}";
+            string queryUrl = $"{new Uri(url).GetLeftPart(UriPartial.Authority)}/api/v1/tasks/{taskId}";
             Debug.Log("queryUrl:" + queryUrl);
             bool isPending = true;
 
