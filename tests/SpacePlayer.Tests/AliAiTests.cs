@@ -45,7 +45,6 @@ namespace SpacePlayer.Tests
             server = Servers.SpacePlayerServers.Build(new[] { "--urls", "http://127.0.0.1:0" });
             server.StartAsync().GetAwaiter().GetResult();
             baseUrl = server.Urls.First();
-            System.IO.Directory.CreateDirectory("/tmp/i9"); Application.logMessageReceived += (c, st, t) => System.IO.File.AppendAllText("/tmp/i9/log.txt", $"{Time.time:F3} {t} {c}\n"); //DEBUG
         }
 
         public override void Dispose()
@@ -68,8 +67,46 @@ namespace SpacePlayer.Tests
             return (wmh, probe, src);
         }
 
-        string Cfg(string path, string model = "qwen-plus", string key = "sk-test") =>
-            $"{{\"url\":\"{baseUrl}{path}\",\"apiKey\":\"{key}\",\"model\":\"{model}\",\"workspace\":\"ws-local\"}}";
+        /// <summary>The config JSON SetWormholeAPIConfig hands on: the replacement's endpoint (websocket ones as ws://), a key, a model.</summary>
+        string Cfg(string path, string model = "qwen-plus") =>
+            $"{{\"url\":\"{(path.StartsWith("/api-ws") ? "ws" + baseUrl.Substring(4) : baseUrl)}{path}\",\"apiKey\":\"sk-test\",\"model\":\"{model}\",\"workspace\":\"ws-local\"}}";
+
+        /// <summary>Runs the body and returns the errors logged meanwhile (the body sees them as they come).</summary>
+        static List<string> Errors(Action<List<string>> body)
+        {
+            var errors = new List<string>();
+            Application.LogCallback log = (c, s, t) => { if (t == LogType.Error) errors.Add(c); };
+            Application.logMessageReceived += log;
+            try { body(errors); } finally { Application.logMessageReceived -= log; }
+            return errors;
+        }
+
+        /// <summary>Runs the body with Application.persistentDataPath in a fresh temp folder, removed afterwards.</summary>
+        static void WithDataPath(Action body)
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i9-" + Guid.NewGuid().ToString("N"));
+            var old = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+            try { body(); }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", old);
+                if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>The one WAV file the wormhole saved in its folder: rate, channels, bits and samples.</summary>
+        static (int rate, int channels, int bits, float[] samples) SavedWav(string folder)
+        {
+            var b = System.IO.File.ReadAllBytes(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, folder))));
+            var s = new float[(b.Length - 44) / 2];
+            for (int i = 0; i < s.Length; i++) s[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
+            return (BitConverter.ToInt32(b, 24), BitConverter.ToInt16(b, 22), BitConverter.ToInt16(b, 34), s);
+        }
+
+        /// <summary>Sets a private inspector field, as the scene's serialized data does.</summary>
+        static void Inspector(object component, string field, object value) =>
+            component.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(component, value);
 
         [Fact]
         public void ChatAnswersTheQuestion()
@@ -115,98 +152,68 @@ namespace SpacePlayer.Tests
             Assert.Equal(("qwen-plus", 4, probe.lasts[1].Length), (records[1].ModelId, records[1].PromptTokens, records[1].CompletionTokens));
         }
 
-        /// <summary>Runs the body with Application.persistentDataPath in a fresh temp folder; returns that folder's files afterwards.</summary>
-        static string[] WithDataPath(Action body)
-        {
-            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i9-" + Guid.NewGuid().ToString("N"));
-            var old = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
-            try
-            {
-                body();
-                return System.IO.Directory.Exists(dir) ? System.IO.Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories) : new string[0];
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", old);
-                if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
-            }
-        }
-
-        /// <summary>Rate, channels, bits and the samples of a PCM WAV file.</summary>
-        static (int rate, int channels, int bits, float[] samples) ReadWav(string path)
-        {
-            var b = System.IO.File.ReadAllBytes(path);
-            int bits = BitConverter.ToInt16(b, 34), n = (b.Length - 44) / 2;
-            var s = new float[n];
-            for (int i = 0; i < n; i++) s[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
-            return (BitConverter.ToInt32(b, 24), BitConverter.ToInt16(b, 22), bits, s);
-        }
-
         [Fact]
         public void TextToSpeechPlaysSpokenPcmAndRecordsWav()
         {
             (int rate, int channels, int bits, float[] samples) wav = default;
-            AudioSource source = null;
-            var files = WithDataPath(() =>
+            WithDataPath(() =>
             {
                 var (tts, probe, src) = Scene<WmhStringToSoundByAli>(t => t.voiceRecord = true);
                 UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
                 UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, probe.Clip, null);
                 UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
-                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1"));
                 tts.StartTransData("你好世界");
-                source = tts.GetComponent<AudioSource>();
+                var source = tts.GetComponent<AudioSource>();
                 Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 8));
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));   // played to the end
                 Assert.Equal(1, probe.firsts);
                 var clip = Assert.Single(probe.clips);
                 var played = new float[clip.samples];
                 clip.GetData(played, 0);
                 Assert.Equal(22050, clip.frequency);
                 Assert.True(played.Max(Math.Abs) > 0.1f);
-                wav = ReadWav(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeRealVoice"))));
+                wav = SavedWav("TFWormholeRealVoice");
             });
             Assert.Equal((22050, 1, 16), (wav.rate, wav.channels, wav.bits));
             Assert.InRange(wav.samples.Length / 22050f, 1f, 3f);
             Assert.True(wav.samples.Max(Math.Abs) > 0.1f);
         }
-    
+
         [Fact]
         public void TextToSpeechTaskFailedEndsTheTransfer()
         {
             var (tts, probe, src) = Scene<WmhStringToSoundByAli>();
             UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
             UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
-            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1").Replace("http", "ws"));
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1"));
             tts.StartTransData(new string('长', 2001));   // the service takes at most 2000 characters in one text
             Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
             Assert.Equal(0, probe.firsts);
             Assert.Null(tts.GetComponent<AudioSource>().clip);
         }
-    
+
         [Fact]
         public void TextToSpeechStreamSpeaksRunAndContinuedText()
         {
             float seconds = 0;
-            var files = WithDataPath(() =>
+            WithDataPath(() =>
             {
                 var (tts, probe, src) = Scene<WmhStringToSoundStreamByAliCosy>(t => t.voiceRecord = true);
                 UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
                 UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, probe.Clip, null);
                 UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
-                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v2").Replace("http", "ws"));
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v2"));
                 tts.StartTransData("你好世界");
                 var source = tts.GetComponent<AudioSource>();
                 Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 8));   // run-task spoke the first text
-                float playing = Time.time;
                 tts.StartTransData("你好");                                        // sent with continue-task 3 s after run-task
                 EngineLoop.RunUntil(() => false, 3.2f);
                 tts.EndTransData();                                              // interrupts: finish-task, playback stops
                 Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
                 Assert.Equal(1, probe.firsts);
                 Assert.Equal(22050, Assert.Single(probe.clips).frequency);
-                seconds = ReadWav(Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeStringToVoice")))).samples.Length / 22050f;
+                seconds = SavedWav("TFWormholeStringToVoice").samples.Length / 22050f;
             });
             Assert.InRange(seconds, 2.3f, 4f);   // both texts' speech (about 1.7 s and 1.1 s) was received
         }
@@ -216,30 +223,26 @@ namespace SpacePlayer.Tests
         {
             var (tts, probe, src) = Scene<WmhStringToSoundStreamByAliCosy>();
             UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
-            var errors = new List<string>();
-            Application.LogCallback log = (c, s, t) => { if (t == LogType.Error) errors.Add(c); };
-            Application.logMessageReceived += log;
-            try
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "qwen-plus"));   // no speech model
+            var errors = Errors(e =>
             {
-                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "qwen-plus").Replace("http", "ws"));
                 tts.StartTransData("你好");
-                Assert.True(EngineLoop.RunUntil(() => errors.Any(e => e.Contains("task-failed")), 8));
-                Assert.Contains("ModelNotFound", errors.Single());
-                Assert.Equal(0, probe.endings);
-                tts.EndTransData();
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
-                Assert.Null(tts.GetComponent<AudioSource>().clip);
-            }
-            finally { Application.logMessageReceived -= log; }
+                Assert.True(EngineLoop.RunUntil(() => e.Count > 0, 8));
+            });
+            Assert.Contains("ModelNotFound", errors.Single());   // task-failed is logged; it keeps waiting for text
+            Assert.Equal(0, probe.endings);
+            tts.EndTransData();                                  // finish-task is refused too, and now ends it
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+            Assert.Null(tts.GetComponent<AudioSource>().clip);
         }
-    
+
         [Fact]
         public void MicrophoneSpeechIsRecognisedUntilSilence()
         {
             var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; });  // the 0.3 tone counts as silence
             probe.Wire(asr.drivingEventAllways, null, asr.drivingEventByLastDatum);
             UnityEventTools.AddObjectPersistentListener<AudioClip>(asr.drivingAudioClipEventByEndingTransData, probe.Clip, null);
-            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference").Replace("http", "ws"));
+            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference"));
             asr.StartTransData();
             Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count > 0, 8));
             var clip = Assert.Single(probe.clips);
@@ -249,10 +252,6 @@ namespace SpacePlayer.Tests
             Assert.Equal(asr.GetResult(), probe.lasts[0]);
             Assert.Contains(probe.texts, t => t.StartsWith("收到音频 0.50 秒"));   // running text while it listened
         }
-    
-        /// <summary>Sets a private inspector field, as the scene's serialized data does.</summary>
-        static void Inspector(object component, string field, object value) =>
-            component.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(component, value);
 
         [Fact]
         public void AudioFileIsTranscribedInTheInspectorLanguage()
@@ -271,7 +270,7 @@ namespace SpacePlayer.Tests
             }
             finally { System.IO.File.Delete(wav); }
         }
-    
+
         [Fact]
         public void AudioFileTranscriptionFailedTaskEndsWithoutText()
         {
@@ -288,16 +287,12 @@ namespace SpacePlayer.Tests
         {
             var (chat, probe, src) = Scene<WmhQStringToAStringByAli>();
             probe.Wire(last: chat.drivingEventByLastDatum, ending: chat.endingEvent);
-            var errors = new List<string>();
-            Application.LogCallback log = (c, s, t) => { if (t == LogType.Error) errors.Add(c); };
-            Application.logMessageReceived += log;
-            try
+            src.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));   // an agent app's endpoint takes no chat messages
+            var errors = Errors(_ =>
             {
-                src.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));   // an agent app's endpoint takes no chat messages
                 chat.StartTransData("你好");
                 Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
-            }
-            finally { Application.logMessageReceived -= log; }
+            });
             Assert.Empty(probe.lasts);
             Assert.Contains("400", errors.Single());
         }
