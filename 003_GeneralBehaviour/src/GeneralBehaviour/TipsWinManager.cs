@@ -35,7 +35,7 @@ public class TipsWinManager : TFStaticWindow
     }
     void Start()
     {
-        CloseWindow(true);
+        if (!isOpen) CloseWindow(true); // 唤醒阶段已显示的提示（如许可证提示）不关闭
     }
 
     private void Update()
@@ -79,6 +79,7 @@ public class TipsWinManager : TFStaticWindow
 
     public void ShowTips(string str, float duarationTime = 0.0f)
     {
+        dyEllipsis = false;
         tipsString = str;
         if (duarationTime < 0.01f)
         {
