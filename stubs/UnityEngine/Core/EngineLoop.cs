@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         static readonly List<GameObject> gameObjects = new List<GameObject>();
         static readonly List<Routine> routines = new List<Routine>();
-        static readonly List<(float time, Action action, Object owner, string name)> scheduled = new List<(float, Action, Object, string)>();
+        static readonly List<(float time, Action action)> scheduled = new List<(float, Action)>();
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
         internal static readonly Stopwatch clock = Stopwatch.StartNew();
@@ -107,9 +107,7 @@ namespace UnityEngine
             else o.destroyed = true;
         }
 
-        internal static void Schedule(float time, Action action, Object owner = null, string name = null) => scheduled.Add((time, action, owner, name));
-        internal static void CancelInvoke(Object owner, string name) => scheduled.RemoveAll(s => ReferenceEquals(s.owner, owner) && (name == null || s.name == name));
-        internal static bool IsInvoking(Object owner, string name) => scheduled.Any(s => ReferenceEquals(s.owner, owner) && s.name == name);
+        internal static void Schedule(float time, Action action) => scheduled.Add((time, action));
         static void RunScheduled()
         {
             var due = scheduled.Where(s => s.time <= Time.time).ToList();
@@ -136,7 +134,6 @@ namespace UnityEngine
         }
         internal static void StopCoroutine(MonoBehaviour owner, Coroutine c) => Stop(r => r.handle == c);
         internal static void StopCoroutine(MonoBehaviour owner, IEnumerator e) => Stop(r => r.owner == owner && r.handle.routine == e);
-        internal static void StopCoroutine(MonoBehaviour owner, string name) => Stop(r => r.owner == owner && r.handle.routine.GetType().Name.Contains("<" + name + ">"));
         internal static void StopAllCoroutines(MonoBehaviour owner) => Stop(r => ReferenceEquals(r.owner, owner));
         static void Stop(Func<Routine, bool> match)
         {
@@ -196,7 +193,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction { internal IEnumerator routine; internal bool isDone; }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds, until; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -204,23 +200,11 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        internal float seconds, until;
-        public WaitForSecondsRealtime(float time) { seconds = time; until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> predicate;
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
     /// <summary>An operation that finishes later (web requests, scene and bundle loads); a coroutine can yield it.</summary>
     public class AsyncOperation : YieldInstruction
@@ -229,8 +213,6 @@ namespace UnityEngine
         Action<AsyncOperation> onCompleted;
         public virtual bool isDone { get => _isDone; protected internal set { _isDone = value; if (value) onCompleted?.Invoke(this); } }
         public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         /// <summary>As in Unity, a handler added after the operation completed runs at once.</summary>
         public event Action<AsyncOperation> completed { add { if (_isDone) value?.Invoke(this); else onCompleted += value; } remove => onCompleted -= value; }
     }
