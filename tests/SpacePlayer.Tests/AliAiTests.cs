@@ -208,7 +208,7 @@ namespace SpacePlayer.Tests
                 var source = tts.GetComponent<AudioSource>();
                 Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 8));   // run-task spoke the first text
                 tts.StartTransData("你好");                                        // sent with continue-task 3 s after run-task
-                EngineLoop.RunUntil(() => false, 3.2f);
+                EngineLoop.RunUntil(() => false, 4.5f);
                 tts.EndTransData();                                              // interrupts: finish-task, playback stops
                 Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
                 Assert.Equal(1, probe.firsts);
