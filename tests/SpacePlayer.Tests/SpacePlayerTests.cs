@@ -67,83 +67,14 @@ namespace SpacePlayer.Tests
             Assert.Empty(exceptions);
         }
 
-        /// <summary>The main scene, built inactive, its inspector fields set, then woken as the example does (the licence check runs in Awake).</summary>
+        /// <summary>The main scene as the start builds it (example/MainScene.cs), with local links; the licence check runs as it wakes.</summary>
         protected void BuildScene()
         {
-            var prefabs = new GameObject("Prefabs");
-            prefabs.SetActive(false);
-            Prefab(prefabs, "MultiSmoothScreenViewer", typeof(MultiSmoothScreenViewer));
-            Prefab(prefabs, "MultiSplitScreenViewer", typeof(MultiSplitScreenViewer));
-            Prefab(prefabs, "MultiNonRectPartsScreenViewer", typeof(NonRectPartsInOneScreenViewer));
-            Prefab(prefabs, "VideoPlayer", typeof(VideoPlayer), typeof(AudioSource));
-            RectTransform srcSettingPrefab = SourceSettingPrefab(prefabs.transform);
-
-            var player = new GameObject("SpacePlayer");
-            player.SetActive(false);
-            manager = player.AddComponent<SpacePlayerManager>();
-            manager.inPlayer = true;
-            var extendCanvas = UI(player.transform, "ExtendCanvas", typeof(Canvas));
-            UI(extendCanvas, "VideoPanel", typeof(RawImage)).gameObject.SetActive(false);
-            UI(extendCanvas, "FadingPanel", typeof(Image)).gameObject.SetActive(false);
-            var controlCanvas = UI(null, "ControlCanvas", typeof(Canvas), typeof(CanvasGroup));
-            controlCanvas.gameObject.SetActive(false);
-            rootPanel = UI(controlCanvas, "RootPanel");
-            UI(rootPanel, "BG", typeof(Image));
-            new GameObject("PresetLights").transform.SetParent(player.transform);
-            new GameObject("InteractiveCam", typeof(Camera)).transform.SetParent(player.transform);
-            var eventSystem = new GameObject("EventSystem");
-            eventSystem.SetActive(false);
-            eventSystem.AddComponent<EventSystem>();
-
-            var tips = UI(rootPanel, "TipsWin");
-            Text(UI(tips, "Content"), "Text", "");
-            tips.gameObject.AddComponent<TipsWinManager>();
-            var msg = UI(rootPanel, "MsgWin");
-            Text(msg, "Text", "");
-            var bottom = UI(msg, "Bottom");
-            Btn(bottom, "ButtonA", "确定");
-            Btn(bottom, "ButtonB", "否");
-            Btn(bottom, "CancelBtn", "取消");
-            msg.gameObject.AddComponent<MsgWinManager>();
-
-            var listWinRT = UI(rootPanel, "ListWin");
-            var listPanel = UI(listWinRT, "ListPanel");
-            listWin = listWinRT.gameObject.AddComponent<ListWin>();
-            listWin.subWins = new[] { listPanel.gameObject };
-            listWin.spaceObjItemTemplate = Btn(UI(listPanel, "SpaceObjsList"), "Item", "");
-            listWin.srcItemTemplate = Btn(UI(listPanel, "SrcsList"), "Item", "");
-
-            var paraWinRT = UI(rootPanel, "ParaWin");
-            var srcPanel = UI(paraWinRT, "SrcParamsPanel");
-            var sysPanel = UI(paraWinRT, "SystemPanel");
-            paraWin = paraWinRT.gameObject.AddComponent<ParaWin>();
-            paraWin.subWins = new[] { srcPanel.gameObject, sysPanel.gameObject };
-            paraWin.sourceSettingRTPrefab = srcSettingPrefab;
-            paraWin.sourceSettingParent = UI(srcPanel, "Content");
-            paraWin.bgCanvasGroup = UI(rootPanel, "ParaWinBG", typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-            paraWin.switchInterCamBtn = Btn(sysPanel, "SwitchInterCamBtn", "点击切到输出画面");
-            paraWin.saveEffectImgBtn = Btn(sysPanel, "SaveEffectImgBtn", "保存效果图");
-            paraWin.orgNameIF = Field(sysPanel, "OrgNameIF");
-            paraWin.playerNameIF = Field(sysPanel, "PlayerNameIF");
-            paraWin.machineCodeIF = Field(sysPanel, "MachineCodeIF");
-            paraWin.verifyBtn = Btn(sysPanel, "VerifyBtn", "导入授权");
-            paraWin.helpBtn = Btn(sysPanel, "HelpBtn", "帮助");
-            paraWin.webSiteBtn = Btn(sysPanel, "WebSiteBtn", "官网");
-            paraWin.updateBtn = Btn(sysPanel, "UpdateBtn", "更新");
+            var scene = MainScene.Build();
+            (manager, uiManager, listWin, paraWin, rootPanel) = (scene.manager, scene.uiManager, scene.listWin, scene.paraWin, scene.rootPanel);
             paraWin.helpUrl = "http://127.0.0.1/help";
             paraWin.webSiteUrl = "http://127.0.0.1/";
             paraWin.updateUrl = "http://127.0.0.1/update";
-
-            uiManager = rootPanel.gameObject.AddComponent<UIManager>();
-            uiManager.platformText = Text(rootPanel, "PlatformText", "SpacePlayer");
-            uiManager.listWin = listWin;
-            uiManager.paraWin = paraWin;
-            uiManager.quitBtn = Btn(rootPanel, "QuitBtn", "退出");
-
-            eventSystem.SetActive(true);
-            controlCanvas.gameObject.SetActive(true);
-            controlCanvas.SetParent(player.transform, false);
-            player.SetActive(true);
         }
 
         /// <summary>What runs after a passed licence check (InitializePlayerConfig and the rest of Awake, in the player), with this space.</summary>
@@ -237,57 +168,6 @@ namespace SpacePlayer.Tests
             for (var t = o.GetType(); t != null; t = t.BaseType)
                 if (t.GetField(name, Any | BindingFlags.DeclaredOnly) is FieldInfo f) return f;
             throw new MissingFieldException(o.GetType().Name, name);
-        }
-
-        // ---- the example's scene pieces ----
-        static void Prefab(GameObject root, string path, params Type[] components)
-        {
-            var go = new GameObject(path, components);
-            go.transform.SetParent(root.transform);
-            Resources.Register(path, go);
-        }
-
-        static RectTransform SourceSettingPrefab(Transform root)
-        {
-            var rt = UI(root, "SourceSettingPanel");
-            foreach (var item in new[] { "NameItem", "PathItem" }) Field(UI(UI(rt, item), "Panel"), "InputField");
-            foreach (var item in new[] { "PosItem", "RotationItem", "ScaleItem" })
-            {
-                var panel = UI(UI(rt, item), "Panel");
-                foreach (var axis in new[] { "X", "Y", "Z" }) Field(panel, "InputField" + axis);
-            }
-            UI(UI(UI(rt, "SpaceObjItem"), "Panel"), "Dropdown", typeof(Dropdown));
-            Btn(rt, "SaveParaBtn", "保存");
-            Btn(rt, "DeleteButton", "删除");
-            return rt;
-        }
-
-        protected static RectTransform UI(Transform parent, string name, params Type[] components)
-        {
-            var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
-            go.transform.SetParent(parent, false);
-            return (RectTransform)go.transform;
-        }
-
-        static Text Text(Transform parent, string name, string text)
-        {
-            var t = UI(parent, name, typeof(Text)).GetComponent<Text>();
-            t.text = text;
-            return t;
-        }
-
-        static Button Btn(Transform parent, string name, string label)
-        {
-            var b = UI(parent, name, typeof(Image), typeof(Button)).GetComponent<Button>();
-            Text(b.transform, "Text", label);
-            return b;
-        }
-
-        static InputField Field(Transform parent, string name)
-        {
-            var f = UI(parent, name, typeof(Image), typeof(InputField)).GetComponent<InputField>();
-            Text(f.transform, "Text", "");
-            return f;
         }
     }
 
