@@ -177,13 +177,13 @@ namespace SpacePlayer.Tests
             EngineLoop.Step();
             wmh.StartTransData();
             Transform[] Items() => Enumerable.Range(0, container.childCount).Select(container.GetChild).Where(c => c != template).ToArray();
-            Assert.True(EngineLoop.RunUntil(() => Items().Length == 2 && Items()[1].Find("Intro").GetComponent<Text>().text != "", 3));
+            Assert.True(EngineLoop.RunUntil(() => Items().Length == 2 && Items()[1].Find("Intro").GetComponent<Text>().text != ""
+                && errors.Any(e => e.Contains("Summer_cover.png")), 3));
             var items = Items();
             Assert.Equal(new[] { "Spring", "Summer" }, items.Select(i => i.name));
             Assert.Equal(new[] { "春天", "夏天" }, items.Select(i => i.Find("Intro").GetComponent<Text>().text));
             Assert.Equal(2, items[0].Find("Icon").GetComponent<RawImage>().texture.width);
             Assert.Null(items[1].Find("Icon").GetComponent<RawImage>().texture);
-            Assert.Contains(errors, e => e.Contains("Summer_cover.png"));
             items[0].GetComponent<Button>().onClick.Invoke();
             Assert.Equal("albums/Spring", picked.Last);
         }
