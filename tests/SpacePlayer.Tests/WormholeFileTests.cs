@@ -142,7 +142,8 @@ namespace SpacePlayer.Tests
             var picked = NewProbe();
             UnityEventTools.AddStringPersistentListener(wmh.drivingEventByFilePathOfDynamicItem, picked.OnString, "");
             Transform[] Items() => Enumerable.Range(0, container.childCount).Select(container.GetChild).Where(c => c != template).ToArray();
-            Assert.True(EngineLoop.RunUntil(() => Items().Length == 2 && Items()[1].Find("Intro").GetComponent<Text>().text != "", 3));
+            Assert.True(EngineLoop.RunUntil(() => Items().Length == 2 && Items()[1].Find("Intro").GetComponent<Text>().text != ""
+                && Items()[1].Find("Icon").GetComponent<RawImage>().texture != null, 3));
             var items = Items();
             Assert.Equal(new[] { "Item1.png", "Item2.png" }, items.Select(i => i.name));
             Assert.Equal(new[] { 3, 5 }, items.Select(i => i.Find("Icon").GetComponent<RawImage>().texture.width));
