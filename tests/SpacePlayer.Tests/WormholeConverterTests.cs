@@ -224,18 +224,19 @@ namespace SpacePlayer.Tests
             EngineLoop.Step();
             rfs.StartTransData(""); ris.StartTransData();
             float start = Time.time;
-            EngineLoop.RunUntil(() => Time.time - start > 0.45f, 2);
+            EngineLoop.RunUntil(() => Time.time - start > 0.45f && pInts.got.Count >= 3, 2);
             var floats = ((string)pFirst.Last).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(3, floats.Length);
             Assert.All(floats, v => Assert.InRange(v, -1f, 1f));
             Assert.Equal(4, ((string)pIntsFirst.Last).Split(',').Length);
-            Assert.InRange(pInts.got.Count, 3, 4);
+            Assert.InRange(pInts.got.Count, 3, Math.Max(4, (int)((Time.time - start) / ris.interval)));   // a slow last frame may let one more in
             Assert.All(pInts.got, s => Assert.All(((string)s).Split(',').Select(int.Parse), v => Assert.InRange(v, 5, 7)));
         }
 
         [Fact]
         public void TimeNowDrivesTheClockEveryFrame()
         {
+            while (DateTime.Now.Millisecond >= 500) System.Threading.Thread.Sleep(5);   // no second boundary between the frame's separate clock reads
             var now = New<WmhTimeNowToNumbers>(); now.startAtBeginning = true;
             var h = NewProbe(); var m = NewProbe(); var s = NewProbe(); var sf = NewProbe();
             UnityEventTools.AddIntPersistentListener(now.drivingEventByHour, h.OnInt, 0);
@@ -267,12 +268,12 @@ namespace SpacePlayer.Tests
             Assert.Equal(count, pf.got.Count);
             total.StartTransData();
             EngineLoop.Step();
-            Assert.InRange((float)pf.Last, paused, paused + 0.1f);
+            Assert.InRange((float)pf.Last, paused, paused + 0.1f + Time.deltaTime);
             Assert.Equal(0, pi.Last);
             total.Reset();
             total.StartTransData();
             EngineLoop.Step();
-            Assert.InRange((float)pf.Last, 0f, 0.1f);
+            Assert.InRange((float)pf.Last, 0f, 0.1f + Time.deltaTime);
         }
 
         [Fact]

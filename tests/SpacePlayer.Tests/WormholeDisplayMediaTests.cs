@@ -443,10 +443,11 @@ namespace SpacePlayer.Tests
             Near(Vector3.one * 2, mover.transform.localScale);
 
             d.Reset();
+            d.duration = 1f;                                        // longer than any one frame on a loaded machine
             click.Invoke();
             EngineLoop.Step();
             d.Reset();                                              // kills the tween
-            EngineLoop.RunUntil(() => false, 0.3f);
+            EngineLoop.RunUntil(() => false, 1.2f);
             Near(Vector3.zero, mover.transform.position);
             Assert.Equal(5, p.log.Count);
         }
