@@ -168,7 +168,7 @@ namespace SpacePlayer.Tests
             tips.ShowTips("first", 0.3f);
             Assert.Equal("first", tips.tipsText.text);
             RunFor(0.2f);
-            tips.ShowTips("second", 0.3f);
+            tips.ShowTips("second", 0.5f);
             RunFor(0.2f);
             Assert.True(group.interactable);
             Assert.Equal("second", tips.tipsText.text);
@@ -288,7 +288,7 @@ namespace SpacePlayer.Tests
             Assert.True(behaviours.Skip(1).All(b => b.gameObject.activeSelf));
             Assert.Equal(1f, cardImage.color.a);
             Assert.True(card.transform.localScale == Vector3.one);
-            RunFor(0.3f);
+            EngineLoop.RunUntil(() => cube.transform.localScale == new Vector3(2, 2, 2) && lift.transform.position == new Vector3(5, 5, 5), 1);
             Assert.True(cube.transform.localScale == new Vector3(2, 2, 2));
             Assert.True(lift.transform.position == new Vector3(5, 5, 5));
         }

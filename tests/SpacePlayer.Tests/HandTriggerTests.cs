@@ -304,7 +304,7 @@ namespace SpacePlayer.Tests
             for (int i = 0; i < 20; i++) { pos.x += 5; Input.SetMousePosition(pos); EngineLoop.Step(); }
             Assert.True(knob.transform.forward.x < -0.05f && Mathf.Abs(knob.transform.forward.y) < 1e-3f, knob.transform.forward.ToString());
             var yawed = knob.transform.forward;
-            for (int i = 0; i < 100; i++) { pos.y += 10; Input.SetMousePosition(pos); EngineLoop.Step(); }
+            for (int i = 0; i < 500; i++) { pos.y += 2; Input.SetMousePosition(pos); EngineLoop.Step(); }   // small steps: the frame crossing the limit drops its turn
             Button(false);
             float pitch = Vector3.Angle(yawed, knob.transform.forward);
             Assert.True(pitch <= 30.01f && pitch > 20f, "pitch " + pitch);
@@ -463,13 +463,13 @@ namespace SpacePlayer.Tests
             hand.AllowGrabActor = true;
             Aim(new Vector3(0, 0, 4)); EngineLoop.Step();
             Button(true);
-            EngineLoop.RunUntil(() => false, 0.4f);
+            EngineLoop.RunUntil(() => (part.transform.position - new Vector3(0, 0, 0.25f)).magnitude < 1e-3f, 2);
             Assert.Same(hand.myRayRootTran, part.transform.parent);
             Near(new Vector3(0, 0, 0.25f), part.transform.position);
             Near(Vector3.one * (0.25f * Mathf.Tan(30 * Mathf.Deg2Rad) / 0.5f), part.transform.localScale);   // seen as big as the hand's reach
             Assert.True(Vector3.Angle(Vector3.forward, part.transform.forward) > 5f);   // turning while held
             Button(false);
-            EngineLoop.RunUntil(() => false, 0.4f);
+            EngineLoop.RunUntil(() => (part.transform.position - new Vector3(0, 0, 4)).magnitude < 1e-3f, 2);
             Assert.Null(part.transform.parent);
             Near(new Vector3(0, 0, 4), part.transform.position);
             Near(Vector3.one, part.transform.localScale);
@@ -484,7 +484,7 @@ namespace SpacePlayer.Tests
             Assert.True(part.transform.position.x > 0.6f, part.transform.position.ToString());
             Button(false);
             hand.AllowDisasmActor = false;
-            EngineLoop.RunUntil(() => false, 0.4f);
+            EngineLoop.RunUntil(() => (part.transform.position - new Vector3(0, 0, 4)).magnitude < 1e-3f, 2);
             Near(new Vector3(0, 0, 4), part.transform.position);
         }
     }

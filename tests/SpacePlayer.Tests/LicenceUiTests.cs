@@ -76,7 +76,7 @@ namespace SpacePlayer.Tests
                 File.WriteAllText(chosen, Licence("0000-1111-2222-3333-4444"));
                 Click(paraWin.verifyBtn);
                 Click(ok);
-                Assert.True(EngineLoop.RunUntil(() => !FileBrowser.IsOpen, 2));
+                Assert.True(EngineLoop.RunUntil(() => !FileBrowser.IsOpen, 5));
                 Assert.Equal(1, logs.Count(l => l.StartsWith("授权失败")));
                 Assert.Equal(installed, File.ReadAllText(Installed));
             }

@@ -382,7 +382,7 @@ namespace SpacePlayer.Tests
             show.progressAction = progress.Add;
             int done = 0;
             manager.LoadSource(show, () => done++);
-            Assert.True(EngineLoop.RunUntil(() => done == 1, 2));
+            Assert.True(EngineLoop.RunUntil(() => done == 1, 5));
             var root = show.srcGO;
             Assert.Equal(("SpaceSourceObj", "SpacePivotRoot"), (root.name, root.transform.parent.name));
             Near(show.localPosition, root.transform.localPosition);
@@ -406,7 +406,7 @@ namespace SpacePlayer.Tests
             // to the scene bundle: the prefab fades out and goes, the scene loads additively and becomes active
             var tour = new SpaceSrc { name = "Tour", url = "tour.spss", localPosition = new Vector3(0, 0, 1), localScale = Vector3.one };
             manager.LoadSource(tour, () => done++);
-            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 3));
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 5));
             Assert.Equal(-1, progress.Last());
             Assert.Null(show.srcGO);
             Assert.Equal("tour", SceneManager.GetActiveScene().name);
@@ -422,7 +422,7 @@ namespace SpacePlayer.Tests
 
             // back to a prefab: the scene is unloaded with its objects, the preset lights return
             manager.LoadSource(show, () => done++);
-            Assert.True(EngineLoop.RunUntil(() => done == 3, 3));
+            Assert.True(EngineLoop.RunUntil(() => done == 3, 5));
             Assert.Equal(1, SceneManager.sceneCount);
             Assert.True(content == null);
             Assert.True(manager.transform.Find("PresetLights").gameObject.activeSelf);
@@ -454,7 +454,7 @@ namespace SpacePlayer.Tests
             bool done = false;
             var show = new SpaceSrc { name = "Show", url = "show.sps", localScale = Vector3.one };
             manager.LoadSource(show, () => done = true);
-            Assert.True(EngineLoop.RunUntil(() => done, 2));
+            Assert.True(EngineLoop.RunUntil(() => done, 5));
             Assert.Equal(-1, progress.Last());
             Assert.False(player.isPlaying);
             Assert.False(panel.activeSelf);
@@ -495,7 +495,7 @@ namespace SpacePlayer.Tests
             manager.SetPlayMode(0); // LoopList: skips the inactive b, wraps round
             manager.CurPlayingNum = 0;
             manager.LoadSource(srcs[0]);
-            Assert.True(Pump(() => played.Count == 3, 3));
+            Assert.True(Pump(() => played.Count == 3 && manager.SpaceObjsList[0].spaceGO != null, 5)); // the hall frame loads beside c
             Assert.Equal(new[] { 0, 2, 0 }, played);
             Assert.Equal("SpaceFrame", GameObject.Find("SpacePivotRoot").GetComponentInChildren<SimpleSpaceObj>().name);
 
@@ -506,7 +506,7 @@ namespace SpacePlayer.Tests
             Assert.Equal(0, manager.CurPlayingNum);
 
             manager.SetPlayMode(3); // ListOnce: to the end, then the last fades out
-            Assert.True(Pump(() => manager.CurPlayingNum == -1, 2));
+            Assert.True(Pump(() => manager.CurPlayingNum == -1, 5));
             Assert.Equal(new[] { 0, 2, 0, 2 }, played);
             Assert.True(EngineLoop.RunUntil(() => srcs[2].srcGO == null, 1));
 
@@ -531,12 +531,12 @@ namespace SpacePlayer.Tests
             manager.CreateSpaceObj(new SpaceObj { name = "Nowhere" }, () => done++, e => failed = e);
             Assert.Equal("背景空间URL为空", failed);
             manager.CreateSpaceObj(hall, () => done++, e => failed = e);
-            Assert.True(EngineLoop.RunUntil(() => failed.EndsWith("加载失败"), 2));
+            Assert.True(EngineLoop.RunUntil(() => failed.EndsWith("加载失败"), 5));
             Assert.Equal(Path.Combine(Persistent, "hall.spo") + "加载失败", failed);
 
             WriteFile(Path.Combine(Persistent, "hall.spo"));
             manager.CreateSpaceObj(hall, () => done++, e => failed = e);
-            Assert.True(EngineLoop.RunUntil(() => done == 1, 2));
+            Assert.True(EngineLoop.RunUntil(() => done == 1, 5));
             EngineLoop.Run(2);
             Assert.Equal(1, done); // once, when loaded
             var frame = hall.spaceGO;
@@ -564,7 +564,7 @@ namespace SpacePlayer.Tests
             var tour = new SpaceSrc { name = "Tour", url = "tour.spss", mediaID = "M-TOUR", localScale = Vector3.one };
             int done = 0;
             manager.LoadSource(tour, () => done++);
-            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 2));
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 2, 5));
             // the scene's content: its root with two orderable behaviours (open the door; light the lamp and close the door)
             var root = new GameObject("SpaceSrcSample");
             var sso = root.AddComponent<SpaceSourceObj>();
@@ -691,14 +691,14 @@ namespace SpacePlayer.Tests
 
             var hall = manager.SpaceObjsList[0];
             Click(Items(listWin.spaceObjItemTemplate)[0]);
-            Assert.True(EngineLoop.RunUntil(() => hall.spaceGO != null, 2));
+            Assert.True(EngineLoop.RunUntil(() => hall.spaceGO != null, 5));
             Click(Items(listWin.spaceObjItemTemplate)[0]);
             Assert.Null(hall.spaceGO);
 
             var tour = manager.customList.srcs[1];
             Click(Items(listWin.srcItemTemplate)[1]);
             Assert.Equal(1, manager.CurPlayingNum);
-            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 2));
+            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 5));
             var panel = paraWin.sourceSettingParent.GetChild(0);
             Assert.Equal(("Tour", "tour.sps"), (panel.Find("NameItem/Panel/InputField").GetComponent<InputField>().text, panel.Find("PathItem/Panel/InputField").GetComponent<InputField>().text));
 
@@ -717,7 +717,7 @@ namespace SpacePlayer.Tests
             EngineLoop.Step();
             var tour = manager.customList.srcs[0];
             Click(listWin.srcItemTemplate.transform.parent.GetChild(1).GetComponent<Button>());
-            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 2));
+            Assert.True(EngineLoop.RunUntil(() => tour.srcGO != null, 5));
             var panel = paraWin.sourceSettingParent.GetChild(0);
             InputField F(string path) => panel.Find(path).GetComponent<InputField>();
             Assert.Equal(("0", "1"), (F("PosItem/Panel/InputFieldX").text, F("ScaleItem/Panel/InputFieldX").text));

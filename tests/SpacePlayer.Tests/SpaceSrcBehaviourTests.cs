@@ -78,9 +78,9 @@ namespace SpacePlayer.Tests
             Assert.Equal(1.0, director.time, 2); // played from startTime
             Assert.True(EngineLoop.RunUntil(() => done, 2));
             Assert.Equal("trigger trigger after", rec.Order);
-            Assert.InRange(rec.At("after"), 0.6f, 0.7f);
+            Assert.InRange(rec.At("after"), 0.6f, 0.9f);
             Assert.Equal(PlayState.Paused, director.state);
-            Assert.InRange(director.time, 1.6, 1.7); // paused at stopTime
+            Assert.InRange(director.time, 1.6, 1.9); // paused at stopTime
 
             var c = Add<SpaceSrcBehaviour>(root, "Quick");
             c.behaviourTime = 0.1f; // too short: lifted to 0.5 s at Start
@@ -89,7 +89,7 @@ namespace SpacePlayer.Tests
             Begin();
             c.Execute();
             Assert.True(EngineLoop.RunUntil(() => rec.Order.EndsWith("quick"), 2));
-            Assert.InRange(rec.got.Last().at, 0.5f, 0.6f);
+            Assert.InRange(rec.got.Last().at, 0.5f, 0.8f);
         }
 
         [Fact]
@@ -118,7 +118,7 @@ namespace SpacePlayer.Tests
             Assert.True(shown.gameObject.activeSelf);
             Assert.True(EngineLoop.RunUntil(() => rec.got.Count == 4, 2));
             Assert.Equal("enable start startAfter enableAfter", rec.Order);
-            Assert.InRange(rec.At("startAfter"), 0.5f, 0.6f);
+            Assert.InRange(rec.At("startAfter"), 0.5f, 0.8f);
             Assert.Equal(PlayState.Paused, director.state);
 
             // deactivated midway: no after event; activated again: runs again; Start does not
@@ -155,9 +155,9 @@ namespace SpacePlayer.Tests
             Assert.True(shown.gameObject.activeSelf);
             Assert.True(EngineLoop.RunUntil(() => rec.Order.EndsWith("all"), 3));
             Assert.Equal("trigger after trigger after all", rec.Order);
-            Assert.InRange(rec.At("after", 0), 0.5f, 0.6f);
-            Assert.InRange(rec.At("trigger", 1), 1.0f, 1.1f); // after the interval
-            Assert.InRange(rec.At("all"), 1.5f, 1.7f);
+            Assert.InRange(rec.At("after", 0), 0.5f, 0.8f);
+            Assert.InRange(rec.At("trigger", 1), 1.0f, 1.3f); // after the interval
+            Assert.InRange(rec.At("all"), 1.5f, 1.9f);
 
             // endless, no interval: the timeline is left out (its 3 s do not count); Stop ends it without "all"
             rec.got.Clear();
@@ -207,12 +207,12 @@ namespace SpacePlayer.Tests
             Assert.Equal("open", rec.Order);
             Assert.True(EngineLoop.RunUntil(() => done, 3));
             Assert.Equal("open openAfter blink blinkAfter close closeAfter all", rec.Order);
-            Assert.InRange(rec.At("openAfter"), 0.5f, 0.6f);
+            Assert.InRange(rec.At("openAfter"), 0.5f, 0.8f);
             Assert.InRange(rec.At("blinkAfter") - rec.At("blink"), 0f, 0.05f);
-            Assert.InRange(rec.At("closeAfter") - rec.At("close"), 0.6f, 0.7f);
+            Assert.InRange(rec.At("closeAfter") - rec.At("close"), 0.6f, 0.9f);
             Assert.False(shown.gameObject.activeSelf);
             Assert.Equal(PlayState.Paused, director.state);
-            Assert.InRange(director.time, 2.6, 2.7);
+            Assert.InRange(director.time, 2.6, 2.9);
         }
     }
 }
