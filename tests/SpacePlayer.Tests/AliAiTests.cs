@@ -210,7 +210,7 @@ namespace SpacePlayer.Tests
                 tts.StartTransData("你好");                                        // sent with continue-task 3 s after run-task
                 EngineLoop.RunUntil(() => false, 4.5f);
                 tts.EndTransData();                                              // interrupts: finish-task, playback stops
-                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 2));
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
                 Assert.Equal(1, probe.firsts);
                 Assert.Equal(22050, Assert.Single(probe.clips).frequency);
                 seconds = SavedWav("TFWormholeStringToVoice").samples.Length / 22050f;

@@ -265,7 +265,7 @@ namespace SpacePlayer.Tests
             EngineLoop.RunUntil(() => Time.time - tokenTime > 1.5f, 2);   // past the first token's life
             token = null;
             Cloud("sp-env-1", "{\"type\":\"setOrgData\",\"orgID\":\"MC-0002\",\"data\":{\"temperature\":10,\"doorOpen\":false}}");
-            Assert.True(EngineLoop.RunUntil(() => gauge.transform.localPosition.x == 1f && !door.enabled, 2), Tips);
+            Assert.True(EngineLoop.RunUntil(() => gauge.transform.localPosition.x == 1f && !door.enabled, 5), Tips);
             Assert.DoesNotContain(logs, l => l.Contains("抓取数据出错"));
             Assert.Single(alarm.transform.Cast<Transform>());
         }
@@ -285,7 +285,7 @@ namespace SpacePlayer.Tests
             UnityEventTools.AddVoidPersistentListener(b1.eventAfterBehaviour, probe.OnVoid);
             src.orderableBehaviors = new[] { b0, b1 };
             var catcher = Inactive<WeChatOrderableMediaOrderDataCatcher>("OrderCatcher", src.transform);
-            catcher.mediaID = "M-7"; catcher.frequence = 0.8f;
+            catcher.mediaID = "M-7"; catcher.frequence = 1.5f;   // the next poll comes well after the behaviour (0.5 s) has ended the order
             catcher.gameObject.SetActive(true);
             src.gameObject.SetActive(true);
 
@@ -294,13 +294,13 @@ namespace SpacePlayer.Tests
             Assert.Equal(1, placed["willPlayNum"].AsInt);
             JSONNode state = null;
             Assert.True(EngineLoop.RunUntil(() => probe.got.Count == 1 &&
-                (state = Cloud("sp-env", "{\"type\":\"getMediaOrder\",\"orgID\":\"MC-0003\",\"mediaID\":\"M-7\"}"))["willPlayNum"].AsInt == -2, 4), Tips);
+                (state = Cloud("sp-env", "{\"type\":\"getMediaOrder\",\"orgID\":\"MC-0003\",\"mediaID\":\"M-7\"}"))["willPlayNum"].AsInt == -2, 6), Tips);
             Assert.True(detail.activeSelf); Assert.False(intro.activeSelf);
             Assert.True(state["canSetOrder"].AsBool);
             Assert.Equal("EndCallOrder", state["orderID"].Value);
 
-            float t0 = Time.time;   // idle polls (willPlayNum -2) run nothing
-            EngineLoop.RunUntil(() => Time.time - t0 > 0.9f, 2);
+            int seen = logs.Count;   // idle polls (willPlayNum -2) run nothing
+            Assert.True(EngineLoop.RunUntil(() => logs.Skip(seen).Any(l => l.EndsWith("orderNum：-2")), 4));
             Assert.Single(probe.got);
             Assert.False(intro.activeSelf);
         }

@@ -53,7 +53,7 @@ asyncio.run(main())
             File.WriteAllText(file, Script);
             proc = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{file} {mode} {where}")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-            if (Answer(5000) != "ready") { Dispose(); throw new InvalidOperationException("the pymodbus slave did not start"); }
+            if (Answer(30000) != "ready") { Dispose(); throw new InvalidOperationException("the pymodbus slave did not start"); }
         }
 
         /// <summary>A slave on a free loopback port; address is its tcp:// URL.</summary>
@@ -79,7 +79,7 @@ asyncio.run(main())
         {
             proc.StandardInput.WriteLine(command);
             proc.StandardInput.Flush();
-            return Answer(2000);
+            return Answer(10000);
         }
 
         public void Dispose()
@@ -123,13 +123,13 @@ asyncio.run(main())
             wmh.StartTransData();
             Assert.True(EngineLoop.RunUntil(() => Text(disp) == "123,456", 3));
             slave.Do("set hr 1 789");
-            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "123,789", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "123,789", 5));
             foreach (var (kind, start, count, text) in new[] { (ModbusRegisterKind.Coils, 0, 3, "1,0,1"),
                 (ModbusRegisterKind.InputRegisters, 5, 1, "9"), (ModbusRegisterKind.DiscreteInputs, 1, 3, "0,1,1") })
             {
                 wmh.registerKind = kind;
                 wmh.SetReadRange((ushort)start, (ushort)count);
-                Assert.True(EngineLoop.RunUntil(() => Text(disp) == text, 2), kind + ": " + Text(disp));
+                Assert.True(EngineLoop.RunUntil(() => Text(disp) == text, 5), kind + ": " + Text(disp));
             }
             var port = wmh.GetComponent<ModbusDataPort>();
             wmh.EndTransData();

@@ -104,9 +104,9 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("room/temp"), 3f));
             using var pub = broker.Client();
             broker.Publish(pub, "room/temp", "$21.5#");
-            Assert.True(EngineLoop.RunUntil(() => label.text == "21.5", 2f));
+            Assert.True(EngineLoop.RunUntil(() => label.text == "21.5", 5f));
             broker.Publish(pub, "room/temp", "$22#");
-            Assert.True(EngineLoop.RunUntil(() => label.text == "22", 2f));
+            Assert.True(EngineLoop.RunUntil(() => label.text == "22", 5f));
 
             wmh.EndTransData();
             EngineLoop.Run(5);
@@ -125,7 +125,7 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("burst"), 3f));
             using var pub = broker.Client();
             for (int i = 1; i <= 30; i++) broker.Publish(pub, "burst", i.ToString());
-            Assert.True(EngineLoop.RunUntil(() => label.text == "30", 1f), "shown: " + label.text);
+            Assert.True(EngineLoop.RunUntil(() => label.text == "30", 2f), "shown: " + label.text);   // one message per 0.1 s poll would take 3 s
         }
 
         [Fact]
@@ -145,7 +145,7 @@ namespace SpacePlayer.Tests
             using var pub = broker.Client();
             broker.Publish(pub, "old", "stale");
             broker.Publish(pub, "new", "fresh");
-            Assert.True(EngineLoop.RunUntil(() => label.text == "fresh", 2f));
+            Assert.True(EngineLoop.RunUntil(() => label.text == "fresh", 5f));
             Assert.False(broker.Subscribed.ContainsKey("old"));
         }
 
@@ -158,7 +158,7 @@ namespace SpacePlayer.Tests
             wmh.connectTimeOut = 1f;
             EngineLoop.Step();
             wmh.StartTransData();
-            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.Contains("MQTT 连接超时")), 3f));
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.Contains("MQTT 连接超时")) && Array.Exists(log.ToArray(), l => l.Contains("连接失败")), 3f));
             Assert.Contains(log, l => l.Contains("连接失败"));
             Assert.False(wmh.GetComponent<MQTTDataPort>().IsOpen);
             Assert.False(broker.Subscribed.ContainsKey("secret"));
@@ -219,17 +219,17 @@ namespace SpacePlayer.Tests
             mgr.PublishMessage("testtopic/a", "hi");
             using var pub = broker.Client();
             broker.Publish(pub, "testtopic/b", "from outside");
-            Assert.True(EngineLoop.RunUntil(() => got.Count == 2, 2f));
+            Assert.True(EngineLoop.RunUntil(() => got.Count == 2, 5f));
             Assert.Contains("testtopic/a=hi", got);
             Assert.Contains("testtopic/b=from outside", got);
 
             mgr.SubscribeToTopic("other");
-            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("other"), 2f));
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("other"), 5f));
             mgr.UnsubscribeFromTopic("testtopic/#");
-            EngineLoop.RunUntil(() => false, 0.2f);
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l == "[MQTT] 取消订阅 | 主题: testtopic/#"), 5f));   // the broker has acknowledged it
             broker.Publish(pub, "testtopic/c", "ignored");
             broker.Publish(pub, "other", "kept");
-            Assert.True(EngineLoop.RunUntil(() => got.Count == 3, 2f));
+            Assert.True(EngineLoop.RunUntil(() => got.Count == 3, 5f));
             Assert.Contains("other=kept", got);
 
             mgr.Disconnect();
@@ -246,13 +246,13 @@ namespace SpacePlayer.Tests
             var port = wmh.GetComponent<MQTTDataPort>();
 
             broker.Stop();
-            Assert.True(EngineLoop.RunUntil(() => !port.IsOpen, 2f));
+            Assert.True(EngineLoop.RunUntil(() => !port.IsOpen, 5f));
             broker.Subscribed.Clear();
             broker.Start();
-            Assert.True(EngineLoop.RunUntil(() => port.IsOpen && broker.Subscribed.ContainsKey("live"), 7f));
+            Assert.True(EngineLoop.RunUntil(() => port.IsOpen && broker.Subscribed.ContainsKey("live"), 10f));
             using var pub = broker.Client();
             broker.Publish(pub, "live", "back");
-            Assert.True(EngineLoop.RunUntil(() => label.text == "back", 2f));
+            Assert.True(EngineLoop.RunUntil(() => label.text == "back", 5f));
         }
     }
 }

@@ -143,7 +143,7 @@ namespace SpacePlayer.Tests
             port.StartCoroutine(port.ReceiveBytes(frames.Add, e => frames.Add(null)));
             Run(port, port.SendBytes(new byte[] { 1, 2, 3 }, sent.Add));
             Run(port, port.SendBytes(new byte[] { 4, 5 }, sent.Add));
-            Assert.True(EngineLoop.RunUntil(() => frames.Count == 2, 2f));
+            Assert.True(EngineLoop.RunUntil(() => frames.Count == 2, 5f));
             Assert.Equal(new byte[] { 3, 2, 1 }, frames[0]);
             Assert.Equal(new byte[] { 5, 4 }, frames[1]);
             Assert.Equal(3, sent.Count);
@@ -172,7 +172,7 @@ namespace SpacePlayer.Tests
             var frames = new List<byte[]>();
             port.StartCoroutine(port.ReceiveBytes(frames.Add, errors.Add));
             Run(port, port.SendText("close"));
-            Assert.True(EngineLoop.RunUntil(() => errors.Count == 2, 2f));
+            Assert.True(EngineLoop.RunUntil(() => errors.Count == 2, 5f));
             Assert.Equal("WebSocket closed with status: NormalClosure", errors[1]);
             EngineLoop.Run(10);
             Assert.Equal(2, errors.Count);

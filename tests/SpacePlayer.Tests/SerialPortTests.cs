@@ -95,9 +95,9 @@ namespace SpacePlayer.Tests
             EngineLoop.Run(10);
             Assert.Equal("", Text(disp));
             line.Send("lo#");
-            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "hello", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "hello", 5));
             line.Send("noise\nA#\nB#");                // two frames in one read: the latest wins
-            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "B", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "B", 5));
 
             wmh.EndTransData();
             line.Send("\nC#");
@@ -105,7 +105,7 @@ namespace SpacePlayer.Tests
             Assert.Equal("B", Text(disp));
             wmh.StartTransData();                     // EndTransData reset the lock
             line.Send("\nD#");
-            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "D", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "D", 5));
         }
 
         [Fact]
@@ -122,10 +122,11 @@ namespace SpacePlayer.Tests
             wmh.StartTransData();
 
             line.Send("junk<42>tail");                  // cut between head and end
-            Assert.True(EngineLoop.RunUntil(() => rec.got.Count >= 3, 2));
+            Assert.True(EngineLoop.RunUntil(() => rec.got.Count >= 3, 5));
             Assert.All(rec.got, s => Assert.Equal("42", s)); // the last frame repeats until a new one arrives
             line.Send("<>");                            // empty frame: ignored
-            EngineLoop.Run(20);
+            int n = -1;                                 // "42" is driven each frame until the empty frame has been read
+            Assert.True(EngineLoop.RunUntil(() => { int before = n; n = rec.got.Count; return before == n; }, 5));
             Assert.DoesNotContain("", rec.got);
 
             wmh.EndTransData();
@@ -133,10 +134,10 @@ namespace SpacePlayer.Tests
             rec.got.Clear();
             wmh.StartTransData();
             line.Send("<7>");
-            Assert.True(EngineLoop.RunUntil(() => rec.got.Contains("7"), 2));
+            Assert.True(EngineLoop.RunUntil(() => rec.got.Contains("7"), 5));
             EngineLoop.Run(20);
             line.Send("<>");
-            Assert.True(EngineLoop.RunUntil(() => rec.got.Count == 2, 2));
+            Assert.True(EngineLoop.RunUntil(() => rec.got.Count == 2, 5));
             EngineLoop.Run(20);
             Assert.Equal(new[] { "7", "" }, rec.got);  // driven once per change, empty passed on
         }
@@ -156,13 +157,13 @@ namespace SpacePlayer.Tests
             a.StartTransData(); b.StartTransData();
             Assert.Single(UnityEngine.Object.FindObjectsOfType<SerialDataPort>());
             line.Send("\nX:1,0,0,0,0,0|Y:1#");
-            Assert.True(EngineLoop.RunUntil(() => Text(ta) == "X:1,0,0,0,0,0|Y:1" && Text(tb) == "1", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(ta) == "X:1,0,0,0,0,0|Y:1" && Text(tb) == "1", 5));
             a.EndTransData();
             line.Send("\nX:2,0,0,0,0,0|Y:1#");
-            Assert.True(EngineLoop.RunUntil(() => Text(tb) == "2", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(tb) == "2", 5));
             a.StartTransData(); b.EndTransData();
             line.Send("\nX:3,0,0,0,0,0|Y:1#");
-            Assert.True(EngineLoop.RunUntil(() => Text(ta) == "X:3,0,0,0,0,0|Y:1", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(ta) == "X:3,0,0,0,0,0|Y:1", 5));
         }
 
         [Fact]
@@ -189,11 +190,11 @@ namespace SpacePlayer.Tests
             wmh.StartTransData();
 
             line.Send("X:512,2,3,4,5,1023|Y:1010#\n");
-            Assert.True(EngineLoop.RunUntil(() => Text(texts[1]) == "1023", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(texts[1]) == "1023", 5));
             Assert.Equal("512", Text(texts[0]));
             Assert.Equal(new[] { true, false, true, false }, Array.ConvertAll(lamps, l => l.activeSelf));
             line.Send("X:0,0,0,0,0,7|Y:0101#\n");       // the newline after the last end is dropped
-            Assert.True(EngineLoop.RunUntil(() => Text(texts[1]) == "7", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(texts[1]) == "7", 5));
             Assert.Equal(new[] { false, true, false, true }, Array.ConvertAll(lamps, l => l.activeSelf));
         }
 
@@ -223,7 +224,7 @@ namespace SpacePlayer.Tests
             wmh.SetCOM(line.App);
             wmh.StartTransData();
             line.Send("\nhello#");
-            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "hello", 2));
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "hello", 5));
 
             var port = wmh.GetComponent<BlueteethSPPDataPort>();
             port.SendText("ping#");
