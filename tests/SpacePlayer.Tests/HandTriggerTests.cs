@@ -469,7 +469,7 @@ namespace SpacePlayer.Tests
             Near(Vector3.one * (0.25f * Mathf.Tan(30 * Mathf.Deg2Rad) / 0.5f), part.transform.localScale);   // seen as big as the hand's reach
             Assert.True(Vector3.Angle(Vector3.forward, part.transform.forward) > 5f);   // turning while held
             Button(false);
-            EngineLoop.RunUntil(() => (part.transform.position - new Vector3(0, 0, 4)).magnitude < 1e-3f, 2);
+            EngineLoop.RunUntil(() => part.transform.localPosition.Equals(new Vector3(0, 0, 4)), 2);   // the return is over: no tail to undo what follows
             Assert.Null(part.transform.parent);
             Near(new Vector3(0, 0, 4), part.transform.position);
             Near(Vector3.one, part.transform.localScale);
