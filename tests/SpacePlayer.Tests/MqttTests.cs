@@ -237,6 +237,19 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void ManagerLogsARefusedConnectionAsAFailure()
+        {
+            broker.RequireAdmin = true;
+            var mgr = new GameObject("MQTT").AddComponent<MQTTManager>();
+            mgr.brokerAddress = "127.0.0.1";
+            mgr.brokerPort = broker.Port;
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.StartsWith("[MQTT] 连接失败")), 3f));
+            Assert.Contains("[MQTT] 连接失败: BadUserNameOrPassword", log);
+            Assert.DoesNotContain(log, l => l.StartsWith("[MQTT] 成功连接到 Broker"));
+            Assert.False(mgr.IsConnected());
+        }
+
+        [Fact]
         public void PortReconnectsWhenTheBrokerComesBack()
         {
             var (wmh, label) = Subscriber("live");

@@ -748,5 +748,34 @@ namespace SpacePlayer.Tests
             Assert.Equal(0, paraWin.sourceSettingParent.childCount);
             Assert.Single(listWin.srcItemTemplate.transform.parent.GetComponentsInChildren<Button>(true)); // only the template is left
         }
+
+        [Fact]
+        public void SwitchingSourceAfterAnEditAsksOnceAndSavesOnlyOnSave()
+        {
+            string customPath = Path.Combine(Persistent, "Custom.json");
+            File.WriteAllText(customPath, "{\"srcs\":[{\"name\":\"Intro\",\"url\":\"intro.sps\",\"active\":true},{\"name\":\"Tour\",\"url\":\"tour.sps\",\"active\":true}]}");
+            WriteFile(Path.Combine(Persistent, "intro.sps"));
+            WriteFile(Path.Combine(Persistent, "tour.sps"));
+            BuildScene();
+            EnterBehindGate(Space(SPScreenType.MultiSplitScreen));
+            EngineLoop.Step();
+            var msgWin = MsgWinManager.Instance;
+            Button Item(int i) => listWin.srcItemTemplate.transform.parent.GetChild(i + 1).GetComponent<Button>();
+            InputField PosX() => paraWin.sourceSettingParent.GetChild(paraWin.sourceSettingParent.childCount - 1).Find("PosItem/Panel/InputFieldX").GetComponent<InputField>();
+            float SavedX() => JSONNode.Parse(File.ReadAllText(customPath))["srcs"][1]["localPosition"]["x"].AsFloat;
+
+            foreach (var (x, answer) in new[] { ("1.5", "Bottom/ButtonA"), ("2.5", "Bottom/ButtonB") }) // 保存, then 不保存
+            {
+                Click(Item(1));
+                Type(PosX(), x);
+                Click(Item(0));
+                Assert.True(Open(msgWin));
+                Click(msgWin.transform.Find(answer).GetComponent<Button>());
+                Assert.Equal(1.5f, SavedX());
+                Assert.False(Open(msgWin));
+                Click(Item(1)); // the question is answered: the next source shows without asking again
+                Assert.False(Open(msgWin));
+            }
+        }
     }
 }

@@ -90,6 +90,10 @@ namespace SpacePlayer.Tests
             c.Execute();
             Assert.True(EngineLoop.RunUntil(() => rec.Order.EndsWith("quick"), 2));
             Assert.InRange(rec.got.Last().at, 0.5f, 0.8f);
+
+            b.Execute(); // an order given again plays the segment from startTime, not from where it was paused
+            Assert.Equal(PlayState.Playing, director.state);
+            Assert.Equal(1.0, director.time, 2);
         }
 
         [Fact]

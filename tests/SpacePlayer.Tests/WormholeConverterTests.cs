@@ -405,7 +405,7 @@ namespace SpacePlayer.Tests
         public void JsonPathsPickValuesByKeyIndexAndMatch()
         {
             var wmh = New<WmhDataStringToJsonValueEvent>();
-            string[] paths = { "room/name", "room/people/[1]/name", "room/people/[name=Tom]/age", "room/tags/[0]", "room/people/[age=7]", "room/name/[0]" };
+            string[] paths = { "room/name", "room/people/[1]/name", "room/people/[name=Tom]/age", "room/tags/[0]", "room/people/[age=7]", "room/name/[0]", "room/tags", "room" };
             var probes = paths.Select(_ => NewProbe()).ToArray();
             wmh.jsonElementEvents = paths.Select((p, i) =>
             {
@@ -422,6 +422,8 @@ namespace SpacePlayer.Tests
             var ann = SimpleJSON.JSON.Parse((string)probes[4].Last);
             Assert.Equal("Ann", ann["name"].Value);
             Assert.Empty(probes[5].got);
+            Assert.Equal("big", SimpleJSON.JSON.Parse((string)probes[6].Last)[1].Value); // an array or object under a key comes as its JSON text
+            Assert.Equal("A101", SimpleJSON.JSON.Parse((string)probes[7].Last)["name"].Value);
             Assert.Contains(errors, e => e.Contains("不是Json数组"));
         }
 
@@ -463,7 +465,7 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
-        public void ParamListFillsTheTemplateAndFiresOnTheLastDatum()
+        public void ParamListFillsTheTemplateAndFiresOnTheLastDatumOrOnEndTransData()
         {
             var list = New<WmhParamListToString>();
             list.outStringForm = "{{name}} is {{age}}, {{name}}!";
@@ -479,6 +481,9 @@ namespace SpacePlayer.Tests
             list.SetActiveParamItem(1); list.StartTransFloatData(2.5f);
             Assert.Equal(" is 2.5, !", any.Last);
             Assert.Single(last.got);
+            list.EndTransData(); // by hand: drives the last-datum event once with what is filled so far
+            list.EndTransData();
+            Assert.Equal(new object[] { "Tom is 7, Tom!", " is 2.5, !" }, last.got);
         }
     }
 }

@@ -205,6 +205,9 @@ namespace Wormhole
 
         public override void EndTransData()
         {
+            //手动调用时，已有数据传入但尚未驱动最终事件，则以当前结果驱动一次
+            if (haveResultData && !drivenByLastDatum)
+                DriveEventWithString(drivingEventByLastDatum, GenerateResult(), out drivenByLastDatum);
             base.EndTransData();
             //触发特殊属性，重置参数填充状态
             if (paramItemList != null)

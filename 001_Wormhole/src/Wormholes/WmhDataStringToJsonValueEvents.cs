@@ -193,7 +193,8 @@ namespace Wormhole
                 }
                 else
                 {
-                    WormHoleBase.DriveEventWithString(_targetEvent, _jsonNode[tempJsonPath].Value.ToString(), out transferring);
+                    JSONNode valueNode = _jsonNode[tempJsonPath];
+                    WormHoleBase.DriveEventWithString(_targetEvent, valueNode is JSONObject || valueNode is JSONArray ? valueNode.ToString() : valueNode.Value.ToString(), out transferring);
                     return;
                 }
             }

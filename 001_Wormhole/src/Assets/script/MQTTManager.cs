@@ -73,10 +73,16 @@ public class MQTTManager : MonoBehaviour
             mqttClient.DisconnectedAsync += OnDisconnectedAsync;
             
             // 连接到 Broker
-            await mqttClient.ConnectAsync(options, System.Threading.CancellationToken.None);
+            var connectResult = await mqttClient.ConnectAsync(options, System.Threading.CancellationToken.None);
             
             if (isDestroyedOrCancelled)
             {
+                return;
+            }
+            
+            if (connectResult.ResultCode != MqttClientConnectResultCode.Success)
+            {
+                Debug.LogError($"[MQTT] 连接失败: {connectResult.ResultCode}");
                 return;
             }
             

@@ -154,10 +154,13 @@ namespace SpacePlayer
                 MsgWinManager.Instance.ShowMsg("当前资源的参数有调整，是否保存？", "保存", "不保存",
                 () =>
                 {
+                    SpacePlayerManager.Instance.SaveSrcParams();
+                    srcParamChanged = false;
                     InitializeSrcParamsPanelBody(src);
                 },
                 () =>
                 {
+                    srcParamChanged = false;
                     InitializeSrcParamsPanelBody(src);
                 } );
 

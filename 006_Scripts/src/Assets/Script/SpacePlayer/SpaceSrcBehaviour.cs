@@ -290,6 +290,7 @@ namespace SpacePlayer
             if (playableDirector != null)
             {
                 playableDirector.initialTime = startTime;
+                playableDirector.time = startTime;
                 playableDirector.Play();
             }
         }
