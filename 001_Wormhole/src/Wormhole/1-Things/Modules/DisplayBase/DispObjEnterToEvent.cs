@@ -5,28 +5,30 @@ using UnityEngine.Serialization;
 namespace Wormhole
 {
     [RequireComponent(typeof(Rigidbody))]
-    public class DispObjCollisionToEvent : DisplayBase
+    public class DispObjEnterToEvent : DisplayBase
     {
-        [Header("白名单物体名称；碰撞对方名与其中任一项相同视为正确")]
+        [Header("白名单物体名称；对方名与其中任一项相同视为正确")]
         public string[] targetObjsNames;
 
-        [Header("与白名单物体发生碰撞进入时")]
-        public UnityEvent collisionEnterEvent;
+        [Header("进入白名单物体 Trigger 时")]
+        public UnityEvent enterEvent;
 
-        [Header("与白名单物体保持碰撞时（每物理帧）")]
+        [Header("停留在白名单物体 Trigger 内时（每物理帧）")]
         public UnityEvent stayEvent;
 
-        [Header("与白名单物体结束碰撞时")]
-        public UnityEvent collisionExitEvent;
+        [Header("离开白名单物体 Trigger 时")]
+        public UnityEvent exitEvent;
 
-        [Header("与非白名单物体发生碰撞进入时")]
-        public UnityEvent collisionEnterWrongEvent;
+        [Header("进入非白名单物体 Trigger 时")]
+        [FormerlySerializedAs("enterWronrEvent")]
+        public UnityEvent enterWrongEvent;
 
-        [Header("与非白名单物体保持碰撞时（每物理帧）")]
+        [Header("停留在非白名单物体 Trigger 内时（每物理帧）")]
         public UnityEvent stayWrongEvent;
 
-        [Header("与非白名单物体结束碰撞时")]
-        public UnityEvent collisionExitWrongEvent;
+        [Header("离开非白名单物体 Trigger 时")]
+        [FormerlySerializedAs("exitWronrEvent")]
+        public UnityEvent exitWrongEvent;
 
         public void SetTargetObjs(string name)
         {
@@ -38,23 +40,23 @@ namespace Wormhole
             targetObjsNames = obj == null ? new string[0] : new[] { obj.name };
         }
 
-        private void OnCollisionEnter(Collision collision)
+        private void OnTriggerEnter(Collider other)
         {
             string otherName;
-            if (!TryGetOtherName(collision, out otherName))
+            if (!TryGetOtherName(other, out otherName))
             {
                 return;
             }
 
             OnStartShow();
-            InvokeMatch(otherName, collisionEnterEvent, collisionEnterWrongEvent);
+            InvokeMatch(otherName, enterEvent, enterWrongEvent);
             OnEndShow();
         }
 
-        private void OnCollisionStay(Collision collision)
+        private void OnTriggerStay(Collider other)
         {
             string otherName;
-            if (!TryGetOtherName(collision, out otherName))
+            if (!TryGetOtherName(other, out otherName))
             {
                 return;
             }
@@ -62,23 +64,23 @@ namespace Wormhole
             InvokeMatch(otherName, stayEvent, stayWrongEvent);
         }
 
-        private void OnCollisionExit(Collision collision)
+        private void OnTriggerExit(Collider other)
         {
             string otherName;
-            if (!TryGetOtherName(collision, out otherName))
+            if (!TryGetOtherName(other, out otherName))
             {
                 return;
             }
 
             OnStartShow();
-            InvokeMatch(otherName, collisionExitEvent, collisionExitWrongEvent);
+            InvokeMatch(otherName, exitEvent, exitWrongEvent);
             OnEndShow();
         }
 
-        private bool TryGetOtherName(Collision collision, out string otherName)
+        private bool TryGetOtherName(Collider other, out string otherName)
         {
             otherName = null;
-            if (collision == null || collision.gameObject == null)
+            if (other == null || other.gameObject == null)
             {
                 return false;
             }
@@ -88,7 +90,7 @@ namespace Wormhole
                 return false;
             }
 
-            otherName = collision.gameObject.name;
+            otherName = other.gameObject.name;
             return true;
         }
 

@@ -5,30 +5,28 @@ using UnityEngine.Serialization;
 namespace Wormhole
 {
     [RequireComponent(typeof(Rigidbody))]
-    public class DispObjEnterToEvent : DisplayBase
+    public class DispObjCollisionToEvent : DisplayBase
     {
-        [Header("白名单物体名称；对方名与其中任一项相同视为正确")]
+        [Header("白名单物体名称；碰撞对方名与其中任一项相同视为正确")]
         public string[] targetObjsNames;
 
-        [Header("进入白名单物体 Trigger 时")]
-        public UnityEvent enterEvent;
+        [Header("与白名单物体发生碰撞进入时")]
+        public UnityEvent collisionEnterEvent;
 
-        [Header("停留在白名单物体 Trigger 内时（每物理帧）")]
+        [Header("与白名单物体保持碰撞时（每物理帧）")]
         public UnityEvent stayEvent;
 
-        [Header("离开白名单物体 Trigger 时")]
-        public UnityEvent exitEvent;
+        [Header("与白名单物体结束碰撞时")]
+        public UnityEvent collisionExitEvent;
 
-        [Header("进入非白名单物体 Trigger 时")]
-        [FormerlySerializedAs("enterWronrEvent")]
-        public UnityEvent enterWrongEvent;
+        [Header("与非白名单物体发生碰撞进入时")]
+        public UnityEvent collisionEnterWrongEvent;
 
-        [Header("停留在非白名单物体 Trigger 内时（每物理帧）")]
+        [Header("与非白名单物体保持碰撞时（每物理帧）")]
         public UnityEvent stayWrongEvent;
 
-        [Header("离开非白名单物体 Trigger 时")]
-        [FormerlySerializedAs("exitWronrEvent")]
-        public UnityEvent exitWrongEvent;
+        [Header("与非白名单物体结束碰撞时")]
+        public UnityEvent collisionExitWrongEvent;
 
         public void SetTargetObjs(string name)
         {
@@ -40,23 +38,23 @@ namespace Wormhole
             targetObjsNames = obj == null ? new string[0] : new[] { obj.name };
         }
 
-        private void OnTriggerEnter(Collider other)
+        private void OnCollisionEnter(Collision collision)
         {
             string otherName;
-            if (!TryGetOtherName(other, out otherName))
+            if (!TryGetOtherName(collision, out otherName))
             {
                 return;
             }
 
             OnStartShow();
-            InvokeMatch(otherName, enterEvent, enterWrongEvent);
+            InvokeMatch(otherName, collisionEnterEvent, collisionEnterWrongEvent);
             OnEndShow();
         }
 
-        private void OnTriggerStay(Collider other)
+        private void OnCollisionStay(Collision collision)
         {
             string otherName;
-            if (!TryGetOtherName(other, out otherName))
+            if (!TryGetOtherName(collision, out otherName))
             {
                 return;
             }
@@ -64,23 +62,23 @@ namespace Wormhole
             InvokeMatch(otherName, stayEvent, stayWrongEvent);
         }
 
-        private void OnTriggerExit(Collider other)
+        private void OnCollisionExit(Collision collision)
         {
             string otherName;
-            if (!TryGetOtherName(other, out otherName))
+            if (!TryGetOtherName(collision, out otherName))
             {
                 return;
             }
 
             OnStartShow();
-            InvokeMatch(otherName, exitEvent, exitWrongEvent);
+            InvokeMatch(otherName, collisionExitEvent, collisionExitWrongEvent);
             OnEndShow();
         }
 
-        private bool TryGetOtherName(Collider other, out string otherName)
+        private bool TryGetOtherName(Collision collision, out string otherName)
         {
             otherName = null;
-            if (other == null || other.gameObject == null)
+            if (collision == null || collision.gameObject == null)
             {
                 return false;
             }
@@ -90,7 +88,7 @@ namespace Wormhole
                 return false;
             }
 
-            otherName = other.gameObject.name;
+            otherName = collision.gameObject.name;
             return true;
         }
 
