@@ -222,7 +222,12 @@ namespace SpacePlayer.Tests
             UnityEventTools.AddStringPersistentListener(ris.drivingEventByFirst, pIntsFirst.OnString, "");
             UnityEventTools.AddStringPersistentListener(ris.drivingEventAlways, pInts.OnString, "");
             EngineLoop.Step();
-            rfs.StartTransData(""); ris.StartTransData();
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;                     // a system whose decimal separator is a comma
+            try { rfs.StartTransData(""); } finally { CultureInfo.CurrentCulture = culture; }
+            ris.StartTransData();
             float start = Time.time;
             EngineLoop.RunUntil(() => Time.time - start > 0.45f && pInts.got.Count >= 3, 2);
             var floats = ((string)pFirst.Last).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();

@@ -280,11 +280,14 @@ namespace SpacePlayer.Tests
 
             Assert.True(EngineLoop.RunUntil(() => rs[0].material.mainTexture != null, 3f));     // Start loads the inspector's paths
             Assert.Equal(Red, At(0));
+            var replaced = rs[0].material.mainTexture;
 
             Wire<string>(d.Show).Invoke(a + "|" + server.Root + "b.png\n");
             Assert.True(EngineLoop.RunUntil(() => p.log.Count == 2, 3f));
             Assert.Equal(new[] { Red, Green }, new[] { At(0), At(1) });
             Assert.Same(Texture2D.whiteTexture, rs[2].material.mainTexture);
+            Assert.True(EngineLoop.RunUntil(() => replaced == null, 3f));                      // a replaced texture is destroyed
+            var green = rs[1].material.mainTexture;
 
             d.newTextureWillAdd = true;
             d.Show(server.Root + "c.png");
@@ -294,6 +297,7 @@ namespace SpacePlayer.Tests
             d.Show(server.Root + "missing.png");                    // 404: the slot keeps what it had, the show still ends
             Assert.True(EngineLoop.RunUntil(() => p.log.Count == 6, 3f));
             Assert.Equal(new[] { Blue, Blue, Red }, new[] { At(0), At(1), At(2) });
+            Assert.True(EngineLoop.RunUntil(() => green == null, 3f));                         // and so is one shifted out
 
             foreach (var r in rs) r.material.mainTexture = null;
             d.Reset();                                              // reloads the kept paths: missing, c, a
@@ -329,6 +333,13 @@ namespace SpacePlayer.Tests
             d.Show(-2);
             EngineLoop.Step();
             Assert.Equal(3, d.transform.childCount);
+
+            var crate = Cube("Crate", Color.white, null, 2f);         // a hidden prototype is laid out by its real size
+            crate.gameObject.SetActive(false);
+            var crates = Make<DispIntToPrefabCountSpawn>("Crates", x => { x.targetPrefab = crate.transform; x.maxInARow = 2; x.maxCount = 2; x.alignType = AlignType.TopLeft; });
+            crates.Show(2);
+            Near(new Vector3(1, -1, 0), crates.transform.GetChild(0).localPosition);
+            Near(new Vector3(3, -1, 0), crates.transform.GetChild(1).localPosition);
         }
 
         [Fact]
@@ -450,6 +461,16 @@ namespace SpacePlayer.Tests
             EngineLoop.RunUntil(() => false, 1.2f);
             Near(Vector3.zero, mover.transform.position);
             Assert.Equal(5, p.log.Count);
+
+            var other = new GameObject("Other").transform;
+            other.position = new Vector3(5, 0, 0);
+            d.TargetTransformName = "Other";                        // drives that object from the next Show on
+            d.duration = 0f;
+            click.Invoke();
+            Near(refT.position, other.position);
+            Near(Vector3.zero, mover.transform.position);
+            d.Reset();
+            Near(new Vector3(5, 0, 0), other.position);
         }
 
         [Fact]
@@ -482,6 +503,11 @@ namespace SpacePlayer.Tests
             cam.Reset();
             EngineLoop.Step();
             Near(Vector3.zero, cam.transform.position);
+
+            cam.TargetTransformName = "Car";                        // back to the car by name
+            cam.Show();
+            EngineLoop.Step();
+            Near(new Vector3(30, 2, -5), cam.transform.position);
         }
 
         // ---- file groups ----

@@ -309,6 +309,39 @@ namespace SpacePlayer.Tests
             Near(Vector3.one, t.localScale);
         }
 
+        [Fact]
+        public void TransformDisplays_TargetTransformNameSetAfterAwake_NextShowDrivesThatObject_ResetRestoresIt()
+        {
+            var target = new GameObject("Target").transform;
+            target.localPosition = new Vector3(1, 2, 3); target.localEulerAngles = new Vector3(0, 10, 0); target.localScale = Vector3.one * 3;
+            void Check(DisplayBase d, Action<string> setName, Action show, Func<Transform, Vector3> read)
+            {
+                Vector3 own = read(d.transform), ori = read(target);
+                setName("Target");
+                show();
+                Near(own, read(d.transform));
+                Assert.True((read(target) - ori).magnitude > 0.1f, d.GetType().Name);
+                d.Reset();
+                Near(ori, read(target));
+            }
+            const string json = "{\"x\":4,\"y\":45,\"z\":6}";
+
+            var fp = Make<DispFloatToLocalPosition>("FP", x => x.targetAxis = Axis.X);
+            Check(fp, n => fp.TargetTransformName = n, () => fp.Show(5), t => t.localPosition);
+            var fr = Make<DispFloatToLocalEulerAngles>("FR", x => x.targetAxis = Axis.Y);
+            Check(fr, n => fr.TargetTransformName = n, () => fr.Show(45), t => t.localEulerAngles);
+            var fs = Make<DispFloatToLocalScale>("FS", x => x.targetAxis = Axis.All);
+            Check(fs, n => fs.TargetTransformName = n, () => fs.Show(2), t => t.localScale);
+            var j2 = Make<DispJsonVec2ToLocalPos>("J2");
+            Check(j2, n => j2.TargetTransformName = n, () => j2.Show(json), t => t.localPosition);
+            var jp = Make<DispJsonVec3ToLocalPos>("JP");
+            Check(jp, n => jp.TargetTransformName = n, () => jp.Show(json), t => t.localPosition);
+            var jr = Make<DispJsonVec3ToLocalEulerAngles>("JR");
+            Check(jr, n => jr.TargetTransformName = n, () => jr.Show(json), t => t.localEulerAngles);
+            var js = Make<DispJsonVec3ToScale3>("JS");
+            Check(js, n => js.TargetTransformName = n, () => js.Show(json), t => t.localScale);
+        }
+
         Transform Row(string name, int count)
         {
             var parent = new GameObject(name).transform;

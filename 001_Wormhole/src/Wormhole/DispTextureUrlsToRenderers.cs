@@ -250,10 +250,32 @@ namespace Wormhole
             }
             finally
             {
+                ReleaseUnusedTextures();
                 lockIn = false;
                 if (invokeEndEvent)
                 {
                     OnEndShow();
+                }
+            }
+        }
+
+        /// <summary>
+        /// 销毁已加载、但已被替换或移出、不再显示在任何 targetRenderers 上的贴图。
+        /// </summary>
+        private void ReleaseUnusedTextures()
+        {
+            for (int i = loadedTextures.Count - 1; i >= 0; i--)
+            {
+                bool inUse = false;
+                for (int j = 0; j < targetRenderers.Length && !inUse; j++)
+                {
+                    inUse = targetRenderers[j] != null && targetRenderers[j].material.mainTexture == loadedTextures[i];
+                }
+
+                if (!inUse)
+                {
+                    Destroy(loadedTextures[i]);
+                    loadedTextures.RemoveAt(i);
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace Wormhole
         public string TargetTransformName
         {
             get { return targetFollowedTransformName; }
-            set { targetFollowedTransformName = value; }
+            set { targetFollowedTransformName = value; targetFollowedTransform = null; }
         }
 
         bool following;

@@ -33,7 +33,15 @@ namespace Wormhole
         public string TargetTransformName
         {
             get { return targetTransformName; }
-            set { targetTransformName = value; }
+            set
+            {
+                if (targetTransformName != value)
+                {
+                    targetTransform = null;
+                    hasOriPose = false;
+                }
+                targetTransformName = value;
+            }
         }
 
         void Awake()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -37,7 +38,7 @@ namespace Wormhole
             for (int i = 0; i < resultFloatsCount; i++)
             {
                 value[i] = Random.Range(minValueInclusive, maxValueInclusive);
-                _result += value[i].ToString() + ",";
+                _result += value[i].ToString(CultureInfo.InvariantCulture) + ",";
             }
             if (_result.EndsWith(','))
                 _result = _result.TrimEnd(',');
@@ -61,7 +62,7 @@ namespace Wormhole
                     for (int i = 0; i < resultFloatsCount; i++)
                     {
                         value[i] = Random.Range(minValueInclusive, maxValueInclusive);
-                        result += value[i].ToString() + ",";
+                        result += value[i].ToString(CultureInfo.InvariantCulture) + ",";
                     }
                     if (result.EndsWith(','))
                         result = result.TrimEnd(',');
@@ -79,7 +80,7 @@ namespace Wormhole
                             for (int i = 0; i < resultFloatsCount; i++)
                             {
                                 value[i] = Random.Range(minValueInclusive, maxValueInclusive);
-                                result += value[i].ToString() + ",";
+                                result += value[i].ToString(CultureInfo.InvariantCulture) + ",";
                             }
                             if (result.EndsWith(','))
                                 result = result.TrimEnd(',');

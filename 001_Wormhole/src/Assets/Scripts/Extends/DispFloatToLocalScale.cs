@@ -19,7 +19,19 @@ namespace Wormhole
         private Vector3 oriValue;
         private bool hasOriValue;
 
-        public string TargetTransformName { get => targetTransformName; set => targetTransformName = value; }
+        public string TargetTransformName
+        {
+            get => targetTransformName;
+            set
+            {
+                if (targetTransformName != value)
+                {
+                    targetTransform = null;
+                    hasOriValue = false;
+                }
+                targetTransformName = value;
+            }
+        }
 
         private void Awake()
         {

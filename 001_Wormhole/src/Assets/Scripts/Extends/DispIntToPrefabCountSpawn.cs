@@ -96,7 +96,7 @@ namespace Wormhole
 
             if (targetPrefab == null) return false;
 
-            Renderer rd = targetPrefab.GetComponentInChildren<Renderer>();
+            Renderer rd = targetPrefab.GetComponentInChildren<Renderer>(true);
             if (rd == null)
             {
                 Debug.LogWarning($"{name} 的 targetPrefab 上找不到 Renderer，布局按单位尺寸估算", this);

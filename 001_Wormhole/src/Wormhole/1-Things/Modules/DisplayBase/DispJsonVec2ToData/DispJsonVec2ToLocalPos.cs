@@ -30,7 +30,15 @@ namespace Wormhole
         public string TargetTransformName
         {
             get => targetTransformName;
-            set => targetTransformName = value;
+            set
+            {
+                if (targetTransformName != value)
+                {
+                    targetTransform = null;
+                    hasOriValue = false;
+                }
+                targetTransformName = value;
+            }
         }
 
         private void Awake()
