@@ -115,12 +115,33 @@ namespace SpacePlayer.Tests
             Assert.NotNull(GameObject.Find("Beacon B"));
             Assert.True(Loaded("HotFixSampleB"));
             Assert.Same(second, SrcAssemblyManager.Instance.GetAssembly());
+            AppDomain again = null;
+            SrcAssemblyManager.Instance.LoadAssemblyAsyn(lamp, "Hot/HotFixSampleB.dll", d => again = d);
+            Assert.True(EngineLoop.RunUntil(() => again != null, 3));
+            Assert.Same(second, again);
             Assert.False(second.LoadedTypes.ContainsKey("HotFixSample.Lamp"));
             Assert.Empty(first.LoadedTypes);
             SrcAssemblyManager.Instance.UnloadAssembly();
             Assert.Null(SrcAssemblyManager.Instance.GetAssembly());
             for (int i = 0; i < 20 && Loaded("HotFixSampleB"); i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
             Assert.False(Loaded("HotFixSampleB"));
+        }
+
+        [Fact]
+        public void AssemblyLoaderKeepsNoFailedLoadAndAnswersALoadOfACachedDll()
+        {
+            var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "HotFixSampleB.dll.bytes"));
+            try
+            {
+                Assert.Null(AssemblyLoader.LoadAssembly(new byte[] { 1, 2, 3 }, "HotFixSampleB"));
+                AppDomain loaded = AssemblyLoader.LoadAssembly(bytes, "HotFixSampleB");
+                Assert.True(loaded.LoadedTypes.ContainsKey("HotFixSampleB.Beacon"));
+                AppDomain cached = null;
+                AssemblyLoader.LoadAssemblyAsyn(SrcAssemblyManager.Instance, "Hot/HotFixSampleB.dll", d => cached = d);
+                Assert.True(EngineLoop.RunUntil(() => cached != null, 3));
+                Assert.Same(loaded, cached);
+            }
+            finally { AssemblyLoader.UnloadAssembly("HotFixSampleB"); }
         }
 
         static bool Loaded(string name) => System.AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == name);

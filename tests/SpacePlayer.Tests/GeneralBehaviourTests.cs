@@ -325,9 +325,15 @@ namespace SpacePlayer.Tests
             Assert.All(seen, m => Assert.InRange(m, 1f, 5f));
             Assert.True(seen.Distinct().Count() > 3);
             highlighter.FlashOff();
-            float last = button.colors.colorMultiplier;
+            Assert.Equal(1f, button.colors.colorMultiplier);
             EngineLoop.Run(5);
-            Assert.Equal(last, button.colors.colorMultiplier);
+            Assert.Equal(1f, button.colors.colorMultiplier);
+
+            highlighter.FlashOn(0.2f);
+            sw.Restart();
+            Assert.True(EngineLoop.RunUntil(() => sw.Elapsed.TotalSeconds > 0.5 && button.colors.colorMultiplier <= 1f, 5));
+            EngineLoop.Run(5);
+            Assert.Equal(1f, button.colors.colorMultiplier);
         }
 
         [Fact]
@@ -358,12 +364,16 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
-        public void RepeatButtonClicksEveryFrameWhilePressed()
+        public void RepeatButtonClicksEveryFrameAfterAHalfSecondHold()
         {
             var button = UI("Repeat", canvas, 0, 0, typeof(Image), typeof(Button), typeof(RepeatButton));
             int clicks = 0;
             button.GetComponent<Button>().onClick.AddListener(() => clicks++);
+            var sw = Stopwatch.StartNew();
+            EngineLoop.Step();
             Press(button);
+            Assert.True(EngineLoop.RunUntil(() => clicks > 0, 3));
+            Assert.True(sw.Elapsed.TotalSeconds > 0.5);
             EngineLoop.Run(4);
             Assert.Equal(5, clicks);
             Release();

@@ -38,6 +38,8 @@ namespace DllUtility
             catch
             {
                 Debug.LogError("加载热更DLL失败，请确保Dll资源不为空");
+                myAssembly.Dispose();
+                return null;
             }
 
             myAssembly.UnityMainThreadID = Thread.CurrentThread.ManagedThreadId;
@@ -60,6 +62,7 @@ namespace DllUtility
             var dllName = Path.GetFileNameWithoutExtension(_urlInStreamingAssetsPath);
             if (dicAssemblyByName.ContainsKey(dllName))
             {
+                loadedAction?.Invoke(dicAssemblyByName[dllName]);
                 return;
             }
 
@@ -81,7 +84,7 @@ namespace DllUtility
                 byte[] dllBytes = www.downloadHandler.data;
                 var dllName = Path.GetFileNameWithoutExtension(url);
                 AppDomain myAssembly = LoadAssembly(dllBytes, dllName);
-                if (!dicAssemblyByName.ContainsKey(dllName))
+                if (myAssembly != null && !dicAssemblyByName.ContainsKey(dllName))
                 {
                     dicAssemblyByName.Add(dllName, myAssembly);
                 }

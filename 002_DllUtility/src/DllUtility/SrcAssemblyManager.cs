@@ -96,6 +96,7 @@ namespace DllUtility
         {
             if (Path.GetFileNameWithoutExtension(_urlInStreamingAssetsPath) == dllName && appDomain != null)
             {
+                loadedAction?.Invoke(appDomain);
                 return;
             }
 

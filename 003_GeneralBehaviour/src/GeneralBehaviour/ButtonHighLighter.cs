@@ -32,13 +32,17 @@ namespace GeneralBehaviour
                 myButton.colors = colorsBlock;
                 yield return 0;
             }
-            colorsBlock.colorMultiplier = 0;
+            colorsBlock.colorMultiplier = 1;
             myButton.colors = colorsBlock;
         }
 
         public void FlashOff()
         {
+            if (flashOnCoroutine == null) return;
             StopCoroutine(flashOnCoroutine);
+            ColorBlock colorsBlock = myButton.colors;
+            colorsBlock.colorMultiplier = 1;
+            myButton.colors = colorsBlock;
         }
 
     }

@@ -28,9 +28,7 @@ namespace GeneralBehaviour
                 }
                 else
                 {
-                    m_RepeatInterval = Time.deltaTime;
-                    m_Button.onClick.Invoke();
-                  
+                    m_RepeatInterval += Time.deltaTime;
                 }
             }
         }
