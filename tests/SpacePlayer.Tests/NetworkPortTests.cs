@@ -121,6 +121,30 @@ namespace SpacePlayer.Tests
             Assert.Equal("", port.GetLatestResponseText());
         }
 
+        [Fact]
+        public void HttpPortsByKeyStayOpenThroughOtherPortsDestroyAndReenable()
+        {
+            var texts = new List<string>();
+            Action<HTTPResponseResult> done = r => texts.Add(r.text);
+            var a = HTTPDataPort.GetHTTPDataPort(new GameObject("HttpA"), "net-a");
+            a.InitializePort(server.Http, null, 5);
+            var b = HTTPDataPort.GetHTTPDataPort(new GameObject("HttpB"), "net-b");
+            Run(a, a.SendGet("echo", null, null, done, texts.Add));
+            Assert.Equal("GET  auth= x= type= body=", texts.Single());
+
+            a.enabled = false;
+            a.enabled = true;
+            Run(a, a.SendGet("echo", null, null, done, texts.Add));
+            Assert.Equal(texts[0], texts[1]);
+
+            UnityEngine.Object.DestroyImmediate(a.gameObject);
+            var again = HTTPDataPort.GetHTTPDataPort(new GameObject("HttpA2"), "net-a");
+            Assert.True(again != null && again != b);
+            again.InitializePort(server.Http, null, 5);
+            Run(again, again.SendGet("echo", null, null, done, texts.Add));
+            Assert.Equal(texts[0], texts[2]);
+        }
+
         WebsocketDataPort OpenSocket()
         {
             var port = new GameObject("Ws").AddComponent<WebsocketDataPort>();
@@ -155,6 +179,38 @@ namespace SpacePlayer.Tests
             Assert.Equal(2, frames.Count);
             port.ClosePort();
             Assert.False(port.IsOpen);
+        }
+
+        [Fact]
+        public void WebsocketReceivesWholeTextAndLoopsEndWhenClearedOrReplaced()
+        {
+            var port = OpenSocket();
+            var texts = new List<string>();
+            string big = "a" + new string('中', 1000);
+            Run(port, port.SendText(big));
+            Run(port, port.ReceiveString(texts.Add, texts.Add, false));
+            Assert.Equal(new[] { $"echo:{big} token=t42" }, texts);
+
+            bool stringEnded = false;
+            port.StartCoroutine(Wrap(port.ReceiveString(texts.Add, texts.Add), () => stringEnded = true));
+            Run(port, port.SendText("ping"));
+            Assert.True(EngineLoop.RunUntil(() => texts.Count == 2, 5f));
+            port.ClearTask();
+            Assert.True(EngineLoop.RunUntil(() => stringEnded, 5f));
+            Assert.Equal("echo:ping token=t42", Assert.Single(texts.Skip(1)));
+
+            port = OpenSocket();
+            var frames = new List<string>();
+            bool firstEnded = false;
+            port.StartCoroutine(Wrap(port.ReceiveBytes(f => frames.Add("A" + f.Length), frames.Add), () => firstEnded = true));
+            Run(port, port.SendBytes(new byte[] { 1 }));
+            Assert.True(EngineLoop.RunUntil(() => frames.Count == 1, 5f));
+            port.StartCoroutine(port.ReceiveBytes(f => frames.Add("B" + f.Length), frames.Add));
+            Assert.True(EngineLoop.RunUntil(() => firstEnded, 5f));
+            Run(port, port.SendBytes(new byte[] { 1, 2 }));
+            Assert.True(EngineLoop.RunUntil(() => frames.Count == 2, 5f));
+            Assert.Equal(new[] { "A1", "B2" }, frames);
+            port.ClosePort();
         }
 
         [Fact]

@@ -154,11 +154,11 @@ namespace Wormhole
                 yield break;
             }
             InterruptReceive();
-            receiveCts = new CancellationTokenSource();
+            CancellationTokenSource cts = receiveCts = new CancellationTokenSource();
             bool onceAtLeast = true;
             while (loop | onceAtLeast && webSocket.State == WebSocketState.Open)
             {
-                if (receiveCts == null)
+                if (receiveCts != cts)
                     break;
 
                 onceAtLeast = false;
@@ -232,16 +232,20 @@ namespace Wormhole
                 yield break;
             }
             InterruptReceive();
-            receiveCts = new CancellationTokenSource();
+            CancellationTokenSource cts = receiveCts = new CancellationTokenSource();
             bool onceAtLeast = true;
+            var received = new List<byte>();
             while (loop | onceAtLeast && webSocket.State == WebSocketState.Open)
             {
+                if (receiveCts != cts)
+                    break;
+
                 onceAtLeast = false;
                 // 创建一个缓冲区来接收数据
                 var buffer = new byte[chunkSize];
                 var bytes = new ArraySegment<byte>(buffer);
                 // 启动接收任务
-                var receiveTask = webSocket.ReceiveAsync(bytes, CancellationToken.None);
+                var receiveTask = webSocket.ReceiveAsync(bytes, receiveCts.Token);
 
                 // 等待接收任务完成
                 yield return new WaitUntil(() => receiveTask.IsCompleted);
@@ -257,12 +261,15 @@ namespace Wormhole
                     }
                     else
                     {
+                        received.AddRange(new ArraySegment<byte>(bytes.Array, bytes.Offset, result.Count));
+                        if (!result.EndOfMessage) { onceAtLeast = true; continue; }
                         // 解码接收到的字节数据为字符串
-                        var message = Encoding.UTF8.GetString(bytes.Array, bytes.Offset, result.Count);
+                        var message = Encoding.UTF8.GetString(received.ToArray());
+                        received.Clear();
                         doneAction?.Invoke(message);
                     }
                 }
-                else
+                else if (receiveTask.Status == TaskStatus.Faulted)
                 {
                     failedAction?.Invoke("接收消息出错: " + receiveTask.Exception.Message);
                 }

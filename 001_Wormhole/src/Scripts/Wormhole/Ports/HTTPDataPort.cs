@@ -45,7 +45,7 @@ namespace Wormhole
         {
             if (Instance != null)
             {
-                if (Instance.IsOpen) Instance.ClosePort();
+                if (Instance.IsOpen && !dicUrlToHTTPDataPorts.ContainsValue(Instance)) Instance.ClosePort();
                 Instance = null;
             }
             Instance = this;
@@ -197,6 +197,11 @@ namespace Wormhole
             Debug.Log("[HTTPDataPort] 数据站已关闭");
         }
 
+        protected virtual void OnEnable()
+        {
+            portEnable = true;
+        }
+
         protected virtual void OnDisable()
         {
             ClosePort();
@@ -206,6 +211,8 @@ namespace Wormhole
         {
             ClosePort();
             if (Instance == this) Instance = null;
+            foreach (var key in new List<string>(dicUrlToHTTPDataPorts.Keys))
+                if (dicUrlToHTTPDataPorts[key] == this) dicUrlToHTTPDataPorts.Remove(key);
         }
 
         private string ResolveUrl(string url)
