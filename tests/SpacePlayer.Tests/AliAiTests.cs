@@ -153,6 +153,52 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void StreamChatAndAgentTestModeEndsBeforeRealAnswers()
+        {
+            var (chat, chatProbe, chatSrc) = Scene<WmhQStringToAStringStreamByAli>();
+            var (agent, agentProbe, agentSrc) = Scene<WmhQStringToAStringStreamByAliAgent>();
+            chatProbe.Wire(chat.drivingEventAllways, chat.drivingEventAllwaysByStreamStringPart, chat.drivingEventByLastDatum, chat.endingEvent);
+            agentProbe.Wire(agent.drivingEventAllways, agent.drivingEventAllwaysByStreamStringPart, agent.drivingEventByLastDatum, agent.endingEvent);
+            chat.StartTransData("你好");   // no url, key or model yet: test mode
+            agent.StartTransData("你好");
+            Assert.True(EngineLoop.RunUntil(() => chatProbe.lasts.Count > 0 && agentProbe.lasts.Count > 0, 8));
+            chatSrc.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/compatible-mode/v1/chat/completions"));
+            agentSrc.SetWormholeAPIConfig(agent.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));
+            chat.StartTransData("天空为什么是蓝色的");
+            agent.StartTransData("我叫小明");
+            Assert.True(EngineLoop.RunUntil(() => chatProbe.endings > 0 && agentProbe.endings > 0, 8));
+            foreach (var (probe, answer) in new[] { (chatProbe, "你问的是「天空为什么是蓝色的」，共9个字。"), (agentProbe, "智能体app42收到第1个问题「我叫小明」，这是本次会话的第一个问题。") })
+            {
+                Assert.StartsWith("当前为测试模式", probe.lasts[0]);
+                Assert.Equal(answer, probe.lasts.Skip(1).Single());
+                Assert.Equal(answer, string.Concat(probe.parts));
+                Assert.Equal(answer, probe.texts.Last());
+            }
+        }
+
+        [Fact]
+        public void StreamChatAndAgentHttpErrorIsReportedNotAnswered()
+        {
+            var (chat, chatProbe, chatSrc) = Scene<WmhQStringToAStringStreamByAli>();
+            var (agent, agentProbe, agentSrc) = Scene<WmhQStringToAStringStreamByAliAgent>();
+            chatProbe.Wire(last: chat.drivingEventByLastDatum, ending: chat.endingEvent);
+            agentProbe.Wire(last: agent.drivingEventByLastDatum, ending: agent.endingEvent);
+            var failures = new List<string>();
+            agentSrc.onAIRequestFailedCallback = failures.Add;
+            chatSrc.SetWormholeAPIConfig(chat.GetAIWormholeType(), Cfg("/api/v1/apps/app42/completion"));     // each is given the other's endpoint: 400
+            agentSrc.SetWormholeAPIConfig(agent.GetAIWormholeType(), Cfg("/compatible-mode/v1/chat/completions"));
+            var errors = Errors(_ =>
+            {
+                chat.StartTransData("你好");
+                agent.StartTransData("你好");
+                Assert.True(EngineLoop.RunUntil(() => chatProbe.endings > 0 && agentProbe.endings > 0, 8));
+            });
+            Assert.Empty(chatProbe.lasts.Concat(agentProbe.lasts));
+            Assert.Equal(2, errors.Count(e => e.Contains("400")));
+            Assert.Contains("400", Assert.Single(failures));
+        }
+
+        [Fact]
         public void TextToSpeechPlaysSpokenPcmAndRecordsWav()
         {
             (int rate, int channels, int bits, float[] samples) wav = default;

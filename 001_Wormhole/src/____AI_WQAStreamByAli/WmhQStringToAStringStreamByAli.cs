@@ -180,6 +180,11 @@ namespace Wormhole
 
 					if (request.downloadHandler.isDone) //网络请求传输已完成
 					{
+						if (request.result != UnityWebRequest.Result.Success) //请求失败
+						{
+							Debug.LogError(request.error);
+							break;
+						}
 						Debug.Log("流数据传输完毕");
 						HandleStreamingResponse(response); //再处理返回结果
 						//收尾处理
@@ -312,8 +317,9 @@ namespace Wormhole
 			if (isTestMode)
 			{
 				var msgIn = "当前为测试模式，当你看到这个文本，说明你当前配置没问题，正确填入虫洞的URL、apiKey、Model便可正常输出，或者发布到SpacePlayer中进行运行";
-				resultPart += msgIn.Substring(0, Math.Min(Mathf.RoundToInt(Time.time - startTestTime) * 10, msgIn.Length));
-				result += msgIn.Substring(0, Math.Min(Mathf.RoundToInt(Time.time - startTestTime) * 10, msgIn.Length));
+				var shown = msgIn.Substring(0, Math.Min(Mathf.RoundToInt(Time.time - startTestTime) * 10, msgIn.Length));
+				resultPart += shown.Substring(Math.Min(result.Length, shown.Length));
+				result = shown;
 				//测试模式结束时
 				if (Time.time - startTestTime >= testTimeDuration)
 				{
@@ -322,6 +328,7 @@ namespace Wormhole
 					{
 						DriveEventWithString(drivingEventByLastDatum, "当前为测试模式，当你看到这个文本，说明你当前配置没问题，正确填入虫洞的URL、apiKey、Model便可正常输出，或者发布到SpacePlayer中进行运行", out drivenByLastDatum);
 					}
+					isTestMode = false;
 				}
 			}
 		}
