@@ -124,6 +124,7 @@ namespace SpacePlayer {
             effectCam.depth = -1f;
             yield return new WaitForEndOfFrame();
 
+            Destroy(effectTexture);
             effectTexture = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
             effectTexture.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
             effectTexture.Apply();
@@ -135,22 +136,26 @@ namespace SpacePlayer {
             yield return 0;
             yield return new WaitForEndOfFrame();
 
-            Texture2D texture = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
-            texture.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
-            texture.Apply();
+            if (save)
+            {
+                Texture2D texture = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+                texture.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+                texture.Apply();
 
-            // 编码为PNG
-            byte[] pngData = texture.EncodeToPNG();
+                // 编码为PNG
+                byte[] pngData = texture.EncodeToPNG();
+                Destroy(texture);
 
-            // 获取桌面路径
-            string desktopPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            string filePath = desktopPath + "/SpacePlayerScreenShot_" + System.DateTime.Now.ToString("yyMMddhhmmss")+".png";
+                // 获取桌面路径
+                string desktopPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
+                string filePath = desktopPath + "/SpacePlayerScreenShot_" + System.DateTime.Now.ToString("yyMMddhhmmss")+".png";
 
-            // 保存到本地
-            System.IO.File.WriteAllBytes(filePath, pngData);
+                // 保存到本地
+                System.IO.File.WriteAllBytes(filePath, pngData);
 
-            Debug.Log("Screenshot saved to: " + filePath);
-            Application.OpenURL(desktopPath);
+                Debug.Log("Screenshot saved to: " + filePath);
+                Application.OpenURL(desktopPath);
+            }
 
             yield return 0;
             doneAction?.Invoke();

@@ -312,6 +312,24 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void RotatableAlreadyTurnedYawsAboutItsOwnUpAndPitchesAboutTheViewersRight()
+        {
+            var knob = Attach<CommonRotatableTrigger>(Box("Knob", new Vector3(0, 0, 4), Vector3.one * 0.4f));
+            knob.transform.rotation = Quaternion.Euler(0, 0, 90);   // its up is the world's left, along the viewer's right axis
+            Aim(new Vector3(0, 0, 4)); EngineLoop.Run(2);
+            Button(true);
+            var pos = Input.mousePosition;
+            for (int i = 0; i < 20; i++) { pos.x += 5; Input.SetMousePosition(pos); EngineLoop.Step(); }
+            Near(-Vector3.right, knob.transform.up);
+            Assert.True(Mathf.Abs(knob.transform.forward.x) < 1e-3f && knob.transform.forward.z < 0.999f, knob.transform.forward.ToString());
+            var yawed = knob.transform.forward;
+            for (int i = 0; i < 20; i++) { pos.y += 5; Input.SetMousePosition(pos); EngineLoop.Step(); }
+            Button(false);
+            Near(-Vector3.right, knob.transform.up);
+            Assert.True(Vector3.Angle(yawed, knob.transform.forward) > 1f);
+        }
+
+        [Fact]
         public void HoldableForPositionDragsOnItsPlaneWithinLimitsAndSnaps()
         {
             var quad = new GameObject("WorkPlane").transform;
@@ -419,6 +437,10 @@ namespace SpacePlayer.Tests
             Assert.Equal("failed", probe.Text);
             Near(new Vector3(-0.6f, 0, 4), token.transform.position);
             Assert.Equal("该位置不是该物体的目标终点位置，物体回到原位了。", TipsWinManager.Instance.tipsText.text);
+
+            DragAlong(0.6f);   // a new drag over the end alone has not covered the path
+            Button(false);
+            Assert.Equal("failed failed", probe.Text);
         }
 
         [Fact]
@@ -432,6 +454,21 @@ namespace SpacePlayer.Tests
             EngineLoop.Run(5);
             Button(false);
             Assert.Equal("failed", probe.Text);
+        }
+
+        [Fact]
+        public void HeadsCursorRayGoesThroughTheScreenPointUnderTheMouse()
+        {
+            var viewer = (MultiSplitScreenViewer)manager.SpaceViewer;
+            var head = viewer.GetComponent<Head>();
+            head.rayType = RayType.CursorRay;
+            head.rayRootTran = viewer.transform;
+            var units = (SplitJointScreenUnit[])typeof(MultiSplitScreenViewer).GetField("splitJointScreenUnits", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(viewer);
+            foreach (var at in new[] { new Vector3(-0.5f, 0.3f, 4), new Vector3(0.7f, -0.2f, 4) })   // on the left part, then the right
+            {
+                Aim(at);
+                Near(at.normalized, head.ParseRay(units).direction);
+            }
         }
 
         [Fact]

@@ -451,6 +451,20 @@ namespace SpacePlayer.Tests
             Assert.False(rootPanel.Find("BG").gameObject.activeSelf);
             Assert.InRange(progress.Last(), 0.0001f, 0.05f); // over the 60 s a video is given until its length is known
 
+            // an MP4 whose movie header gives 90 s: its length is known once the player is prepared
+            var mp4 = new byte[116]; // a moov box holding a version-0 mvhd: timescale 1000, duration 90 000
+            System.Text.Encoding.ASCII.GetBytes("moov").CopyTo(mp4, 4);
+            System.Text.Encoding.ASCII.GetBytes("mvhd").CopyTo(mp4, 12);
+            (mp4[3], mp4[11]) = (116, 108);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mp4.AsSpan(28), 1000);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mp4.AsSpan(32), 90000);
+            File.WriteAllBytes(Path.Combine(tmp, "media", "long.mp4"), mp4);
+            var longClip = new SpaceSrc { name = "Long", url = Path.Combine(tmp, "media", "long.mp4"), progressAction = progress.Add };
+            bool shown = false;
+            manager.LoadSource(longClip, () => shown = true);
+            Assert.True(EngineLoop.RunUntil(() => shown, 5));
+            Assert.Equal(90, longClip.duration);
+
             bool done = false;
             var show = new SpaceSrc { name = "Show", url = "show.sps", localScale = Vector3.one };
             manager.LoadSource(show, () => done = true);
@@ -673,6 +687,17 @@ namespace SpacePlayer.Tests
             Assert.Equal(new[] { new Vector2(0, 1), new Vector2(0, 0), new Vector2(0.5f, 1), new Vector2(0.5f, 0),
                 new Vector2(0.5f, 1), new Vector2(0.5f, 0), new Vector2(1, 1), new Vector2(1, 0) }, mesh.uv); // each screen's camera rect
             Assert.Equal(new[] { 0, 2, 1, 1, 2, 3, 4, 6, 5, 5, 6, 7 }, mesh.triangles);
+
+            // a refresh without saving: the body's new image replaces (and frees) the old one; no PNG, no folder opened
+            File.Delete(Directory.GetFiles(Desktop)[0]);
+            var image = body.GetComponent<MeshRenderer>().material.GetTexture("_MainTex");
+            bool done = false;
+            Call(Get<VirtualScreenBody>(manager, "virtualScreenBody"), "UpdateLatestImage", false, (Action)(() => done = true));
+            Assert.True(EngineLoop.RunUntil(() => done, 2));
+            EngineLoop.Step();
+            Assert.True(image == null);
+            Assert.NotNull(body.GetComponent<MeshRenderer>().material.GetTexture("_MainTex"));
+            Assert.Empty(Directory.GetFiles(Desktop));
         }
 
         [Fact]

@@ -146,6 +146,7 @@ namespace SpacePlayer
                 }
                 string filePath = Path.Combine(desktopPath, "SpacePlayerScreenShot_" + DateTime.Now.ToString("yyMMddhhmmss") + ".png");
                 File.WriteAllBytes(filePath, texture.EncodeToPNG());
+                Destroy(texture);
                 Debug.Log("Screenshot saved to: " + filePath);
             }
 

@@ -112,11 +112,11 @@ namespace SpacePlayer
 
         internal IEnumerator GetVideoDuration(Action<float> action)
         {
-            while (videoPlayer.clip == null)
+            while (!videoPlayer.isPrepared)
             {
                 yield return 0;
             }
-            action((float)videoPlayer.clip.length);
+            action((float)videoPlayer.length);
         }
 
         internal void StopVideo()

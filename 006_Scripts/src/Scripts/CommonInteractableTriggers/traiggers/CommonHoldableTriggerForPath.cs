@@ -43,6 +43,7 @@ namespace SpacePlayer
         protected override void OnStartDraggingTrigger(Hand hand)
         {
             IgnoreCols();
+            overTargetColliders = new bool[pathColliders.Length];
             distanceWnFuncBtnDown = hand.myRayRootTran.InverseTransformPoint(this.transform.position).z;
             #region 路径拖尾特效的代码
             if (pathTrailMaterial != null)

@@ -37,7 +37,7 @@ namespace SpacePlayer
 
             if (isDragging)
             {
-                this.transform.Rotate(transform.up, -myHand.handDelta.x * rotationSpeed.x * Time.deltaTime, Space.Self);
+                this.transform.Rotate(transform.up, -myHand.handDelta.x * rotationSpeed.x * Time.deltaTime, Space.World);
                 float offsetAngle = myHand.handDelta.y * rotationSpeed.y * Time.deltaTime;
                 pitchAngle += offsetAngle;
 
@@ -47,7 +47,7 @@ namespace SpacePlayer
                     offsetAngle = Mathf.Max(offsetAngle, 0);
 
                 pitchAngle = Mathf.Clamp(pitchAngle, rotationLimit.x, rotationLimit.y);
-                this.transform.Rotate(myHand.head.transform.right, offsetAngle, Space.Self);
+                this.transform.Rotate(myHand.head.transform.right, offsetAngle, Space.World);
 
             }
         }

@@ -64,6 +64,7 @@ namespace SpacePlayer
                     if (_splitJointScreenUnits[i].screenCam.rect.Contains(_cursorPos))
                     {
                         Debug.LogFormat("鼠标当前处于第{0}个屏幕中。", (i + 1).ToString());
+                        _farPos = _splitJointScreenUnits[i].screenCam.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, _splitJointScreenUnits[i].screenCam.farClipPlane));
                     }
                 }
                 //射线本身的方法：以射线的起点为起点，方向为从射线起点终点指向的向量
