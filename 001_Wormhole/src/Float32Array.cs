@@ -123,7 +123,7 @@ namespace Wormhole
             AudioClip audioClip = AudioClip.Create("StreamedAudio", dataLength / channels / (bitsPerSample / 8), channels, sampleRate, false);
 
             // 将字节数组转换为浮点数数组，用于设置AudioClip的数据
-            float[] floatArray = new float[dataLength / (channels * (bitsPerSample / 8))];
+            float[] floatArray = new float[dataLength / (bitsPerSample / 8)];
             ByteArrayToFloatArray(audioData, floatArray, channels, bitsPerSample);
 
             // 设置AudioClip的数据
@@ -144,7 +144,7 @@ namespace Wormhole
             int samples = byteArray.Length / (channels * (bitsPerSample / 8));
             int byteIndex = 0;
 
-            for (int i = 0; i < samples; i++)
+            for (int i = 0; i < samples * channels; i++)
             {
                 if (bitsPerSample == 16)
                 {

@@ -58,6 +58,41 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void MicrophoneSavesWhatEachSessionRecorded()
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cam-" + Guid.NewGuid().ToString("N"));
+            var old = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+            try
+            {
+                var (mic, probe) = Microphone(m => m.voiceRecord = true);
+                foreach (var name in new[] { "Mic1", "Mic2" })
+                {
+                    mic.gameObject.name = name;
+                    int endings = probe.endings, texts = probe.texts.Count;
+                    float start = Time.time;
+                    mic.StartTransData();
+                    Assert.True(EngineLoop.RunUntil(() => probe.texts.Count >= texts + 10 && Time.time - start > 0.5f, 5));
+                    mic.InterruptTransData();
+                    Assert.True(EngineLoop.RunUntil(() => probe.endings > endings, 5));
+                    var recorded = new float[probe.clips.Last().samples];
+                    probe.clips.Last().GetData(recorded, 0);
+                    var file = Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(dir, "TFWmhMicrophoneToMulti"), name + "*.wav"));
+                    var saved = SoundUtility.ToAudioClip(System.IO.File.ReadAllBytes(file));
+                    var samples = new float[saved.samples];
+                    saved.GetData(samples, 0);
+                    Assert.InRange(saved.samples, recorded.Length - 1600, recorded.Length);   // whole 1600-sample chunks, read as they are recorded
+                    Assert.Equal(recorded.Take(samples.Length), samples, (a, b) => Math.Abs(a - b) < 1e-3f);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", old);
+                if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void PlayingClipGivesItsSpectrumEachFrame()
         {
             var wmh = new GameObject("Audio").AddComponent<WmhAudioToFloatsString>();
@@ -74,23 +109,25 @@ namespace SpacePlayer.Tests
             Assert.False(wmh.sourceAudioSource.isPlaying);
         }
 
-        [Fact]
-        public void ClipPlayingOnAwakeGivesItsSamplesFrameByFrame()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ClipPlayingOnAwakeGivesItsSamplesFrameByFrame(int channels)
         {
             var go = new GameObject("Audio");
             var source = go.AddComponent<AudioSource>();
-            source.clip = AudioClip.Create("tone", 4000, 1, 16000, false);
-            source.clip.SetData(Tone(300, 16000, 4000), 0);
+            source.clip = AudioClip.Create("tone", 4000, channels, 16000, false);
+            source.clip.SetData(Tone(300, 16000 * channels, 4000 * channels), 0);
             var wmh = go.AddComponent<WmhAudioToFloatsString>();
             wmh.sourceAudioSource = source;
             wmh.floatFromSpectrumData = false;
             var probe = new GameObject("Probe").AddComponent<AiProbe>();
             UnityEventTools.AddStringPersistentListener(wmh.drivingEventAllways, probe.Text, "");
-            Assert.True(EngineLoop.RunUntil(() => probe.texts.Sum(t => t.Length == 0 ? 0 : t.Split(',').Length) >= 4000, 3));
+            Assert.True(EngineLoop.RunUntil(() => probe.texts.Sum(t => t.Length == 0 ? 0 : t.Split(',').Length) >= 4000 * channels, 3));
             var all = probe.texts.Where(t => t.Length > 0).SelectMany(Floats).ToArray();
-            var expected = new float[4000];
+            var expected = new float[4000 * channels];
             source.clip.GetData(expected, 0);
-            Assert.Equal(expected, all.Take(4000), (a, b) => Math.Abs(a - b) < 1e-5f);
+            Assert.Equal(expected, all.Take(4000 * channels), (a, b) => Math.Abs(a - b) < 1e-5f);
         }
 
         [Fact]
@@ -106,6 +143,14 @@ namespace SpacePlayer.Tests
                 clip.GetData(back, 0);
                 Assert.Equal((22050, 1, 2205), (clip.frequency, clip.channels, clip.samples));
                 Assert.Equal(tone, back, (a, b) => Math.Abs(a - b) < 1e-4f);
+
+                var stereo = tone.SelectMany(v => new[] { v, -v }).ToArray();   // left and right interleaved
+                SoundUtility.SaveWav(path, SoundUtility.ConvertFloatArrayToByteArray(stereo, 16), 22050, 2, 16);
+                clip = SoundUtility.ToAudioClip(System.IO.File.ReadAllBytes(path));
+                back = new float[clip.samples * 2];
+                clip.GetData(back, 0);
+                Assert.Equal((22050, 2, 2205), (clip.frequency, clip.channels, clip.samples));
+                Assert.Equal(stereo, back, (a, b) => Math.Abs(a - b) < 1e-4f);
             }
             finally { System.IO.File.Delete(path); }
             var pcm = SoundUtility.ConvertFloatArrayToByteArray(tone, 16);

@@ -48,6 +48,9 @@ namespace SpacePlayer.Tests
             Assert.Equal(16, white);
         }
 
+        /// <summary>A port's internal property, read as the wormholes read it.</summary>
+        static object Internal(object port, string name) => port.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(port);
+
         (WmhCameraToTexture cam, RawImage image) CameraToImage()
         {
             var cam = new GameObject("Cam").AddComponent<WmhCameraToTexture>();
@@ -62,7 +65,10 @@ namespace SpacePlayer.Tests
         {
             var (cam, image) = CameraToImage();
             EngineLoop.Step();
+            var chosen = Internal(WebCameraDataPort.Instance, "webCamTexture");   // built by InitializePort for device 0
+            Assert.NotNull(chosen);
             cam.StartTransData();
+            Assert.Same(chosen, Internal(WebCameraDataPort.Instance, "webCamTexture"));
             Assert.True(EngineLoop.RunUntil(() => image.texture != null, 2f));
             AssertMirroredFrame((Texture2D)image.texture);
             EngineLoop.Run(2);
@@ -129,8 +135,11 @@ namespace SpacePlayer.Tests
             port.targetRenderer = renderer;
             port.InitializePort(0, true, false);
             Assert.Equal("StandIn Camera", port.DeviceName);
+            var chosen = Internal(port, "webCamTexture");
             // OpenPort is internal and nothing in the program calls it; the test calls it as the 001 wormholes call theirs.
-            typeof(CvCameraPort).GetMethod("OpenPort", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(port, new object[] { true });
+            Action open = () => typeof(CvCameraPort).GetMethod("OpenPort", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(port, new object[] { true });
+            open();
+            Assert.Same(chosen, Internal(port, "webCamTexture"));
             EngineLoop.Run(3);
             Assert.True(port.IsOpen);
             Assert.Same(port.resultTex2D, renderer.material.mainTexture);
@@ -140,6 +149,13 @@ namespace SpacePlayer.Tests
             port.ClosePort();
             Assert.False(port.IsOpen);
             Assert.Null(port.DeviceName);
+
+            // unmirrored: opened, closed and opened again
+            port.InitializePort(0, false, false);
+            open();
+            port.ClosePort();
+            open();
+            Assert.True(port.IsOpen);
         }
     }
 }

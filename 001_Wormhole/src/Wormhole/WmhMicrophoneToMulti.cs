@@ -95,6 +95,7 @@ namespace Wormhole
 
             samplesPerChunk = chunkSize / (bitsPerSample / 8); // 计算每批次数据包含的样本数
             microphoneDataChunk = new float[samplesPerChunk];
+            bytesList.Clear();
 
             microphoneName = Microphone.devices[0];
             microphoneClip = Microphone.Start(microphoneName, false, audioMaxLengthSec, sampleRate);
@@ -135,9 +136,9 @@ namespace Wormhole
             lastTimeWithSound = Time.time;
             while (transferring && Microphone.IsRecording(microphoneName))//检测是否仍在传输并且麦克风仍在录制
             {
-                microphoneClip.GetData(microphoneDataChunk, micPosition - samplesAvailable);
-                if (voiceRecord)
+                while (voiceRecord && Microphone.GetPosition(microphoneName) - (micPosition - samplesAvailable) >= samplesPerChunk)
                 {
+                    microphoneClip.GetData(microphoneDataChunk, micPosition - samplesAvailable);
                     // 将float[]转换为byte[]
                     byte[] bytesData = SoundUtility.ConvertFloatArrayToByteArray(microphoneDataChunk, bitsPerSample);
                     // 下一轮取数据样本数量偏移量更新

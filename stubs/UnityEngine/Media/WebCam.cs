@@ -7,7 +7,8 @@ namespace UnityEngine
         public bool isFrontFacing { get; internal set; }
     }
 
-    /// <summary>16x16 until played, then 640x480 frames: a colour gradient crossed by a white bar that moves 8 pixels each engine frame.</summary>
+    /// <summary>16x16 until its first frame arrives (the engine frame after the first Play), then 640x480 frames: a colour gradient
+    /// crossed by a white bar that moves 8 pixels each engine frame.</summary>
     public class WebCamTexture : Texture
     {
         const string StandIn = "StandIn Camera";
@@ -15,19 +16,22 @@ namespace UnityEngine
         bool playing;
         Color[] frame;
         int frameNumber = -1;
+        int firstFrame = int.MaxValue;
 
         /// <summary>Set by tests: false unplugs the camera, so devices is empty and Play finds nothing to start.</summary>
         public static bool plugged = true;
         public static WebCamDevice[] devices => plugged ? new[] { new WebCamDevice { name = StandIn } } : new WebCamDevice[0];
         public WebCamTexture() : this("") { }
-        public WebCamTexture(string deviceName) { device = deviceName ?? ""; width = height = 16; }
+        public WebCamTexture(string deviceName) { device = deviceName ?? ""; }
+        public override int width { get => Time.frameCount >= firstFrame ? 640 : 16; set { } }
+        public override int height { get => Time.frameCount >= firstFrame ? 480 : 16; set { } }
 
         public bool isPlaying => playing;
         public int videoRotationAngle => 0;
         public void Play()
         {
             if (!plugged || device != "" && device != StandIn) { Debug.LogError("Could not find a webcam device named '" + device + "'"); return; }
-            playing = true; width = 640; height = 480;
+            playing = true; firstFrame = System.Math.Min(firstFrame, Time.frameCount + 1);
         }
         public void Stop() => playing = false;
 

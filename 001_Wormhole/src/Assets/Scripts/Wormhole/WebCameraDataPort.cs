@@ -160,7 +160,8 @@ namespace Wormhole
         internal void OpenPort(bool _needTex2D = false)
         {
             Debug.Log("OpenPort1");
-            webCamTexture = new WebCamTexture();
+            if (null == webCamTexture)
+                webCamTexture = new WebCamTexture();
             Debug.Log("OpenPort3");
             webCamTexture.Play();
             Debug.Log("OpenPort4");
@@ -244,6 +245,11 @@ namespace Wormhole
                 return;
             }
 
+            if (oriTex2D.width != webCamTexture.width || oriTex2D.height != webCamTexture.height)
+            {
+                oriTex2D.Reinitialize(webCamTexture.width, webCamTexture.height);
+                resultTex2D.Reinitialize(webCamTexture.width, webCamTexture.height);
+            }
             oriTex2D.SetPixels(webCamTexture.GetPixels());
             oriTex2D.Apply();
             if (forceFrontalCamera)

@@ -69,11 +69,11 @@ namespace Wormhole
                 }
                 else
                 {
-                    int sampleCount = (int)((Time.time - preTime) * clip.channels * clip.frequency);
+                    int sampleCount = (int)((Time.time - preTime) * clip.frequency);
                     int remainSampleCount = clip.samples - sampleOffset;
-                    floats = new float[Mathf.Min(sampleCount, remainSampleCount)];
+                    floats = new float[Mathf.Min(sampleCount, remainSampleCount) * clip.channels];
                     clip.GetData(floats, sampleOffset);
-                    sampleOffset += floats.Length;
+                    sampleOffset += floats.Length / clip.channels;
                     preTime = Time.time;
                 }
                 var floatsString = "";

@@ -103,7 +103,7 @@ namespace Wormhole.CameraInter
         {
             //默认转化参数
             var parameters = new OpenCvSharp.Unity.TextureConversionParams();
-            parameters.FlipHorizontally = forceFrontalCamera || webCamDevice.Value.isFrontFacing;
+            parameters.FlipHorizontally = forceFrontalCamera || (webCamDevice.HasValue && webCamDevice.Value.isFrontFacing);
             if (webCamTexture.videoRotationAngle != 0)
                 parameters.RotationAngle = webCamTexture.videoRotationAngle;
 
@@ -168,7 +168,8 @@ namespace Wormhole.CameraInter
         internal void OpenPort(bool _needTex2D = false)
         {
             Debug.Log("OpenPort1");
-            webCamTexture = new WebCamTexture();
+            if (null == webCamTexture)
+                webCamTexture = new WebCamTexture();
             Debug.Log("OpenPort2");
             ReadTextureConversionParameters();
             Debug.Log("OpenPort3");
@@ -259,6 +260,11 @@ namespace Wormhole.CameraInter
             if (null == resultTex2D)
             {
                 return;
+            }
+            if (oriTex2D.width != webCamTexture.width || oriTex2D.height != webCamTexture.height)
+            {
+                oriTex2D.Reinitialize(webCamTexture.width, webCamTexture.height);
+                resultTex2D.Reinitialize(webCamTexture.width, webCamTexture.height);
             }
             //转化数据
             oriTex2D.SetPixels(webCamTexture.GetPixels());
