@@ -171,6 +171,35 @@ asyncio.run(main())
             Assert.InRange(sw.ElapsedMilliseconds, 250, 2000);
             Assert.Equal("5", port.Read(ModbusRegisterKind.HoldingRegisters, 0, 1).text);
             Assert.Equal("5", port.GetLatestString());                         // only successful reads are kept
+            slave.Do("set hr 0 6"); port.Read(ModbusRegisterKind.HoldingRegisters, 0, 1);
+            slave.Do("set hr 0 7"); port.Read(ModbusRegisterKind.HoldingRegisters, 0, 1);
+            Assert.Equal("7", port.GetLatestString());                         // the latest, not the oldest
+        }
+
+        [Fact]
+        public void WormholesOnTwoSlavesKeepTheirPortsAndARebuiltSceneFindsItsPortAgain()
+        {
+            using var slaveA = ModbusSlave.Tcp(out string addressA);
+            using var slaveB = ModbusSlave.Tcp(out string addressB);
+            slaveA.Do("set hr 0 1"); slaveB.Do("set hr 0 2");
+            DispStringIntFloatToTextComponent Start(string address, out WmhModbusToDataString wmh)
+            {
+                (wmh, var disp) = NewWormhole();
+                wmh.SetHostAddress(address);
+                wmh.StartTransData();
+                return disp;
+            }
+            var textA = Start(addressA, out var a);
+            Assert.True(EngineLoop.RunUntil(() => Text(textA) == "1", 3));
+            var textB = Start(addressB, out _);
+            Assert.True(EngineLoop.RunUntil(() => Text(textB) == "2", 3));
+            slaveA.Do("set hr 0 3");
+            Assert.True(EngineLoop.RunUntil(() => Text(textA) == "3", 5));      // the second port left the first one open
+
+            UnityEngine.Object.Destroy(a.gameObject);                            // its scene unloaded, then loaded again
+            EngineLoop.Step();
+            var textAgain = Start(addressA, out _);
+            Assert.True(EngineLoop.RunUntil(() => Text(textAgain) == "3", 3));
         }
 
         [Fact]

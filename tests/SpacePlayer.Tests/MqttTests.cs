@@ -117,6 +117,26 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void WormholesOnTwoBrokersStayConnectedSideBySide()
+        {
+            using var other = new MqttBroker();
+            var (a, labelA) = Subscriber("side/a");
+            EngineLoop.Step();
+            a.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("side/a"), 3f));
+            var (b, labelB) = Subscriber("side/b");
+            b.brokerAddress = other.Url;
+            EngineLoop.Step();
+            b.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => other.Subscribed.ContainsKey("side/b"), 3f));
+            using var pubA = broker.Client();
+            using var pubB = other.Client();
+            broker.Publish(pubA, "side/a", "A");
+            other.Publish(pubB, "side/b", "B");
+            Assert.True(EngineLoop.RunUntil(() => labelA.text == "A" && labelB.text == "B", 5f), labelA.text + "|" + labelB.text);
+        }
+
+        [Fact]
         public void BurstOfMessagesShowsTheLatestPromptly()
         {
             var (wmh, label) = Subscriber("burst");
@@ -234,6 +254,7 @@ namespace SpacePlayer.Tests
 
             mgr.Disconnect();
             Assert.True(EngineLoop.RunUntil(() => !mgr.IsConnected(), 2f));
+            Assert.False(EngineLoop.RunUntil(() => mgr.IsConnected(), 7f));     // a deliberate disconnect stays (the reconnect waits 5 s)
         }
 
         [Fact]
@@ -247,12 +268,15 @@ namespace SpacePlayer.Tests
             Assert.Contains("[MQTT] 连接失败: BadUserNameOrPassword", log);
             Assert.DoesNotContain(log, l => l.StartsWith("[MQTT] 成功连接到 Broker"));
             Assert.False(mgr.IsConnected());
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.StartsWith("[MQTT] 重新连接")), 10f));
+            Assert.Contains("[MQTT] 重新连接失败: BadUserNameOrPassword", log);     // and so is its retry
         }
 
         [Fact]
         public void PortReconnectsWhenTheBrokerComesBack()
         {
             var (wmh, label) = Subscriber("live");
+            wmh.username = wmh.password = "guest";
             EngineLoop.Step();
             wmh.StartTransData();
             Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("live"), 3f));
@@ -261,7 +285,11 @@ namespace SpacePlayer.Tests
             broker.Stop();
             Assert.True(EngineLoop.RunUntil(() => !port.IsOpen, 5f));
             broker.Subscribed.Clear();
+            broker.RequireAdmin = true;                 // back, but refusing the guest at first
             broker.Start();
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.StartsWith("[MQTTDataPort] 重新连接")), 10f));
+            Assert.DoesNotContain("[MQTTDataPort] 重新连接成功", log);
+            broker.RequireAdmin = false;
             Assert.True(EngineLoop.RunUntil(() => port.IsOpen && broker.Subscribed.ContainsKey("live"), 10f));
             using var pub = broker.Client();
             broker.Publish(pub, "live", "back");

@@ -232,5 +232,36 @@ namespace SpacePlayer.Tests
             wmh.EndTransData();
             Assert.False(port.IsOpen);
         }
+
+        [Fact]
+        public void BluetoothDevicesKeepTheirPortsAndARebuiltSceneFindsItsDeviceAgain()
+        {
+            using var lineA = new SerialLine();
+            using var lineB = new SerialLine();
+            DispStringIntFloatToTextComponent Start(SerialLine line, out WmhBluetoothSPPToDataString wmh)
+            {
+                wmh = new GameObject("Bluetooth").AddComponent<WmhBluetoothSPPToDataString>();
+                wmh.ignoreEmpty = true; wmh.deviceName = ""; wmh.bluetoothCOM = line.App;    // keyed by its port
+                var disp = NewText("Text");
+                UnityEventTools.AddStringPersistentListener(wmh.drivingEventByDataString, disp.ShowString, "");
+                EngineLoop.Step();
+                wmh.StartTransData();
+                return disp;
+            }
+            var textA = Start(lineA, out var a);
+            lineA.Send("\na#");
+            Assert.True(EngineLoop.RunUntil(() => Text(textA) == "a", 5));
+            var textB = Start(lineB, out _);
+            lineB.Send("\nb#");
+            Assert.True(EngineLoop.RunUntil(() => Text(textB) == "b", 5));
+            lineA.Send("\nc#");
+            Assert.True(EngineLoop.RunUntil(() => Text(textA) == "c", 5));      // the second device left the first one open
+
+            UnityEngine.Object.Destroy(a.gameObject);                            // its scene unloaded, then loaded again
+            EngineLoop.Step();
+            var textAgain = Start(lineA, out _);
+            lineA.Send("\nd#");
+            Assert.True(EngineLoop.RunUntil(() => Text(textAgain) == "d", 5));
+        }
     }
 }

@@ -34,6 +34,7 @@ public class MQTTManager : MonoBehaviour
     
     // 销毁与取消保护
     private bool isDestroyedOrCancelled = false;
+    private bool isManuallyDisconnected = false;
     
     /// <summary>
     /// 初始化 MQTT 客户端
@@ -239,6 +240,7 @@ public class MQTTManager : MonoBehaviour
     /// </summary>
     public async void Disconnect()
     {
+        isManuallyDisconnected = true;
         if (mqttClient != null && mqttClient.IsConnected)
         {
             await mqttClient.DisconnectAsync();
@@ -254,7 +256,7 @@ public class MQTTManager : MonoBehaviour
         // 等待 5 秒后重新连接
         await Task.Delay(5000);
         
-        if (isDestroyedOrCancelled)
+        if (isDestroyedOrCancelled || isManuallyDisconnected)
         {
             return;
         }
@@ -271,11 +273,17 @@ public class MQTTManager : MonoBehaviour
             {
                 return;
             }
-            await mqttClient.ConnectAsync(options, System.Threading.CancellationToken.None);
-            if (!isDestroyedOrCancelled)
+            var connectResult = await mqttClient.ConnectAsync(options, System.Threading.CancellationToken.None);
+            if (isDestroyedOrCancelled)
             {
-                Debug.Log("[MQTT] 重新连接成功");
+                return;
             }
+            if (connectResult.ResultCode != MqttClientConnectResultCode.Success)
+            {
+                Debug.LogError($"[MQTT] 重新连接失败: {connectResult.ResultCode}");
+                return;
+            }
+            Debug.Log("[MQTT] 重新连接成功");
         }
         catch (Exception ex)
         {

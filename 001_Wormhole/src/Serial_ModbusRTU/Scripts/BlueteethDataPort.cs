@@ -58,7 +58,7 @@ namespace Wormhole
                 deviceKey = "default";
             }
 
-            if (dicDeviceToBlueteethDataPorts.TryGetValue(deviceKey, out var existingPort))
+            if (dicDeviceToBlueteethDataPorts.TryGetValue(deviceKey, out var existingPort) && existingPort != null)
             {
                 return existingPort;
             }
@@ -69,7 +69,7 @@ namespace Wormhole
                 port = gameObject.AddComponent<BlueteethSPPDataPort>();
             }
 
-            dicDeviceToBlueteethDataPorts.Add(deviceKey, port);
+            dicDeviceToBlueteethDataPorts[deviceKey] = port;
 
             return port;
         }
@@ -78,7 +78,7 @@ namespace Wormhole
         {
             if (Instance != null)
             {
-                if (Instance.IsOpen)
+                if (Instance.IsOpen && !dicDeviceToBlueteethDataPorts.ContainsValue(Instance))
                 {
                     Instance.ClosePort();
                 }

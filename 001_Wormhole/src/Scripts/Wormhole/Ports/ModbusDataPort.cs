@@ -76,16 +76,16 @@ namespace Wormhole
         public static ModbusDataPort GetModbusDataPort(GameObject gameObject, string key)
         {
             if (string.IsNullOrEmpty(key)) key = "default";
-            if (dicKeyToModbusDataPorts.TryGetValue(key, out var mb)) return mb;
+            if (dicKeyToModbusDataPorts.TryGetValue(key, out var mb) && mb != null) return mb;
             var dp = gameObject.GetComponent<Wormhole.ModbusDataPort>();
             if (dp == null) dp = gameObject.AddComponent<Wormhole.ModbusDataPort>();
-            dicKeyToModbusDataPorts.Add(key, dp);
+            dicKeyToModbusDataPorts[key] = dp;
             return dp;
         }
 
         void Awake()
         {
-            if (Instance != null && Instance != this && Instance.IsOpen)
+            if (Instance != null && Instance != this && Instance.IsOpen && !dicKeyToModbusDataPorts.ContainsValue(Instance))
                 Instance.ClosePort();
             Instance = this;
         }
@@ -438,7 +438,10 @@ namespace Wormhole
         private void EnqueueResult(ModbusReadResult result)
         {
             lock (queueLock)
+            {
+                resultQueue.Clear();
                 resultQueue.Enqueue(result);
+            }
             OnDataReceived?.Invoke(result);
         }
 

@@ -77,7 +77,7 @@ namespace Wormhole
 
         void Awake() {
             if (Instance != null) {
-                if (Instance.IsOpen) {
+                if (Instance.IsOpen && !dicBrokerToMQTTDataPorts.ContainsValue(Instance)) {
                     Instance.ClosePort();
                 }
                 Instance = null;
@@ -370,7 +370,11 @@ namespace Wormhole
 
             Debug.Log("[MQTTDataPort] 正在尝试重新连接...");
             try {
-                await mqttClient.ConnectAsync(options);
+                var connectResult = await mqttClient.ConnectAsync(options);
+                if (connectResult.ResultCode != MqttClientConnectResultCode.Success) {
+                    Debug.LogError($"[MQTTDataPort] 重新连接失败: {connectResult.ResultCode}");
+                    return;
+                }
                 Debug.Log("[MQTTDataPort] 重新连接成功");
             } catch (Exception ex) {
                 Debug.LogError($"[MQTTDataPort] 重新连接失败: {ex.Message}");
