@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
@@ -39,10 +42,12 @@ namespace SpacePlayer.Tests
     {
         readonly WebApplication server;
         readonly string baseUrl;
+        Func<WebSocket, Task> script;   // what the DashScope socket at /api-ws/scripted says
 
         public AliAiTests()
         {
             server = Servers.SpacePlayerServers.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            server.Map("/api-ws/scripted", (RequestDelegate)(async c => { using var ws = await c.WebSockets.AcceptWebSocketAsync(); await script(ws); }));
             server.StartAsync().GetAwaiter().GetResult();
             baseUrl = server.Urls.First();
         }
@@ -102,6 +107,17 @@ namespace SpacePlayer.Tests
             var s = new float[(b.Length - 44) / 2];
             for (int i = 0; i < s.Length; i++) s[i] = BitConverter.ToInt16(b, 44 + 2 * i) / 32768f;
             return (BitConverter.ToInt32(b, 24), BitConverter.ToInt16(b, 22), BitConverter.ToInt16(b, 34), s);
+        }
+
+        /// <summary>For the scripted socket: Send a DashScope event (JSON text) or PCM audio (bytes), Receive the client's next frame, Drain until its close and answer it.</summary>
+        static Task Send(WebSocket ws, object frame) => frame is string s ? ws.SendAsync(System.Text.Encoding.UTF8.GetBytes(s), WebSocketMessageType.Text, true, default)
+            : ws.SendAsync((byte[])frame, WebSocketMessageType.Binary, true, default);
+        static string Event(string ev) => $"{{\"header\":{{\"task_id\":\"t1\",\"event\":\"{ev}\"}},\"payload\":{{}}}}";
+        static Task<WebSocketReceiveResult> Receive(WebSocket ws) => ws.ReceiveAsync(new byte[65536], default);
+        static async Task Drain(WebSocket ws)
+        {
+            while ((await Receive(ws)).MessageType != WebSocketMessageType.Close) { }
+            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
         }
 
         /// <summary>Sets a private inspector field, as the scene's serialized data does.</summary>
@@ -194,6 +210,33 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void TextToSpeechPlaysOnOverAPauseInTheAudio()
+        {
+            var pcm = Enumerable.Range(0, 13230).SelectMany(i => BitConverter.GetBytes((short)(8000 * Math.Sin(i / 4.0)))).ToArray();   // 0.6 s
+            script = async ws =>
+            {
+                await Receive(ws);   // run-task
+                await Send(ws, Event("task-started"));
+                await Send(ws, pcm[..13230]);
+                await Task.Delay(600);   // the network stalls
+                await Send(ws, pcm[13230..]);
+                await Send(ws, Event("task-finished"));
+                await Drain(ws);
+            };
+            int samples = 0;
+            WithDataPath(() =>
+            {
+                var (tts, probe, src) = Scene<WmhStringToSoundByAli>(t => t.voiceRecord = true);
+                UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+                src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/scripted", "cosyvoice-v1"));
+                tts.StartTransData("你好，世界");
+                Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+                samples = SavedWav("TFWormholeRealVoice").samples.Length;
+            });
+            Assert.Equal(13230, samples);   // the audio after the pause was received too
+        }
+
+        [Fact]
         public void TextToSpeechStreamSpeaksRunAndContinuedText()
         {
             float seconds = 0;
@@ -237,6 +280,20 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void TextToSpeechStreamPlaysSpeechShorterThanASecond()
+        {
+            var (tts, probe, src) = Scene<WmhStringToSoundStreamByAliCosy>();
+            UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, probe.First);
+            UnityEventTools.AddVoidPersistentListener(tts.endingEvent, probe.Ending);
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v2"));
+            tts.StartTransData("你");   // about 0.7 s of speech
+            var source = tts.GetComponent<AudioSource>();
+            Assert.True(EngineLoop.RunUntil(() => source.isPlaying, 20));   // once finish-task (no text for 6 s) is answered by task-finished
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+            Assert.Equal(1, probe.firsts);
+        }
+
+        [Fact]
         public void MicrophoneSpeechIsRecognisedUntilSilence()
         {
             var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; });  // the 0.3 tone counts as silence
@@ -251,6 +308,100 @@ namespace SpacePlayer.Tests
             Assert.Matches(@"^收到音频 1\.\d0 秒, 平均音量 0\.212$", probe.lasts.Single());
             Assert.Equal(asr.GetResult(), probe.lasts[0]);
             Assert.Contains(probe.texts, t => t.StartsWith("收到音频 0.50 秒"));   // running text while it listened
+        }
+
+        [Fact]
+        public void MicrophoneRecordingHoldsOnlyItsSession()
+        {
+            var seconds = new List<float>();
+            WithDataPath(() =>
+            {
+                var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; m.voiceRecord = true; });
+                probe.Wire(last: asr.drivingEventByLastDatum);
+                src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference"));
+                for (int i = 1; i <= 2; i++)
+                {
+                    asr.StartTransData();
+                    Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count == i, 8));
+                }
+                foreach (var f in System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "TFWormholeRealVoice")))
+                    seconds.Add((new System.IO.FileInfo(f).Length - 44) / 2 / 16000f);
+            });
+            Assert.Equal(2, seconds.Count);
+            Assert.All(seconds, s => Assert.InRange(s, 1f, 2f));   // each about as long as its session
+        }
+
+        [Fact]
+        public void MicrophoneEndsWhenTheTaskFailsOrTheConnectionDrops()
+        {
+            var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>();
+            probe.Wire(last: asr.drivingEventByLastDatum, ending: asr.endingEvent);
+            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/scripted"));
+            script = async ws => { await Receive(ws); await Send(ws, Event("task-failed")); await Drain(ws); };
+            asr.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => probe.endings == 1, 8));
+            script = async ws =>
+            {
+                await Receive(ws);
+                await Send(ws, Event("task-started"));
+                for (int i = 0; i < 3; i++) await Receive(ws);   // audio
+                ws.Abort();
+            };
+            asr.StartTransData();   // the entry is open again
+            Assert.True(EngineLoop.RunUntil(() => probe.endings == 2 && !Microphone.IsRecording(null), 8));
+            Assert.Empty(probe.lasts);
+        }
+
+        [Fact]
+        public void SpeechWormholesEndWhenTheSocketDoesNotOpenAndStartAgain()
+        {
+            var (tts, p1, s1) = Scene<WmhStringToSoundByAli>();
+            var (cosy, p2, s2) = Scene<WmhStringToSoundStreamByAliCosy>();
+            var (asr, p3, s3) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; });
+            UnityEventTools.AddVoidPersistentListener(tts.drivingEventByFirstDatum, p1.First);
+            UnityEventTools.AddVoidPersistentListener(cosy.drivingEventByFirstDatum, p2.First);
+            p1.Wire(ending: tts.endingEvent); p2.Wire(ending: cosy.endingEvent); p3.Wire(last: asr.drivingEventByLastDatum, ending: asr.endingEvent);
+            void Config(string path)
+            {
+                s1.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg(path, "cosyvoice-v1"));
+                s2.SetWormholeAPIConfig(cosy.GetAIWormholeType(), Cfg(path, "cosyvoice-v2"));
+                s3.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg(path));
+            }
+            void StartAll() { tts.StartTransData("你好"); cosy.StartTransData("你好"); asr.StartTransData(); }
+            Config("/api-ws/v1/none");   // no socket there
+            StartAll();
+            Assert.True(EngineLoop.RunUntil(() => p1.endings > 0 && p2.endings > 0 && p3.endings > 0, 20));   // each gave up after 10 s
+            Config("/api-ws/v1/inference");
+            StartAll();
+            Assert.True(EngineLoop.RunUntil(() => p1.firsts > 0 && p2.firsts > 0 && p3.lasts.Count > 0, 10));
+        }
+
+        [Fact]
+        public void SpeechWormholesLeaveTestModeAfterItsOutput()
+        {
+            Resources.Register("WmhTestModeTips", AudioClip.Create("Tips", 22050, 1, 22050, false));
+            try
+            {
+                var (tts, p1, _) = Scene<WmhStringToSoundByAli>();
+                var (cosy, p2, _) = Scene<WmhStringToSoundStreamByAliCosy>();
+                UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, p1.Clip, null);
+                UnityEventTools.AddObjectPersistentListener<AudioClip>(cosy.drivingEventAllways, p2.Clip, null);
+                tts.StartTransData("你好"); cosy.StartTransData("你好");   // no url or key: the tips are played
+                Assert.True(EngineLoop.RunUntil(() => p1.clips.Count > 0 && p2.clips.Count > 0, 8));
+                tts.Reset(); cosy.Reset();
+                EngineLoop.Run(5);
+                Assert.Single(p1.clips); Assert.Single(p2.clips);
+            }
+            finally { Resources.Register("WmhTestModeTips", null); }
+
+            var (asr, probe, src) = Scene<WmhMicrophoneToStringByAli>(m => { m.silenceThreshold = 0.5f; m.silenceDuration = 1; });
+            probe.Wire(last: asr.drivingEventByLastDatum);
+            asr.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count == 1, 8));   // the test mode's text
+            src.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/v1/inference"));
+            asr.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => probe.lasts.Count == 2, 8));
+            Assert.Matches(@"^收到音频 1\.\d0 秒", probe.lasts[1]);   // the final text, not the first running one
         }
 
         [Fact]

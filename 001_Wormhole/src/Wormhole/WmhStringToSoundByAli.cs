@@ -215,6 +215,7 @@ namespace Wormhole
                 if (Time.time - timeTemp > 10)
                 {
                     Debug.LogError("等待超时");
+                    EndTransData();
                     yield break;
                 }
             }
@@ -320,7 +321,7 @@ namespace Wormhole
                 }
                 else
                 {
-                    floatSampleListIsZero++;
+                    floatSampleListIsZero = Mathf.FloorToInt((Time.time - preTime) * updatingCountPerSecond);//没有数据的时长，以十分之一秒计
                 }
                 yield return new WaitForSeconds(0);
             }
@@ -348,6 +349,7 @@ namespace Wormhole
                 {
                     DriveEventWithAudioClip(drivingEventAllways, clip, out transferring);
                 }
+                isTestMode = false;
             }
         }
 

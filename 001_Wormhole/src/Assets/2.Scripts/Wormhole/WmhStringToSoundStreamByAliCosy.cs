@@ -281,6 +281,7 @@ namespace Wormhole
                 if (Time.time - timeTemp > 10)
                 {
                     Debug.LogError("等待超时");
+                    ResetEvent();
                     yield break;
                 }
             }
@@ -371,6 +372,12 @@ namespace Wormhole
                                             SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddhhmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
                                             bytesList.Clear();
                                         }
+                                    }
+                                    else if (playingAudioSource != null && playingAudioSource.clip == null && buffer.Count > 0)
+                                    {
+                                        // 音频总长不足一秒时HandleAudioData不会开始播放，任务完成后在这里开始播放
+                                        DriveEvent(drivingEventByFirstDatum, out drivenByFirstDatum);
+                                        audioCoroutine = StartCoroutine(ProcessAudioStream());
                                     }
                                     break;
                                 case "result-generated":
@@ -565,6 +572,7 @@ namespace Wormhole
                 {
                     DriveEventWithAudioClip(drivingEventAllways, playingAudioSource.clip, out transferring);
                 }
+                isTestMode = false;
             }
         }
 

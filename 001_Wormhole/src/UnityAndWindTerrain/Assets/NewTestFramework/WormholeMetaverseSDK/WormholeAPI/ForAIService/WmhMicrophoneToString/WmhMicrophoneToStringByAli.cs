@@ -184,6 +184,7 @@ namespace Wormhole
                 headerValueDic["Authorization"] = "bearer " + apiKey;
                 dataPort.InitializePort(url, headerValueDic);//该通信版块在URL改变的情况下会自动close后打开，所以这行是没啥用的
             }
+            isTestMode = false;
             result = "";
             committedText = "";
             currentSentenceCommitted = false;
@@ -224,7 +225,8 @@ namespace Wormhole
                 if (Time.time- timeTemp3S>10)
                 {
                     Debug.LogError("webSocket连接等待超时，请检查网络.");
-                    yield break;//退出该协程就OK
+                    EndTransData();
+                    yield break;//重置后退出该协程
                 }
             }
 
@@ -253,6 +255,8 @@ namespace Wormhole
                 }
             }, (error) =>
             {
+                Debug.LogError("接收识别结果失败. " + error);
+                EndTransData();
             },true, 2048));//此处信息好多的话，设置的值稍微大一点
         }
 
@@ -289,6 +293,13 @@ namespace Wormhole
                                 Debug.Log("drivingEventByLastDatum Done");
                             }
                             Reset();
+                            break;
+                        }
+                    case "task-failed":
+                        {
+                            Debug.LogError("任务失败：" + message);
+                            dataPort.ClosePort();//任务已失败，先关闭连接，EndTransData便不再发送结束指令而直接重置
+                            EndTransData();
                             break;
                         }
                     default:
@@ -514,6 +525,7 @@ namespace Wormhole
             if (voiceRecord)
             {
                 SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, 1, bitsPerSample);
+                bytesList.Clear();
             }
         }
 
