@@ -279,7 +279,8 @@ namespace SpacePlayer.Tests
             wmh.username = wmh.password = "guest";
             EngineLoop.Step();
             wmh.StartTransData();
-            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("live"), 3f));
+            // the wormhole has seen the port open (its own connect wait is over) before the broker goes away
+            Assert.True(EngineLoop.RunUntil(() => Array.Exists(log.ToArray(), l => l.StartsWith("MQTT 已连接并订阅 Topic: live")), 3f));
             var port = wmh.GetComponent<MQTTDataPort>();
 
             broker.Stop();
