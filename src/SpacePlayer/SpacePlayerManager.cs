@@ -272,8 +272,7 @@ namespace SpacePlayer
             GameObject spacePivot = GameObject.Find("SpacePivotRoot");
             if (spacePivot == null)
             {
-                GameObject _spacePivot = new GameObject("SpacePivotRoot");
-                spacePivotTran = _spacePivot.transform;
+                spacePivotTran = new GameObject("SpacePivotRoot").transform;
             }
             else
             {
@@ -301,8 +300,7 @@ namespace SpacePlayer
         /// <param name="_space"></param>
         private void CreateViewer(BaseSpace _space)
         {
-            SPScreenType spscreenType = _space.screenType;
-            switch (spscreenType)
+            switch (_space.screenType)
             {
                 case SPScreenType.MultiSmoothScreen:
                     {
@@ -595,8 +593,7 @@ namespace SpacePlayer
             Debug.Log("totalUrl:" + totalUrl);
             if (File.Exists(totalUrl))
             {
-                string ext = Path.GetExtension(totalUrl);
-                switch (ext)
+                switch (Path.GetExtension(totalUrl))
                 {
                     case ".mp4":
                     case ".avi":
@@ -642,8 +639,7 @@ namespace SpacePlayer
                         {
                             if (SceneManager.sceneCount > 1)
                             {
-                                var asyncUnLoadScene = SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
-                                yield return asyncUnLoadScene;
+                                yield return SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
                             }
                         }
                         curSpaceSourceObj = null;
@@ -752,8 +748,7 @@ namespace SpacePlayer
                         {
                             if (SceneManager.sceneCount > 1)
                             {
-                                var asyncUnLoadScene = SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
-                                yield return asyncUnLoadScene;
+                                yield return SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
                             }
                         }
                         curSpaceSourceObj = null;
@@ -860,8 +855,7 @@ namespace SpacePlayer
                     {
                         if (SceneManager.sceneCount > 1)
                         {
-                            var asyncUnLoadScene = SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
-                            yield return asyncUnLoadScene;
+                            yield return SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
                         }
                     }
                     curSpaceSourceObj = null;
@@ -1063,8 +1057,7 @@ namespace SpacePlayer
 
         public void ImportSpaceObjToCustomList(string path)
         {
-            DateTime dateTime = DateTime.Now;
-            string tag = dateTime.ToString("yyMMddHHmmss");
+            string tag = DateTime.Now.ToString("yyMMddHHmmss");
             SpaceObj spaceObj = new SpaceObj
             {
                 ID = $"CSO{tag}",
