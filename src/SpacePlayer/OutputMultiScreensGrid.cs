@@ -39,7 +39,6 @@ namespace SpacePlayer
 
             for (int i = 1, j = edges.Length; i < j; i++)
             {
-                Vector3 dir = Vector3.Normalize(edges[i].point1 - edges[i - 1].point1);
                 int pointCount = Mathf.FloorToInt(Vector3.Distance(edges[i].point1, edges[i - 1].point1) / smoothSegWidth);
                 Vector3 tv3 = (edges[i].point1 - edges[i - 1].point1) / (pointCount + 1);
                 for (int k = 0; k < pointCount; k++)

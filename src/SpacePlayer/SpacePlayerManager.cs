@@ -1078,8 +1078,6 @@ namespace SpacePlayer
         /// <param name="path"></param>
         public void ImportSourceToCustomList(string path)
         {
-            DateTime dateTime = DateTime.Now;
-            string tag = dateTime.ToString("yyMMddHHmmss");
             SpaceSrc src = new SpaceSrc
             {
                 active = true,
