@@ -158,22 +158,22 @@ namespace SpacePlayer
                 PostProcessLayer ppl = refCamera.GetComponent<PostProcessLayer>();
                 if (ppl != null)
                 {
-                    PostProcessLayer this_ppl = subScreenUnits[i].subScreenCam.GetComponent<PostProcessLayer>();
-                    if (this_ppl == null)
+                    PostProcessLayer subPpl = subScreenUnits[i].subScreenCam.GetComponent<PostProcessLayer>();
+                    if (subPpl == null)
                     {
-                        this_ppl = subScreenUnits[i].subScreenCam.gameObject.AddComponent<PostProcessLayer>();
+                        subPpl = subScreenUnits[i].subScreenCam.gameObject.AddComponent<PostProcessLayer>();
                     }
-                    this_ppl.antialiasingMode = ppl.antialiasingMode;
-                    this_ppl.breakBeforeColorGrading = ppl.breakBeforeColorGrading;
-                    this_ppl.debugLayer = ppl.debugLayer;
-                    this_ppl.fastApproximateAntialiasing = ppl.fastApproximateAntialiasing;
-                    this_ppl.finalBlitToCameraTarget = ppl.finalBlitToCameraTarget;
-                    this_ppl.fog = ppl.fog;
-                    this_ppl.stopNaNPropagation = ppl.stopNaNPropagation;
-                    this_ppl.subpixelMorphologicalAntialiasing = ppl.subpixelMorphologicalAntialiasing;
-                    this_ppl.temporalAntialiasing = ppl.temporalAntialiasing;
-                    this_ppl.volumeLayer = ppl.volumeLayer;
-                    this_ppl.volumeTrigger = subScreenUnits[i].subScreenCam.transform;
+                    subPpl.antialiasingMode = ppl.antialiasingMode;
+                    subPpl.breakBeforeColorGrading = ppl.breakBeforeColorGrading;
+                    subPpl.debugLayer = ppl.debugLayer;
+                    subPpl.fastApproximateAntialiasing = ppl.fastApproximateAntialiasing;
+                    subPpl.finalBlitToCameraTarget = ppl.finalBlitToCameraTarget;
+                    subPpl.fog = ppl.fog;
+                    subPpl.stopNaNPropagation = ppl.stopNaNPropagation;
+                    subPpl.subpixelMorphologicalAntialiasing = ppl.subpixelMorphologicalAntialiasing;
+                    subPpl.temporalAntialiasing = ppl.temporalAntialiasing;
+                    subPpl.volumeLayer = ppl.volumeLayer;
+                    subPpl.volumeTrigger = subScreenUnits[i].subScreenCam.transform;
                 }
                 else
                 {

@@ -463,9 +463,9 @@ namespace SpacePlayer
 
                 GameObject obj = attachObjBundle.LoadAsset<GameObject>(attachObjBundle.GetAllAssetNames()[0]);
                 //重置SpaceMesh的位置，旋转，缩放到初始状态
-                GameObject detchObj = Instantiate(obj, spacePivotTran);
-                detchObj.transform.localPosition = Vector3.zero;
-                detchObj.transform.localEulerAngles = Vector3.zero;
+                GameObject attachObj = Instantiate(obj, spacePivotTran);
+                attachObj.transform.localPosition = Vector3.zero;
+                attachObj.transform.localEulerAngles = Vector3.zero;
 
                 doneAction?.Invoke();
             }

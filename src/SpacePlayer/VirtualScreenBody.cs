@@ -37,16 +37,16 @@ namespace SpacePlayer {
             meshFilter = gameObject.AddComponent<MeshFilter>();
             meshRenderer = gameObject.AddComponent<MeshRenderer>();
 
-            List<Vector3> _vector3 = new List<Vector3>();
+            List<Vector3> pointsCloud = new List<Vector3>();
 
             for (int i = 0; i < edgeVector3s.Length; i++)
             {
-                _vector3.Add(edgeVector3s[i].point1);
-                _vector3.Add(edgeVector3s[i].point2);
+                pointsCloud.Add(edgeVector3s[i].point1);
+                pointsCloud.Add(edgeVector3s[i].point2);
             }
 
-            Debug.Log(" _pointsCloud.Count ：" + _vector3.Count);
-            GenerateMesh(_vector3.ToArray(),camRects);
+            Debug.Log(" _pointsCloud.Count ：" + pointsCloud.Count);
+            GenerateMesh(pointsCloud.ToArray(),camRects);
             effectCam.gameObject.AddComponent<EPOOutline.Outliner>();
             gameObject.AddComponent<EPOOutline.Outlinable>().AddAllChildRenderersToRenderingList(EPOOutline.RenderersAddingMode.MeshRenderer);
         }
