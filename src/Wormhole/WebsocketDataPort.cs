@@ -117,8 +117,7 @@ namespace Wormhole
                 failedAction?.Invoke("WebSocket不存在或没有开启");
                 yield break;
             }
-            var messageBuffer = byteBuffer;
-            var sendBuffer = new ArraySegment<byte>(messageBuffer);
+            var sendBuffer = new ArraySegment<byte>(byteBuffer);
             Task sendTask = webSocket.SendAsync(sendBuffer, WebSocketMessageType.Binary, true, CancellationToken.None);
             // 等待发送任务完成
             yield return new WaitUntil(() => sendTask.IsCompleted);
