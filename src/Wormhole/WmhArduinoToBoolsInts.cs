@@ -52,7 +52,7 @@ namespace Wormhole
         {
             get
             {
-                return WormholeGlobalSetting.builtByIL2CPPInWindowsPlayer ? (SerialDataPortBase)nativeDataPort : dataPort;
+                return WormholeGlobalSetting.builtByIL2CPPInWindowsPlayer ? nativeDataPort : dataPort;
             }
         }
 
