@@ -109,8 +109,7 @@ namespace Wormhole
             // 从wav数据中获取采样率、声道数和位深度
             int sampleRate = BitConverter.ToInt32(wavFileData, 24);
             int channels = BitConverter.ToInt16(wavFileData, 22);
-            int position = 28;
-            int byteRate = BitConverter.ToInt32(wavFileData, position);
+            int byteRate = BitConverter.ToInt32(wavFileData, 28);
             int bitsPerSample = BitConverter.ToInt16(wavFileData, 34);
 
             // 去除头部44字节，获取纯净的音频数据
