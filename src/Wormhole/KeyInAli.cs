@@ -22,7 +22,7 @@ namespace Wormhole
 		{
 			model = _model;
 			messages = new Message[_contents.Length];
-			for (int i = 0, multi = _contents.Length; i < multi; i++)
+			for (int i = 0, max = _contents.Length; i < max; i++)
 			{
 				if (i >= _roles.Length)
 				{
