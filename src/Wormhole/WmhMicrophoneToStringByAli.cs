@@ -524,7 +524,7 @@ namespace Wormhole
 
             if (voiceRecord)
             {
-                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, 1, bitsPerSample);
+                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
                 bytesList.Clear();
             }
         }

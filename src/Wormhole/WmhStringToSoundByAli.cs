@@ -313,7 +313,7 @@ namespace Wormhole
                 if (floatSampleList.Count > 0)
                 {
                     clip.SetData(floatSampleList.GetRange(0, Mathf.Min(2205, floatSampleList.Count)).ToArray(), sampleOffset);
-                    currentSize = Mathf.RoundToInt((Time.time - preTime) * 22050);//看起来有一小段时间间隔上的误差，可能是休眠设置的原因
+                    currentSize = Mathf.RoundToInt((Time.time - preTime) * sampleRate);//看起来有一小段时间间隔上的误差，可能是休眠设置的原因
                     sampleOffset += currentSize;//每个clip开始位置向后挪，偏移不正确的话每段衔接位置有些许杂音
                     floatSampleList.RemoveRange(0, Mathf.Min(currentSize, floatSampleList.Count));
                     preTime = Time.time;
