@@ -217,12 +217,12 @@ namespace Wormhole
 
         IEnumerator SendRunTaskInstruction()
         {
-            float timeTemp3S = Time.time;
+            float timeTemp = Time.time;
             while (!dataPort.IsOpen)
             {
                 Debug.Log("等待WebSocket数据站打开");
                 yield return 0;
-                if (Time.time- timeTemp3S>10)
+                if (Time.time- timeTemp>10)
                 {
                     Debug.LogError("webSocket连接等待超时，请检查网络.");
                     EndTransData();
@@ -230,9 +230,9 @@ namespace Wormhole
                 }
             }
 
-            String testSendText = CreateRunTaskInstruction();
+            String runTaskInstruction = CreateRunTaskInstruction();
             
-            StartCoroutine(dataPort.SendText(testSendText, (str) =>
+            StartCoroutine(dataPort.SendText(runTaskInstruction, (str) =>
             {
                 Debug.Log("启动指令发送成功." + str);
                 ReceiveResult();
@@ -583,8 +583,8 @@ namespace Wormhole
             if (dataPort.IsOpen)
             {
                 //发送结束转换的那一行
-                String testSendText = CreateFinishTaskInstruction();
-                StartCoroutine(dataPort.SendText(testSendText, (str) =>
+                String finishTaskInstruction = CreateFinishTaskInstruction();
+                StartCoroutine(dataPort.SendText(finishTaskInstruction, (str) =>
                 {
                     Debug.Log("终止指令发送成功." + str);
                 }, (str) =>
