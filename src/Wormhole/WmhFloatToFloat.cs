@@ -41,35 +41,35 @@ namespace Wormhole
             switch (distributionType)
             {
                 case DistributionType.Exp10:
-                    a = Mathf.Log10((float)startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
-                    c = (float)startEndOfOutputArea.x / Mathf.Pow(10, Mathf.Log10((float)startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
+                    a = Mathf.Log10(startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
+                    c = startEndOfOutputArea.x / Mathf.Pow(10, Mathf.Log10(startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
                     break;
                 case DistributionType.Exp2:
-                    a = Mathf.Log((float)startEndOfOutputArea.y / startEndOfOutputArea.x, 2) / (startEndOfInputArea.y - startEndOfInputArea.x);
-                    c = (float)startEndOfOutputArea.x / Mathf.Pow(2, Mathf.Log((float)startEndOfOutputArea.y / startEndOfOutputArea.x, 2) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
+                    a = Mathf.Log(startEndOfOutputArea.y / startEndOfOutputArea.x, 2) / (startEndOfInputArea.y - startEndOfInputArea.x);
+                    c = startEndOfOutputArea.x / Mathf.Pow(2, Mathf.Log(startEndOfOutputArea.y / startEndOfOutputArea.x, 2) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
                     break;
                 case DistributionType.ExpE:
-                    a = Mathf.Log((float)startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
-                    c = (float)startEndOfOutputArea.x / Mathf.Exp(Mathf.Log((float)startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
+                    a = Mathf.Log(startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
+                    c = startEndOfOutputArea.x / Mathf.Exp(Mathf.Log(startEndOfOutputArea.y / startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x) * startEndOfInputArea.x);
                     break;
                 case DistributionType.Log10:
-                    a = Mathf.Pow(10, (float)((startEndOfOutputArea.x * Mathf.Log10(startEndOfInputArea.y) - startEndOfOutputArea.y * Mathf.Log10(startEndOfInputArea.x)) / (startEndOfOutputArea.y - startEndOfOutputArea.x)));
-                    c = (float)((startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log10(startEndOfInputArea.y) - Mathf.Log10(startEndOfInputArea.x)));
+                    a = Mathf.Pow(10, (startEndOfOutputArea.x * Mathf.Log10(startEndOfInputArea.y) - startEndOfOutputArea.y * Mathf.Log10(startEndOfInputArea.x)) / (startEndOfOutputArea.y - startEndOfOutputArea.x));
+                    c = (startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log10(startEndOfInputArea.y) - Mathf.Log10(startEndOfInputArea.x));
                     break;
                 case DistributionType.Log2:
-                    a = Mathf.Pow(2, (float)((startEndOfOutputArea.x * Mathf.Log(startEndOfInputArea.y, 2) - startEndOfOutputArea.y * Mathf.Log(startEndOfInputArea.x, 2)) / (startEndOfOutputArea.y - startEndOfOutputArea.x)));
-                    c = (float)((startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log(startEndOfInputArea.y, 2) - Mathf.Log(startEndOfInputArea.x, 2)));
+                    a = Mathf.Pow(2, (startEndOfOutputArea.x * Mathf.Log(startEndOfInputArea.y, 2) - startEndOfOutputArea.y * Mathf.Log(startEndOfInputArea.x, 2)) / (startEndOfOutputArea.y - startEndOfOutputArea.x));
+                    c = (startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log(startEndOfInputArea.y, 2) - Mathf.Log(startEndOfInputArea.x, 2));
                     break;
                 case DistributionType.Ln:
-                    a = Mathf.Exp((float)((startEndOfOutputArea.x * Mathf.Log(startEndOfInputArea.y) - startEndOfOutputArea.y * Mathf.Log(startEndOfInputArea.x)) / (startEndOfOutputArea.y - startEndOfOutputArea.x)));
-                    c = (float)((startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log(startEndOfInputArea.y) - Mathf.Log(startEndOfInputArea.x)));
+                    a = Mathf.Exp((startEndOfOutputArea.x * Mathf.Log(startEndOfInputArea.y) - startEndOfOutputArea.y * Mathf.Log(startEndOfInputArea.x)) / (startEndOfOutputArea.y - startEndOfOutputArea.x));
+                    c = (startEndOfOutputArea.y - startEndOfOutputArea.x) / (Mathf.Log(startEndOfInputArea.y) - Mathf.Log(startEndOfInputArea.x));
                     break;
                 case DistributionType.Power:
                     a = (float)(Math.Log((double)(startEndOfOutputArea.y / startEndOfOutputArea.x)) / Math.Log((double)(startEndOfInputArea.y / startEndOfInputArea.x)));
-                    c = (float)startEndOfOutputArea.x / Mathf.Pow(startEndOfInputArea.x, a);
+                    c = startEndOfOutputArea.x / Mathf.Pow(startEndOfInputArea.x, a);
                     break;
                 default:
-                    a = (float)(startEndOfOutputArea.y - startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
+                    a = (startEndOfOutputArea.y - startEndOfOutputArea.x) / (startEndOfInputArea.y - startEndOfInputArea.x);
                     c = startEndOfOutputArea.x;
                     break;
             }
