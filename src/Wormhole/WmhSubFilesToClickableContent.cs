@@ -263,7 +263,7 @@ namespace Wormhole
 
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.StreamingAssetsPath)
+            if (targetDirType == DirType.MainSourcePath)
             {
                 WormholeSrc rootMapper = GetComponentInParent<WormholeSrc>();
                 if (rootMapper != null)

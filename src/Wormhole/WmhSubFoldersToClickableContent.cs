@@ -226,7 +226,7 @@ namespace Wormhole
         /// <returns>文件真实路径</returns>
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.StreamingAssetsPath)
+            if (targetDirType == DirType.MainSourcePath)
             {
                 WormholeSrc rootMapper = GetComponentInParent<WormholeSrc>();
                 if (rootMapper != null)
