@@ -37,8 +37,7 @@ namespace SpacePlayer
                             Vector2 _vector2Pos = new Vector2(_mousePos.x / Display.displays[(int)_mousePos.z].systemWidth, _mousePos.y / Display.displays[(int)_mousePos.z].systemHeight);
                             if ((int)_mousePos.z == SpacePlayerManager.Instance.renderingDisplayLeft)
                             {
-                                Rect _somRect = _multiSplitScreenViewer.splitJointScreenUnits[i].screenCam.rect;
-                                if (_somRect.Contains(_vector2Pos))//判断鼠标的位置在哪个分屏的范围内
+                                if (_multiSplitScreenViewer.splitJointScreenUnits[i].screenCam.rect.Contains(_vector2Pos))//判断鼠标的位置在哪个分屏的范围内
                                 {
                                     return _multiSplitScreenViewer.splitJointScreenUnits[i].screenCam.ScreenPointToRay(new Vector3(_mousePos.x, _mousePos.y, 0));
                                 }
@@ -61,8 +60,7 @@ namespace SpacePlayer
                             Vector2 _vector2Pos = new Vector2(_mousePos.x / Display.displays[(int)_mousePos.z].systemWidth, _mousePos.y / Display.displays[(int)_mousePos.z].systemHeight);
                             if ((int)_mousePos.z == SpacePlayerManager.Instance.renderingDisplayLeft)
                             {
-                                Rect _somRect = _nonRectPartsInOneScreenViewer.subScreenUnits[i].subScreenCam.rect;
-                                if (_somRect.Contains(_vector2Pos))
+                                if (_nonRectPartsInOneScreenViewer.subScreenUnits[i].subScreenCam.rect.Contains(_vector2Pos))
                                 {
                                     return _nonRectPartsInOneScreenViewer.subScreenUnits[i].subScreenCam.ScreenPointToRay(new Vector3(_mousePos.x, _mousePos.y, 0));
                                 }
