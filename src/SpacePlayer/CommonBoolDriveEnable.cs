@@ -32,9 +32,9 @@ namespace SpacePlayer
                 _equalDriveEnableComponent.enabled=valueNode.AsBool;
             }
 
-            foreach (MonoBehaviour _notEqualDriveEnableGameObject in notEqualDriveEnableComponents)
+            foreach (MonoBehaviour _notEqualDriveEnableComponent in notEqualDriveEnableComponents)
             {
-                _notEqualDriveEnableGameObject.enabled = !valueNode.AsBool;
+                _notEqualDriveEnableComponent.enabled = !valueNode.AsBool;
             }
         }
     }
