@@ -25,7 +25,7 @@ namespace DllUtility
 
             Debug.Log("创建一个热更实例");
             instance = myAssembly.Instantiate<HotFixClassBase>(namespaceAndClassName);
-            c = instance;
+            classInstance = instance;
             IType ilType = myAssembly.LoadedTypes[namespaceAndClassName];
             myClass = ilType.ReflectionType;
 

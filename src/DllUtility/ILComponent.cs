@@ -16,7 +16,7 @@ namespace DllUtility
         //反射取到的类型
 
         protected System.Type myClass;
-        protected object c;
+        protected object classInstance;
         [Space(5)]
         public UnityEvent awakeEvent;
         [Space(5)]
@@ -28,7 +28,7 @@ namespace DllUtility
             myAssembly = SrcAssemblyManager.Instance.LoadAssembly(textAsset.bytes, textAsset.name);
             var ilType = myAssembly.LoadedTypes[this.namespaceAndClassName];
             myClass = ilType.ReflectionType;
-            c = myAssembly.Instantiate(this.namespaceAndClassName);
+            classInstance = myAssembly.Instantiate(this.namespaceAndClassName);
             awakeEvent?.Invoke();
         }
 
@@ -78,7 +78,7 @@ namespace DllUtility
             {
                 try
                 {
-                    myClass.GetMethod(methodName).Invoke(c, null);
+                    myClass.GetMethod(methodName).Invoke(classInstance, null);
                 }
                 catch (System.Exception e)
                 {
@@ -96,7 +96,7 @@ namespace DllUtility
                 }
                 try
                 {
-                    myClass.GetMethod(methodName).Invoke(c, new object[] { /*参数*/ classCode });
+                    myClass.GetMethod(methodName).Invoke(classInstance, new object[] { /*参数*/ classCode });
                 }
                 catch (System.Exception e)
                 {
@@ -195,7 +195,7 @@ namespace DllUtility
                     value += arr[i];
                 }
 
-                fi.SetValue(c, System.Convert.ChangeType(value, fi.FieldType));
+                fi.SetValue(classInstance, System.Convert.ChangeType(value, fi.FieldType));
                 Debug.Log(fieldName + "值已经重新设置为：" + value);
                 return;
             }
@@ -217,7 +217,7 @@ namespace DllUtility
                 return null;
             }
 
-            return fi.GetValue(c);
+            return fi.GetValue(classInstance);
         }
 
         private bool JudgeBaseCondition(string code)
@@ -234,7 +234,7 @@ namespace DllUtility
                 return false;
             }
 
-            if (null == c)
+            if (null == classInstance)
             {
                 Debug.Log("instance为空");
                 return false;
