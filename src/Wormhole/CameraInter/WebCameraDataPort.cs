@@ -68,22 +68,22 @@ namespace Wormhole.CameraInter
                 }
                 Debug.Log("DeviceName Set 3");
                 Debug.Log("WebCamTexture.devices.Length:" + WebCamTexture.devices.Length);
-                int i = -1;
-                for (var n = 0; n < WebCamTexture.devices.Length && -1 == i; n++)
+                int lookingDeviceIdx = -1;
+                for (var n = 0; n < WebCamTexture.devices.Length && -1 == lookingDeviceIdx; n++)
                 {
                     //如果存在该设备名称
                     if (WebCamTexture.devices[n].name == value)
                     {
-                        i = n;
+                        lookingDeviceIdx = n;
                     }
                 }
                 Debug.Log("DeviceName Set 4");
                 //如果存在该名称
-                if (-1 != i)
+                if (-1 != lookingDeviceIdx)
                 {
                     Debug.Log("DeviceName Set 5");
                     //指定名称设备
-                    webCamDevice = WebCamTexture.devices[i];
+                    webCamDevice = WebCamTexture.devices[lookingDeviceIdx];
                     //设置数据备份站的设备为该设备
                     Debug.Log("DeviceName Set 6");
                     webCamTexture = new WebCamTexture(webCamDevice.Value.name);
