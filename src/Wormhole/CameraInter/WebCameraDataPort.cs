@@ -308,7 +308,7 @@ namespace Wormhole.CameraInter
 
                 Debug.Log("摄像头关闭.");
             }
-            if ((webCamDevice).HasValue)
+            if (webCamDevice.HasValue)
             {
                 webCamDevice = null;
             }
