@@ -189,54 +189,54 @@ namespace Wormhole
             float halfW = cellW * 0.5f;
             float halfH = cellH * 0.5f;
 
-            int col = index / maxCountInARow;
-            int row = index % maxCountInARow;
-            int columnCountTotal = (totalCount - 1) / maxCountInARow + 1;
-            int columnCountThisRow = col < columnCountTotal - 1 ? maxCountInARow : (totalCount - 1) % maxCountInARow + 1;
+            int row = index / maxCountInARow;
+            int col = index % maxCountInARow;
+            int totalRows = (totalCount - 1) / maxCountInARow + 1;
+            int countInThisRow = row < totalRows - 1 ? maxCountInARow : (totalCount - 1) % maxCountInARow + 1;
 
             float targetLocalX;
             float targetLocalY;
             switch (alignType)
             {
                 case AlignType.TopLeft:
-                    targetLocalX = LeftX(row, cellW, halfW);
-                    targetLocalY = TopY(col, cellH, halfH);
+                    targetLocalX = LeftX(col, cellW, halfW);
+                    targetLocalY = TopY(row, cellH, halfH);
                     break;
                 case AlignType.TopCenter:
-                    targetLocalX = CenterAxis(row, columnCountThisRow, cellW);
-                    targetLocalY = TopY(col, cellH, halfH);
+                    targetLocalX = CenterAxis(col, countInThisRow, cellW);
+                    targetLocalY = TopY(row, cellH, halfH);
                     break;
                 case AlignType.TopRight:
-                    targetLocalX = RightX(row, cellW, halfW);
-                    targetLocalY = TopY(col, cellH, halfH);
+                    targetLocalX = RightX(col, cellW, halfW);
+                    targetLocalY = TopY(row, cellH, halfH);
                     break;
                 case AlignType.MiddleLeft:
-                    targetLocalX = LeftX(row, cellW, halfW);
-                    targetLocalY = -CenterAxis(col, columnCountTotal, cellH);
+                    targetLocalX = LeftX(col, cellW, halfW);
+                    targetLocalY = -CenterAxis(row, totalRows, cellH);
                     break;
                 case AlignType.MiddleCenter:
-                    targetLocalX = CenterAxis(row, columnCountThisRow, cellW);
-                    targetLocalY = -CenterAxis(col, columnCountTotal, cellH);
+                    targetLocalX = CenterAxis(col, countInThisRow, cellW);
+                    targetLocalY = -CenterAxis(row, totalRows, cellH);
                     break;
                 case AlignType.MiddleRight:
-                    targetLocalX = RightX(row, cellW, halfW);
-                    targetLocalY = -CenterAxis(col, columnCountTotal, cellH);
+                    targetLocalX = RightX(col, cellW, halfW);
+                    targetLocalY = -CenterAxis(row, totalRows, cellH);
                     break;
                 case AlignType.BottomLeft:
-                    targetLocalX = LeftX(row, cellW, halfW);
-                    targetLocalY = BottomY(col, cellH, halfH);
+                    targetLocalX = LeftX(col, cellW, halfW);
+                    targetLocalY = BottomY(row, cellH, halfH);
                     break;
                 case AlignType.BottomCenter:
-                    targetLocalX = CenterAxis(row, columnCountThisRow, cellW);
-                    targetLocalY = BottomY(col, cellH, halfH);
+                    targetLocalX = CenterAxis(col, countInThisRow, cellW);
+                    targetLocalY = BottomY(row, cellH, halfH);
                     break;
                 case AlignType.BottomRight:
-                    targetLocalX = RightX(row, cellW, halfW);
-                    targetLocalY = BottomY(col, cellH, halfH);
+                    targetLocalX = RightX(col, cellW, halfW);
+                    targetLocalY = BottomY(row, cellH, halfH);
                     break;
                 default:
-                    targetLocalX = LeftX(row, cellW, halfW);
-                    targetLocalY = TopY(col, cellH, halfH);
+                    targetLocalX = LeftX(col, cellW, halfW);
+                    targetLocalY = TopY(row, cellH, halfH);
                     break;
             }
 
