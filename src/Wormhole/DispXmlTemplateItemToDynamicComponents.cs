@@ -103,11 +103,11 @@ namespace Wormhole
         {
             if (!xmlChanged)
             {
-                for (int owner = 0; owner < transformInstances.Count; owner++)
+                for (int i = 0; i < transformInstances.Count; i++)
                 {
-                    if (transformInstances[owner] != null)
+                    if (transformInstances[i] != null)
                     {
-                        transformInstances[owner].gameObject.SetActive(true);
+                        transformInstances[i].gameObject.SetActive(true);
                     }
                 }
                 return;
