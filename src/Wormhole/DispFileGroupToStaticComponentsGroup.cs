@@ -131,7 +131,7 @@ namespace Wormhole
 
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.Same)
+            if (targetDirType == DirType.MainSourcePath)
             {
                 WormholeSrc work = GetComponentInParent<WormholeSrc>();
                 if (work != null)

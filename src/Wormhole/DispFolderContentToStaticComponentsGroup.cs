@@ -120,7 +120,7 @@ namespace Wormhole
 
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.Resources_Of_Streaming)
+            if (targetDirType == DirType.MainSourcePath)
             {
                 WormholeSrc srv = GetComponentInParent<WormholeSrc>();
                 if (srv != null)

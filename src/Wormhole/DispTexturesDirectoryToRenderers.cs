@@ -75,7 +75,7 @@ namespace Wormhole
 
         private void ResolveDirectoryPath()
         {
-            if (outDirType == DirType.Inner)
+            if (outDirType == DirType.MainSourcePath)
             {
                 WormholeSrc src = GetComponentInParent<WormholeSrc>();
                 if (src != null)

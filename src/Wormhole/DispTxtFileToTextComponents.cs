@@ -59,7 +59,7 @@ namespace Wormhole
 
         void ResolveFilePath()
         {
-            if (dirType == DirType.WormholeOut)
+            if (dirType == DirType.MainSourcePath)
             {
                 WormholeSrc src = GetComponentInParent<WormholeSrc>();
                 if (src != null)

@@ -180,7 +180,7 @@ namespace Wormhole
 
         /// <summary>
         /// 文本类模式下 InnerText 须带 @ 前缀，去掉后再与根目录拼接：完整路径 = 根目录 + 节点内容(去@)；不带 @ 时返回空，直接显示节点文本。
-        /// MainDirPath 根：若本组件处于 WormholeSrc 之下，则优先使用其主路径，否则沿用 GeneralUtility.GetTargetFilePath。
+        /// MainSourcePath 根：若本组件处于 WormholeSrc 之下，则优先使用其主路径，否则沿用 GeneralUtility.GetTargetFilePath。
         /// </summary>
         private string ResolveSrcFullPath(XMLNodePrefab mapping, string innerText)
         {
@@ -203,7 +203,7 @@ namespace Wormhole
                 content = content.Substring(1);
             }
 
-            if (mapping.targetDirType == DirType.MainDirPath)
+            if (mapping.targetDirType == DirType.MainSourcePath)
             {
                 WormholeSrc wormholeSrc = GetComponentInParent<WormholeSrc>();
                 if (wormholeSrc != null)
