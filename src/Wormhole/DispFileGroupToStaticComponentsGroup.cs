@@ -133,10 +133,10 @@ namespace Wormhole
         {
             if (targetDirType == DirType.MainSourcePath)
             {
-                WormholeSrc work = GetComponentInParent<WormholeSrc>();
-                if (work != null)
+                WormholeSrc src = GetComponentInParent<WormholeSrc>();
+                if (src != null)
                 {
-                    string mainDirPath = work.GetMainDirPath();
+                    string mainDirPath = src.GetMainDirPath();
                     if (!string.IsNullOrEmpty(mainDirPath))
                         return Path.Combine(mainDirPath, filePath).Replace("\\", "/");
                 }

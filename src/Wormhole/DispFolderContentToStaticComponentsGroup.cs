@@ -122,10 +122,10 @@ namespace Wormhole
         {
             if (targetDirType == DirType.MainSourcePath)
             {
-                WormholeSrc srv = GetComponentInParent<WormholeSrc>();
-                if (srv != null)
+                WormholeSrc src = GetComponentInParent<WormholeSrc>();
+                if (src != null)
                 {
-                    string mainDir = srv.GetMainDirPath();
+                    string mainDir = src.GetMainDirPath();
                     if (!string.IsNullOrEmpty(mainDir))
                         return Path.Combine(mainDir, filePath).Replace("\\", "/");
                 }
