@@ -240,8 +240,7 @@ namespace Wormhole
                     break;
             }
 
-            Vector3 targetLocal = new Vector3(targetLocalX, targetLocalY, 0);
-            t.localPosition = targetLocal - centerOffset;
+            t.localPosition = new Vector3(targetLocalX, targetLocalY, 0) - centerOffset;
         }
 
         /// <summary>
