@@ -131,12 +131,12 @@ namespace Wormhole
 
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.Same)
+            if (targetDirType == DirType.MainSourcePath)
             {
-                WormholeSrc work = GetComponentInParent<WormholeSrc>();
-                if (work != null)
+                WormholeSrc src = GetComponentInParent<WormholeSrc>();
+                if (src != null)
                 {
-                    string mainDirPath = work.GetMainDirPath();
+                    string mainDirPath = src.GetMainDirPath();
                     if (!string.IsNullOrEmpty(mainDirPath))
                         return Path.Combine(mainDirPath, filePath).Replace("\\", "/");
                 }

@@ -120,12 +120,12 @@ namespace Wormhole
 
         private string GetSrcFullPath(string filePath)
         {
-            if (targetDirType == DirType.Resources_Of_Streaming)
+            if (targetDirType == DirType.MainSourcePath)
             {
-                WormholeSrc srv = GetComponentInParent<WormholeSrc>();
-                if (srv != null)
+                WormholeSrc src = GetComponentInParent<WormholeSrc>();
+                if (src != null)
                 {
-                    string mainDir = srv.GetMainDirPath();
+                    string mainDir = src.GetMainDirPath();
                     if (!string.IsNullOrEmpty(mainDir))
                         return Path.Combine(mainDir, filePath).Replace("\\", "/");
                 }
