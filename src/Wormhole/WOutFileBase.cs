@@ -46,7 +46,7 @@ namespace Wormhole
 			}
 
 			// 如果当前组件在WormholeSrc下，且outDirType是根路径，则使用WormholeSrc的主目录路径
-			if (outDirType == DirType.dataPath)
+			if (outDirType == DirType.MainSourcePath)
 			{
 				WormholeSrc wormholeSrc = GetComponentInParent<WormholeSrc>();
 				if (wormholeSrc != null)
