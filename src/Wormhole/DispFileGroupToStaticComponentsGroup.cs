@@ -26,6 +26,7 @@ namespace Wormhole
 
         private string mainFileFullPath;
         private Coroutine showCoroutine;
+        private Coroutine loadCoroutine;
 
         private void Start()
         {
@@ -64,6 +65,8 @@ namespace Wormhole
             Debug.Log("[DispFileGroupToStaticComponentsGroup] mainFileFullPath: " + mainFileFullPath);
             if (showCoroutine != null)
                 StopCoroutine(showCoroutine);
+            if (loadCoroutine != null)
+                StopCoroutine(loadCoroutine);
 
             OnStartShow();
             showCoroutine = StartCoroutine(ShowFiles());
@@ -107,7 +110,7 @@ namespace Wormhole
 
                 bool loadFinished = false;
                 targetGameObject.SetActive(true);
-                StartCoroutine(GeneralUtility.LoadExtendSrcs(
+                loadCoroutine = StartCoroutine(GeneralUtility.LoadExtendSrcs(
                     suffixFileFullPath,
                     targetGameObject,
                     () =>
@@ -154,6 +157,11 @@ namespace Wormhole
             {
                 StopCoroutine(showCoroutine);
                 showCoroutine = null;
+            }
+            if (loadCoroutine != null)
+            {
+                StopCoroutine(loadCoroutine);
+                loadCoroutine = null;
             }
 
             if (suffixToGameObjectPairs != null)

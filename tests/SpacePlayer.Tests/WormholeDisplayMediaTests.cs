@@ -547,6 +547,24 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void FileGroupToStaticComponents_ShowAgainWhileLoading_TheOldLoadLeavesTheTargetAlone()
+        {
+            Write("media/b.txt", "B text");
+            var intro = new GameObject("Intro").AddComponent<TextMesh>();
+            var d = Make<DispFileGroupToStaticComponentsGroup>("Group", x => x.suffixToGameObjectPairs = new[]
+            {
+                new SuffixToStaticGameObjectPair { suffixString = "", targetGameObject = intro.gameObject },
+            });
+            d.targetDirType = DirType.Absolute;
+
+            d.ShowByPath(Path.Combine(dir, "media/a.txt"));            // missing: its load fails and would hide the target
+            d.ShowByPath(Path.Combine(dir, "media/b.txt"));
+            Assert.True(EngineLoop.RunUntil(() => intro.text == "B text", 3f));
+            EngineLoop.RunUntil(() => !intro.gameObject.activeSelf, 0.5f);
+            Assert.True(intro.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void FolderContentToStaticComponents_LoadsNamedFilesOfTheFolder_MissingFolderShowsNothing()
         {
             Write("gallery/intro.txt", "Welcome");
