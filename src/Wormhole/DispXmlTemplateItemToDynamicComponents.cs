@@ -23,7 +23,9 @@ namespace Wormhole
         public XMLNodePrefab[] xmlNodePrefabList;
 
         private bool xmlChanged = true;
+        private string shownXmlContent;
         private readonly List<Transform> transformInstances = new List<Transform>();
+        private readonly List<UnityEngine.Object> loadedImages = new List<UnityEngine.Object>();
 
         public string XmlContent
         {
@@ -101,7 +103,7 @@ namespace Wormhole
 
         private void ShowContentToContainer(XmlNode rootNode)
         {
-            if (!xmlChanged)
+            if (!xmlChanged && xmlContent == shownXmlContent)
             {
                 for (int i = 0; i < transformInstances.Count; i++)
                 {
@@ -149,6 +151,7 @@ namespace Wormhole
             }
 
             xmlChanged = false;
+            shownXmlContent = xmlContent;
         }
 
         private XMLNodePrefab FindMapping(string nodeName)
@@ -233,6 +236,7 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
+                        loadedImages.Add(t2D);
                         if (comp != null)
                         {
                             comp.material.mainTexture = t2D;
@@ -250,12 +254,14 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
+                        loadedImages.Add(t2D);
                         if (comp == null || t2D == null)
                         {
                             return;
                         }
                         Rect rect = new Rect(0, 0, t2D.width, t2D.height);
                         comp.sprite = Sprite.Create(t2D, rect, new Vector2(0.5f, 0.5f), 100);
+                        loadedImages.Add(comp.sprite);
                     }, err => LogLoadError(nodeIndex, err)));
                     break;
                 }
@@ -269,6 +275,7 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
+                        loadedImages.Add(t2D);
                         if (comp != null)
                         {
                             comp.texture = t2D;
@@ -466,6 +473,14 @@ namespace Wormhole
                 }
             }
             transformInstances.Clear();
+            for (int i = 0; i < loadedImages.Count; i++)
+            {
+                if (loadedImages[i] != null)
+                {
+                    Destroy(loadedImages[i]);
+                }
+            }
+            loadedImages.Clear();
         }
 
         public override void Reset()

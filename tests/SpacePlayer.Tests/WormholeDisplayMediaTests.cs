@@ -651,6 +651,11 @@ namespace SpacePlayer.Tests
             Assert.Equal(16000, Got<AudioSource>(7).clip.samples);
             Assert.True(Got<AudioSource>(7).isPlaying);
             Assert.Equal("model(Clone)", content.GetChild(8).GetChild(0).name);
+
+            var loaded = new UnityEngine.Object[] { Got<Renderer>(0).material.mainTexture, Got<Image>(1).sprite, Got<Image>(1).sprite.texture, Got<RawImage>(2).texture };
+            d.ShowContent("<page><title>Next</title></page>");     // the instances go, and the images loaded for them
+            EngineLoop.Step();
+            Assert.All(loaded, o => Assert.True(o == null));
         }
 
         [Fact]
@@ -696,6 +701,12 @@ namespace SpacePlayer.Tests
             Assert.Same(first, content.GetChild(0));
             Assert.True(first.gameObject.activeSelf);
             Assert.Equal("start=0 end=4 start=4 end=4", p.Text);
+
+            d.xmlContent = "<scene><order>7</order></scene>";     // new XML set in the inspector: shown anew
+            d.Show();
+            EngineLoop.Step();
+            Assert.Equal(1, content.childCount);
+            Assert.Equal("7", content.GetChild(0).GetComponent<OrderReceiver>().got);
 
             d.Reset();
             EngineLoop.Step();
