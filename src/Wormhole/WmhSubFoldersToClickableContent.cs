@@ -125,12 +125,12 @@ namespace Wormhole
             }
 
             ClearDynamicItems();
-            if (createItemsCoroutine != null) StopCoroutine(createItemsCoroutine);
             createItemsCoroutine = StartCoroutine(CreateDynamicItems(subFolderPaths));
         }
 
         private void ClearDynamicItems()
         {
+            if (createItemsCoroutine != null) StopCoroutine(createItemsCoroutine);
             if (dynamicItemContainer == null) return;
             for (int i = dynamicItemContainer.childCount - 1; i >= 0; i--)
             {

@@ -190,6 +190,22 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void SubFoldersRescanOfAFolderWithoutSubFoldersStopsTheItemsStillComing()
+        {
+            string dir = Path.Combine(tmp, "Persistent");
+            foreach (var name in new[] { "A", "B", "C" }) Directory.CreateDirectory(Path.Combine(dir, "full", name));
+            Directory.CreateDirectory(Path.Combine(dir, "empty"));
+            var wmh = New<WmhSubFoldersToClickableContent>("Folders");
+            var (container, template) = ItemTemplate(wmh, wmh.TransFolderPath);
+            wmh.targetDirType = DirType.AppPersistantPath; wmh.dynamicItemContainer = container; wmh.dynamicItemCloneSource = template;
+            EngineLoop.Step();
+            wmh.StartTransDataByParentFolderPath("full");           // one item a frame
+            wmh.StartTransDataByParentFolderPath("empty");
+            EngineLoop.Run(5);
+            Assert.Equal(new[] { template }, Enumerable.Range(0, container.childCount).Select(container.GetChild));
+        }
+
+        [Fact]
         public async Task ApiConfigReachesTheSourcesAIOfItsType()
         {
             int port;
