@@ -177,6 +177,10 @@ namespace Wormhole
             }
 
             string normalized = value.Replace("\r\n", "\n").Replace("\r", "\n");
+            if (normalized.EndsWith("\n"))
+            {
+                normalized = normalized.Substring(0, normalized.Length - 1);
+            }
             sourceStrings = normalized.Split('\n');
 
             FillTMP(targetTMPTexts, sourceStrings);

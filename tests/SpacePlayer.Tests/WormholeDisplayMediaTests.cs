@@ -189,6 +189,16 @@ namespace SpacePlayer.Tests
             Assert.Equal("start= end=one start=one end=two start=two end=two start=two end=b", p.Text);
         }
 
+        [Fact]
+        public void TxtFileToTextComponents_TailMappingSkipsTheFinalLineBreak()
+        {
+            var tmps = new TMP_Text[] { Make<TextMeshProUGUI>("T0"), Make<TextMeshProUGUI>("T1") };
+            var d = Make<DispTxtFileToTextComponents>("Lines", x => { x.txtAsset = new TextAsset("one\ntwo\n"); x.headIsPriority = false; x.targetTMPTexts = tmps; });
+            EngineLoop.Step();
+            d.Show();
+            Assert.Equal(new[] { "one", "two" }, tmps.Select(t => t.text));
+        }
+
         // ---- textures ----
 
         [Fact]
