@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 namespace Wormhole
 {
     /// <summary>
@@ -118,7 +119,7 @@ namespace Wormhole
 								{
 									float tempFloat = 0;
 
-									if (!float.TryParse(floatStrings[j].Trim(), out tempFloat))
+									if (!float.TryParse(floatStrings[j].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out tempFloat))
 									{
 										  Debug.Log("第" + i.ToString() + "个串口字符段的第" + j.ToString() + "个数据解析为小数失败");
 									}

@@ -407,6 +407,21 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void DataStringFloatsReadTheDotOnACommaDecimalSystem()
+        {
+            var wmh = New<WmhDataStringToDataEvents>(); var pf = NewProbe();
+            wmh.drivingEventByFloats = new[] { new UnityEvent() };
+            UnityEventTools.AddFloatPersistentListener(wmh.drivingEventByFloats[0], pf.OnFloat, 0f);
+            EngineLoop.Step();
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ","; comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;                     // a system whose decimal separator is a comma
+            try { wmh.StartTransData("F:1.5,2"); } finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(1.5f, pf.got.First());
+        }
+
+        [Fact]
         public void JsonPathsPickValuesByKeyIndexAndMatch()
         {
             var wmh = New<WmhDataStringToJsonValueEvent>();
