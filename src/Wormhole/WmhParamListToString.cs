@@ -57,6 +57,8 @@ namespace Wormhole
                 Debug.LogWarning("[WmhParamListToString] paramItemList 为空");
                 return;
             }
+            curActiveParamItem = null;
+            curActiveParamItemID = null;
             if (activeNum < paramItemList.Count && activeNum >= 0)
             {
                 curActiveParamItem = paramItemList[activeNum];

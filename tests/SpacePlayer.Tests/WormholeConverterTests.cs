@@ -505,5 +505,20 @@ namespace SpacePlayer.Tests
             list.EndTransData();
             Assert.Equal(new object[] { "Tom is 7, Tom!", " is 2.5, !" }, last.got);
         }
+
+        [Fact]
+        public void ParamListIndexOutOfRangeLeavesNoItemActive()
+        {
+            var list = New<WmhParamListToString>();
+            list.outStringForm = "{{name}}/{{age}}";
+            list.paramItemList = new List<ParamItem> { new ParamItem { paramID = "name" }, new ParamItem { paramID = "age" } };
+            var any = NewProbe();
+            UnityEventTools.AddStringPersistentListener(list.drivingEventOnceByAnyDatum, any.OnString, "");
+            EngineLoop.Step();
+            list.SetActiveParamItem(0); list.SetActiveParamItem(5);
+            list.StartTransStringData("Tom");
+            Assert.Empty(any.got);
+            Assert.Contains(errors, e => e.Contains("指定下标无效"));
+        }
     }
 }
