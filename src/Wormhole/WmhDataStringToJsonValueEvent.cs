@@ -170,7 +170,7 @@ namespace Wormhole
                             int indexInt;
                             if (int.TryParse(tempJsonPath.Substring(1, tempJsonPath.IndexOf("]") - 1), out indexInt))
                             {
-                                if (arrayNode[indexInt] is JSONObject)
+                                if (arrayNode[indexInt] is JSONObject || arrayNode[indexInt] is JSONArray)
                                 {
                                     WormHoleBase.DriveEventWithString(_targetEvent, arrayNode[indexInt].ToString(), out transferring);
                                 }

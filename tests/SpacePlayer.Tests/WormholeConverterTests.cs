@@ -448,6 +448,17 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void JsonPathIndexOfAnArrayInAnArrayGivesItsJsonText()
+        {
+            var wmh = New<WmhDataStringToJsonValueEvent>(); var probe = NewProbe();
+            wmh.jsonElementEvents = new[] { new JsonElementEvent { targetJsonPath = "grid/[1]", drivingEventByTargetJsonValue = new UnityEvent() } };
+            UnityEventTools.AddStringPersistentListener(wmh.jsonElementEvents[0].drivingEventByTargetJsonValue, probe.OnString, "");
+            EngineLoop.Step();
+            wmh.StartTransData("{\"grid\":[[1,2],[3,4]]}");
+            Assert.Equal("4", SimpleJSON.JSON.Parse((string)probe.Last)[1].Value);
+        }
+
+        [Fact]
         public void ParamDictionaryItemsReachEventsAndText()
         {
             var dic = New<ParamDictionary>();
