@@ -25,7 +25,7 @@ namespace Wormhole
         private bool xmlChanged = true;
         private string shownXmlContent;
         private readonly List<Transform> transformInstances = new List<Transform>();
-        private readonly List<UnityEngine.Object> loadedImages = new List<UnityEngine.Object>();
+        private readonly List<UnityEngine.Object> loadedAssets = new List<UnityEngine.Object>();
 
         public string XmlContent
         {
@@ -236,10 +236,11 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
-                        loadedImages.Add(t2D);
+                        loadedAssets.Add(t2D);
                         if (comp != null)
                         {
                             comp.material.mainTexture = t2D;
+                            loadedAssets.Add(comp.material);
                         }
                     }, err => LogLoadError(nodeIndex, err)));
                     break;
@@ -254,14 +255,14 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
-                        loadedImages.Add(t2D);
+                        loadedAssets.Add(t2D);
                         if (comp == null || t2D == null)
                         {
                             return;
                         }
                         Rect rect = new Rect(0, 0, t2D.width, t2D.height);
                         comp.sprite = Sprite.Create(t2D, rect, new Vector2(0.5f, 0.5f), 100);
-                        loadedImages.Add(comp.sprite);
+                        loadedAssets.Add(comp.sprite);
                     }, err => LogLoadError(nodeIndex, err)));
                     break;
                 }
@@ -275,7 +276,7 @@ namespace Wormhole
                     }
                     StartCoroutine(GeneralUtility.LoadImage(srcFullPath, t2D =>
                     {
-                        loadedImages.Add(t2D);
+                        loadedAssets.Add(t2D);
                         if (comp != null)
                         {
                             comp.texture = t2D;
@@ -473,14 +474,14 @@ namespace Wormhole
                 }
             }
             transformInstances.Clear();
-            for (int i = 0; i < loadedImages.Count; i++)
+            for (int i = 0; i < loadedAssets.Count; i++)
             {
-                if (loadedImages[i] != null)
+                if (loadedAssets[i] != null)
                 {
-                    Destroy(loadedImages[i]);
+                    Destroy(loadedAssets[i]);
                 }
             }
-            loadedImages.Clear();
+            loadedAssets.Clear();
         }
 
         public override void Reset()

@@ -662,8 +662,8 @@ namespace SpacePlayer.Tests
             Assert.True(Got<AudioSource>(7).isPlaying);
             Assert.Equal("model(Clone)", content.GetChild(8).GetChild(0).name);
 
-            var loaded = new UnityEngine.Object[] { Got<Renderer>(0).material.mainTexture, Got<Image>(1).sprite, Got<Image>(1).sprite.texture, Got<RawImage>(2).texture };
-            d.ShowContent("<page><title>Next</title></page>");     // the instances go, and the images loaded for them
+            var loaded = new UnityEngine.Object[] { Got<Renderer>(0).material, Got<Renderer>(0).material.mainTexture, Got<Image>(1).sprite, Got<Image>(1).sprite.texture, Got<RawImage>(2).texture };
+            d.ShowContent("<page><title>Next</title></page>");     // the instances go, and the images and materials made for them
             EngineLoop.Step();
             Assert.All(loaded, o => Assert.True(o == null));
         }
