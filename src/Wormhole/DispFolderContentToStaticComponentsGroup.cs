@@ -31,6 +31,7 @@ namespace Wormhole
 
         private string folderFullPath;
         private Coroutine showCoroutine;
+        private Coroutine loadCoroutine;
 
         private void Start()
         {
@@ -69,6 +70,8 @@ namespace Wormhole
 
             if (showCoroutine != null)
                 StopCoroutine(showCoroutine);
+            if (loadCoroutine != null)
+                StopCoroutine(loadCoroutine);
 
             OnStartShow();
             showCoroutine = StartCoroutine(ShowFiles());
@@ -99,7 +102,7 @@ namespace Wormhole
 
                 bool loadFinished = false;
                 targetGo.SetActive(true);
-                StartCoroutine(GeneralUtility.LoadExtendSrcs(
+                loadCoroutine = StartCoroutine(GeneralUtility.LoadExtendSrcs(
                     srcPath,
                     targetGo,
                     () => loadFinished = true,
@@ -139,6 +142,11 @@ namespace Wormhole
             {
                 StopCoroutine(showCoroutine);
                 showCoroutine = null;
+            }
+            if (loadCoroutine != null)
+            {
+                StopCoroutine(loadCoroutine);
+                loadCoroutine = null;
             }
 
             if (fileNameToGameObjectPairs != null)

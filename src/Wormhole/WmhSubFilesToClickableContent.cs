@@ -113,7 +113,6 @@ namespace Wormhole
             }
 
             ClearDynamicItems();
-            if (createItemsCoroutine != null) StopCoroutine(createItemsCoroutine);
             createItemsCoroutine = StartCoroutine(CreateDynamicItems(mainFiles));
         }
 
@@ -169,6 +168,7 @@ namespace Wormhole
 
         private void ClearDynamicItems()
         {
+            if (createItemsCoroutine != null) StopCoroutine(createItemsCoroutine);
             if (dynamicItemContainer == null) return;
             for (int i = dynamicItemContainer.childCount - 1; i >= 0; i--)
             {

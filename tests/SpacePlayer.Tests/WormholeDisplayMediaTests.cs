@@ -604,6 +604,25 @@ namespace SpacePlayer.Tests
             Assert.False(title.gameObject.activeSelf || cover.gameObject.activeSelf);
         }
 
+        [Fact]
+        public void FolderContentToStaticComponents_ShowAgainWhileLoading_TheOldLoadLeavesTheTargetAlone()
+        {
+            Write("b/intro.txt", "B text");
+            Directory.CreateDirectory(Path.Combine(dir, "a"));
+            var title = Make<TextMeshProUGUI>("Title");
+            var d = Make<DispFolderContentToStaticComponentsGroup>("Folder", x =>
+            {
+                x.targetDirType = DirType.Absolute;
+                x.fileNameToGameObjectPairs = new[] { new FileNameToGameObjectPair { fileName = "intro.txt", targetGameObject = title.gameObject } };
+            });
+
+            d.ShowByPath(Path.Combine(dir, "a"));                    // no intro.txt: its load fails and would hide the target
+            d.ShowByPath(Path.Combine(dir, "b"));
+            Assert.True(EngineLoop.RunUntil(() => title.text == "B text", 3f));
+            EngineLoop.RunUntil(() => !title.gameObject.activeSelf, 0.5f);
+            Assert.True(title.gameObject.activeSelf);
+        }
+
         // ---- XML template ----
 
         static T Template<T>(string name, Transform templates) where T : Component

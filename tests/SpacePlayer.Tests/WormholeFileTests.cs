@@ -154,6 +154,12 @@ namespace SpacePlayer.Tests
             wmh.StartTransDataByParentFolderPath("gallery");
             Assert.True(EngineLoop.RunUntil(() => Items().Length == 1 && Items()[0].Find("Intro").GetComponent<Text>().text != "", 3));
             Assert.Equal("Item2.png", Items()[0].name);
+            File.WriteAllBytes(Path.Combine(dir, "Item1.png"), Png(3, 2));
+            wmh.StartTransDataByParentFolderPath("gallery");         // items come one by one; a rescan that finds none stops them
+            wmh.targetFileNameFormat = "None*";
+            wmh.StartTransDataByParentFolderPath("gallery");
+            EngineLoop.Run(3);
+            Assert.Empty(Items());
         }
 
         [Fact]
