@@ -56,6 +56,7 @@ namespace DllUtility
             {
                 appDomain.Dispose();
                 appDomain = null;
+                dllName = "";
             }
 
             Debug.Log($"{_dllName}程序集即将加载");

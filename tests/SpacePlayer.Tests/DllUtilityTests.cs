@@ -172,6 +172,10 @@ namespace SpacePlayer.Tests
             var il = Add<ILComponent>("HotFixSample.Lamp");
             il.RunMethod("Tick");
             Assert.Equal(1, il.GetField("ticks"));
+            Assert.Null(SrcAssemblyManager.Instance.LoadAssembly(new byte[] { 1, 2, 3 }, "HotFixSampleB.dll"));
+            var again = Add<ILComponent>("HotFixSample.Lamp"); // the first DLL again, after another failed
+            again.RunMethod("Tick");
+            Assert.Equal(1, again.GetField("ticks"));
         }
     }
 }
