@@ -19,6 +19,10 @@ namespace DllUtility
         private void Awake()
         {
             myAssembly = SrcAssemblyManager.Instance.LoadAssembly(textAsset.bytes, textAsset.name);
+            if (null == myAssembly)
+            {
+                return;
+            }
             Debug.Log("注册适配器");
             myAssembly.RegisterCrossBindingAdaptor(new HotFixClassBaseAdapter());
 

@@ -26,6 +26,10 @@ namespace DllUtility
         private void Awake()
         {
             myAssembly = SrcAssemblyManager.Instance.LoadAssembly(textAsset.bytes, textAsset.name);
+            if (null == myAssembly)
+            {
+                return;
+            }
             var ilType = myAssembly.LoadedTypes[this.namespaceAndClassName];
             myClass = ilType.ReflectionType;
             classInstance = myAssembly.Instantiate(this.namespaceAndClassName);

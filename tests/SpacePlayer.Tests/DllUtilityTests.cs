@@ -153,6 +153,11 @@ namespace SpacePlayer.Tests
             Assert.Contains(log, l => l.Contains("KeyNotFoundException") && l.Contains("HotFixSample.NoSuchClass"));
             il.RunMethod("Tick");
             Assert.Contains("myClass为空", log);
+            var broken = new TextAsset(new byte[] { 1, 2, 3 }) { name = "Broken.dll" };
+            Add<ILComponent>("HotFixSample.Lamp", dll: broken).RunMethod("Tick");
+            Add<HotFixInheritComponent>("HotFixSample.Spinner", dll: broken);
+            Assert.Contains("myAssembly为空", log);
+            Assert.DoesNotContain(log, l => l.Contains("NullReferenceException"));
         }
 
         [Fact]
