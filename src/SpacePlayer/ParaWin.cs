@@ -190,21 +190,24 @@ namespace SpacePlayer
             InputField xIF = settingRT.Find("PosItem/Panel/InputFieldX").GetComponent<InputField>();
             xIF.text = src.localPosition.x.ToString();
             xIF.onEndEdit.AddListener((str) => {
-                src.localPosition.x = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { xIF.text = src.localPosition.x.ToString(); return; }
+                src.localPosition.x = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField yIF = settingRT.Find("PosItem/Panel/InputFieldY").GetComponent<InputField>();
             yIF.text = src.localPosition.y.ToString();
             yIF.onEndEdit.AddListener((str) => {
-                src.localPosition.y = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { yIF.text = src.localPosition.y.ToString(); return; }
+                src.localPosition.y = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField zIF = settingRT.Find("PosItem/Panel/InputFieldZ").GetComponent<InputField>();
             zIF.text = src.localPosition.z.ToString();
             zIF.onEndEdit.AddListener((str) => {
-                src.localPosition.z = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { zIF.text = src.localPosition.z.ToString(); return; }
+                src.localPosition.z = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
@@ -212,21 +215,24 @@ namespace SpacePlayer
             InputField xIF2 = settingRT.Find("RotationItem/Panel/InputFieldX").GetComponent<InputField>();
             xIF2.text = src.localEulerAngles.x.ToString();
             xIF2.onEndEdit.AddListener((str) => {
-                src.localEulerAngles.x = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { xIF2.text = src.localEulerAngles.x.ToString(); return; }
+                src.localEulerAngles.x = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField yIF2 = settingRT.Find("RotationItem/Panel/InputFieldY").GetComponent<InputField>();
             yIF2.text = src.localEulerAngles.y.ToString();
             yIF2.onEndEdit.AddListener((str) => {
-                src.localEulerAngles.y = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { yIF2.text = src.localEulerAngles.y.ToString(); return; }
+                src.localEulerAngles.y = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField zIF2 = settingRT.Find("RotationItem/Panel/InputFieldZ").GetComponent<InputField>();
             zIF2.text = src.localEulerAngles.z.ToString();
             zIF2.onEndEdit.AddListener((str) => {
-                src.localEulerAngles.z = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { zIF2.text = src.localEulerAngles.z.ToString(); return; }
+                src.localEulerAngles.z = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
@@ -234,21 +240,24 @@ namespace SpacePlayer
             InputField xIF3 = settingRT.Find("ScaleItem/Panel/InputFieldX").GetComponent<InputField>();
             xIF3.text = src.localScale.x.ToString();
             xIF3.onEndEdit.AddListener((str) => {
-                src.localScale.x = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { xIF3.text = src.localScale.x.ToString(); return; }
+                src.localScale.x = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField yIF3 = settingRT.Find("ScaleItem/Panel/InputFieldY").GetComponent<InputField>();
             yIF3.text = src.localScale.y.ToString();
             yIF3.onEndEdit.AddListener((str) => {
-                src.localScale.y = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { yIF3.text = src.localScale.y.ToString(); return; }
+                src.localScale.y = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });
             InputField zIF3 = settingRT.Find("ScaleItem/Panel/InputFieldZ").GetComponent<InputField>();
             zIF3.text = src.localScale.z.ToString();
             zIF3.onEndEdit.AddListener((str) => {
-                src.localScale.z = float.Parse(str);
+                if (!float.TryParse(str, out float value)) { zIF3.text = src.localScale.z.ToString(); return; }
+                src.localScale.z = value;
                 SpacePlayerManager.Instance.UpdateSpaceSrcTransform(src); // 实时刷新画面
                 srcParamChanged = true;
             });

@@ -754,6 +754,9 @@ namespace SpacePlayer.Tests
             Near(new Vector3(1.5f, 0, 0), tour.srcGO.transform.localPosition); // the source moves as it is edited
             Near(new Vector3(0, 90, 0), tour.srcGO.transform.localEulerAngles);
             Near(new Vector3(1, 1, 3), tour.srcGO.transform.localScale);
+            Type(F("PosItem/Panel/InputFieldX"), ""); // a cleared field keeps the value in force
+            Assert.Equal("1.5", F("PosItem/Panel/InputFieldX").text);
+            Near(new Vector3(1.5f, 0, 0), tour.localPosition);
             var spaces = panel.Find("SpaceObjItem/Panel/Dropdown").GetComponent<Dropdown>();
             Assert.Equal(new[] { "不指定", "Hall frame" }, spaces.options.Select(o => o.text));
             spaces.value = 1;
