@@ -334,6 +334,9 @@ namespace SpacePlayer
                 winRect.DOAnchorPos3DX(-2f, 0.3f);
                 myCanvasGroup.DOFade(1, 0.3f);
                 bgCanvasGroup.gameObject.SetActive(true);
+                bgCanvasGroup.DOFade(1, 0.3f);
+                bgCanvasGroup.interactable = true;
+                bgCanvasGroup.blocksRaycasts = true;
             }
         }
     }

@@ -153,5 +153,19 @@ namespace SpacePlayer.Tests
             Click(paraWin.updateBtn);
             Assert.Equal("http://127.0.0.1/update", Application.lastOpenedURL);
         }
+
+        [Fact]
+        public void SwitchVisibleHidesParaWinWithItsBackgroundAndShowsBothAgain()
+        {
+            BuildScene();
+            EngineLoop.Step();
+            var bg = paraWin.bgCanvasGroup;
+            paraWin.GetComponent<RectTransform>().anchoredPosition = new Vector2(-2, 0); // shown
+            Call(paraWin, "SwitchVisible");
+            Assert.True(EngineLoop.RunUntil(() => !bg.gameObject.activeSelf, 1));
+            Call(paraWin, "SwitchVisible");
+            Assert.True(EngineLoop.RunUntil(() => bg.alpha == 1, 1));
+            Assert.True(bg.gameObject.activeSelf && bg.interactable && bg.blocksRaycasts);
+        }
     }
 }
