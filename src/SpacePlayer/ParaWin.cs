@@ -54,7 +54,7 @@ namespace SpacePlayer
             {
                 SpacePlayerManager.Instance.SwitchInteractiveCamera();
                 // 切换按钮的文字显示
-                switchInterCamBtn.GetComponentInChildren<Text>().text = SpacePlayerManager.Instance.InteractiveCam.enabled ? "点击切到交互画面" : "点击切到输出画面";
+                switchInterCamBtn.GetComponentInChildren<Text>().text = SpacePlayerManager.Instance.InteractiveCam.enabled ? "点击切到输出画面" : "点击切到交互画面";
             });
             switchInterCamBtn.interactable = true;
             

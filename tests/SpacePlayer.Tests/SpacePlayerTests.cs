@@ -627,7 +627,7 @@ namespace SpacePlayer.Tests
             Click(paraWin.switchInterCamBtn);
             Assert.True(cam.enabled);
             Assert.Equal("没有副屏，切换回输出屏幕模式", TipsWinManager.Instance.tipsText.text);
-            Assert.Equal("点击切到交互画面", paraWin.switchInterCamBtn.GetComponentInChildren<Text>().text);
+            Assert.Equal("点击切到输出画面", paraWin.switchInterCamBtn.GetComponentInChildren<Text>().text); // the eye camera shows now
             Press(KeyCode.F11);
             Assert.False(cam.enabled);
 
