@@ -92,7 +92,7 @@ public class MainScene
         paraWin.sourceSettingRTPrefab = srcSettingPrefab;
         paraWin.sourceSettingParent = UI(srcPanel, "Content");
         paraWin.bgCanvasGroup = UI(rootPanel, "ParaWinBG", typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-        paraWin.switchInterCamBtn = Btn(sysPanel, "SwitchInterCamBtn", "点击切到输出画面");
+        paraWin.switchInterCamBtn = Btn(sysPanel, "SwitchInterCamBtn", "点击切到交互画面");
         paraWin.saveEffectImgBtn = Btn(sysPanel, "SaveEffectImgBtn", "保存效果图");
         paraWin.orgNameIF = Field(sysPanel, "OrgNameIF");
         paraWin.playerNameIF = Field(sysPanel, "PlayerNameIF");
