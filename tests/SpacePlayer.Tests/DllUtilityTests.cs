@@ -153,6 +153,11 @@ namespace SpacePlayer.Tests
             Assert.Contains(log, l => l.Contains("KeyNotFoundException") && l.Contains("HotFixSample.NoSuchClass"));
             il.RunMethod("Tick");
             Assert.Contains("myClass为空", log);
+            var broken = new TextAsset(new byte[] { 1, 2, 3 }) { name = "Broken.dll" };
+            Add<ILComponent>("HotFixSample.Lamp", dll: broken).RunMethod("Tick");
+            Add<HotFixInheritComponent>("HotFixSample.Spinner", dll: broken);
+            Assert.Contains("myAssembly为空", log);
+            Assert.DoesNotContain(log, l => l.Contains("NullReferenceException"));
         }
 
         [Fact]
@@ -172,6 +177,10 @@ namespace SpacePlayer.Tests
             var il = Add<ILComponent>("HotFixSample.Lamp");
             il.RunMethod("Tick");
             Assert.Equal(1, il.GetField("ticks"));
+            Assert.Null(SrcAssemblyManager.Instance.LoadAssembly(new byte[] { 1, 2, 3 }, "HotFixSampleB.dll"));
+            var again = Add<ILComponent>("HotFixSample.Lamp"); // the first DLL again, after another failed
+            again.RunMethod("Tick");
+            Assert.Equal(1, again.GetField("ticks"));
         }
     }
 }

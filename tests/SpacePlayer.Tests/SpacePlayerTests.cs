@@ -627,7 +627,7 @@ namespace SpacePlayer.Tests
             Click(paraWin.switchInterCamBtn);
             Assert.True(cam.enabled);
             Assert.Equal("没有副屏，切换回输出屏幕模式", TipsWinManager.Instance.tipsText.text);
-            Assert.Equal("点击切到交互画面", paraWin.switchInterCamBtn.GetComponentInChildren<Text>().text);
+            Assert.Equal("点击切到输出画面", paraWin.switchInterCamBtn.GetComponentInChildren<Text>().text); // the eye camera shows now
             Press(KeyCode.F11);
             Assert.False(cam.enabled);
 
@@ -754,6 +754,9 @@ namespace SpacePlayer.Tests
             Near(new Vector3(1.5f, 0, 0), tour.srcGO.transform.localPosition); // the source moves as it is edited
             Near(new Vector3(0, 90, 0), tour.srcGO.transform.localEulerAngles);
             Near(new Vector3(1, 1, 3), tour.srcGO.transform.localScale);
+            Type(F("PosItem/Panel/InputFieldX"), ""); // a cleared field keeps the value in force
+            Assert.Equal("1.5", F("PosItem/Panel/InputFieldX").text);
+            Near(new Vector3(1.5f, 0, 0), tour.localPosition);
             var spaces = panel.Find("SpaceObjItem/Panel/Dropdown").GetComponent<Dropdown>();
             Assert.Equal(new[] { "不指定", "Hall frame" }, spaces.options.Select(o => o.text));
             spaces.value = 1;
