@@ -1,5 +1,6 @@
 using System.Collections;
 using System;
+using System.Globalization;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.Playables;
@@ -231,7 +232,7 @@ namespace SpacePlayer
         public string value = "";
         public float behaviourTime = 1f;
 
-        // 按 paraType 把 value 写入 Animator。
+        // 按 paraType 把 value 写入 Animator（Trigger 只触发，不读 value）。
         internal void Play()
         {
             if (animator != null)
@@ -245,7 +246,10 @@ namespace SpacePlayer
                         animator.SetInteger(paraName, Int32.Parse(value));
                         break;
                     case AnimatorControllerParameterType.Float:
-                        animator.SetFloat(paraName, float.Parse(value));
+                        animator.SetFloat(paraName, float.Parse(value, CultureInfo.InvariantCulture));
+                        break;
+                    case AnimatorControllerParameterType.Trigger:
+                        animator.SetTrigger(paraName);
                         break;
                 }
             }

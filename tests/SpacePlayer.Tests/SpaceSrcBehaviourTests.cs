@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
@@ -217,6 +219,20 @@ namespace SpacePlayer.Tests
             Assert.False(shown.gameObject.activeSelf);
             Assert.Equal(PlayState.Paused, director.state);
             Assert.InRange(director.time, 2.6, 2.9);
+        }
+
+        [Fact]
+        public void AnimatorUnitSetsATriggerAndADotDecimalFloatUnderACommaCulture()
+        {
+            var animator = new GameObject("Figure").AddComponent<Animator>();
+            void Play(AnimatorControllerParameterType type, string para, string value) => typeof(BehaviourAnimatorUnit).GetMethod("Play", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(new BehaviourAnimatorUnit { animator = animator, paraName = para, paraType = type, value = value }, null);
+            Play(AnimatorControllerParameterType.Trigger, "Jump", "");
+            Assert.True(animator.GetBool("Jump"));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a system whose decimal separator is a comma
+            try { Play(AnimatorControllerParameterType.Float, "Speed", "1.5"); } finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(1.5f, animator.GetFloat("Speed"));
         }
     }
 }
