@@ -44,8 +44,8 @@ namespace SpacePlayer
                 for (int k = 0; k < pointCount; k++)
                 {
                     subScreenEdgesList.Add(new EdgeVector3(){
-                        point1 = edges[i - 1].point1 + k * tv3,
-                        point2 = edges[i - 1].point2 + k * tv3,
+                        point1 = edges[i - 1].point1 + (k + 1) * tv3,
+                        point2 = edges[i - 1].point2 + (k + 1) * tv3,
                     });
                 }
                 subScreenEdgesList.Add(new EdgeVector3() { point1 = edges[i].point1, point2 = edges[i].point2 });

@@ -45,8 +45,8 @@ namespace SpacePlayer
                 {
                     smoothEdgesList.Add(new EdgeVector3()
                     {
-                        point1 = edges[i - 1].point1 + k * tv3,
-                        point2 = edges[i - 1].point2 + k * tv3,
+                        point1 = edges[i - 1].point1 + (k + 1) * tv3,
+                        point2 = edges[i - 1].point2 + (k + 1) * tv3,
                     });
                 }
                 smoothEdgesList.Add(new EdgeVector3() { point1 = edges[i].point1, point2 = edges[i].point2 });

@@ -266,6 +266,14 @@ namespace SpacePlayer.Tests
             NearXY(new Vector2(1, 0), uv[uv.Length - 1]);
             Assert.Contains(uv, u => (u - new Vector2(0.5f, 0.9f)).magnitude < 1e-3f);
             for (int i = 2; i < v.Length; i += 2) Assert.True(v[i].x >= v[i - 2].x - 1e-5f);
+            // the two halves are equally long: even steps, no zero-width strip after an edge and none missing before the next
+            float[] Steps(Mesh m) => Enumerable.Range(1, m.vertices.Length / 2 - 1).Select(i => m.vertices[i * 2].x - m.vertices[i * 2 - 2].x).ToArray();
+            Assert.All(Steps(mesh), d => Assert.Equal(Steps(mesh)[0], d, 4));
+            var multi = new GameObject("OutputMultiScreensGrid", typeof(MeshFilter)); // the same unrolling for screens of several parts
+            multi.transform.SetParent(grid.transform.parent, false);
+            multi.transform.localPosition = new Vector3(0, 0, 1);
+            Call(multi.AddComponent<OutputMultiScreensGrid>(), "InitializeScreenGrid", edges.ToArray(), cam, 0.02f);
+            Assert.All(Steps(multi.GetComponent<MeshFilter>().mesh), d => Assert.Equal(Steps(mesh)[0], d, 4));
         }
 
         [Fact]
@@ -662,6 +670,8 @@ namespace SpacePlayer.Tests
             var mesh = screen.GetComponent<MeshFilter>().mesh;
             Near(new Vector3(-1, 1, 2), mesh.vertices[0]);
             Near(new Vector3(1, -1, 2), mesh.vertices.Last());
+            var steps = Enumerable.Range(1, mesh.vertices.Length / 2 - 1).Select(i => Vector3.Distance(mesh.vertices[i * 2], mesh.vertices[i * 2 - 2])).ToArray();
+            Assert.All(steps, d => Assert.Equal(steps[0], d, 4)); // even steps along both equal halves of the curve
             NearXY(new Vector2(0, 1), mesh.uv[0]);
             NearXY(new Vector2(1, 0), mesh.uv.Last());
             var effectCam = manager.SpaceViewer.transform.Find("EffectCam").GetComponent<Camera>();
