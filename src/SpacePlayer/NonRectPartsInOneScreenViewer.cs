@@ -178,7 +178,7 @@ namespace SpacePlayer
                 else
                 {
                     Debug.LogWarning("SpaceSetting所设置的摄像机没有设置PostProcessLayer.");
-                    break;
+                    continue;
                 }
             }
         }

@@ -334,6 +334,12 @@ namespace SpacePlayer.Tests
             Assert.Equal(3, output.orthographicSize); // size.z / 2
             Assert.Equal(1 << 6, output.cullingMask);
             Near(new Vector3(0, 1, -2), output.transform.position);
+            // a URP reference camera without a post-process layer: every part's camera takes its settings
+            var refCam = new GameObject("RefCam").AddComponent<Camera>();
+            refCam.useOcclusionCulling = false;
+            refCam.gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>().renderPostProcessing = true;
+            Call(viewer, "SetRendererCameraParam", refCam);
+            Assert.All(units, u => Assert.Equal((false, (bool?)true), (u.subScreenCam.useOcclusionCulling, u.subScreenCam.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>()?.renderPostProcessing)));
         }
 
         [Fact]
