@@ -23,7 +23,10 @@ namespace SpacePlayer
         protected override void Awake()
         {
             base.Awake();
-            constraintQuadTransform.localScale = Vector3.one;
+            if (constraintQuadTransform != null)
+            {
+                constraintQuadTransform.localScale = Vector3.one;
+            }
         }
         protected override void OnStartDraggingTrigger(Hand hand)
         {

@@ -380,6 +380,17 @@ namespace SpacePlayer.Tests
             Assert.Equal("turned", probe.Text);
         }
 
+        [Fact]
+        public void HoldableForAngleOrPositionWithoutAWorkPlaneWakesAndTriggersOnRelease()
+        {
+            Attach<CommonHoldableTriggerForAngle>(Box("Wheel", new Vector3(-0.5f, 0, 4), new Vector3(0.5f, 0.5f, 0.1f)), t => On(t.triggerEvent, "turned"));
+            Attach<CommonHoldableTriggerForPosition>(Box("Slider", new Vector3(0.5f, 0, 4), new Vector3(0.5f, 0.5f, 0.1f)), t => On(t.triggerEvent, "placed"));
+            Assert.Empty(exceptions);
+            Click(new Vector3(-0.5f, 0, 4));
+            Click(new Vector3(0.5f, 0, 4));
+            Assert.Equal("turned placed", probe.Text);
+        }
+
         /// <summary>A trigger dragged over three path colliders lying on the plane z = 5 behind it.</summary>
         CommonHoldableTriggerForPath PathScene(System.Action<CommonHoldableTriggerForPath> set)
         {
