@@ -780,6 +780,7 @@ namespace SpacePlayer
                 if (_spaceSourceObj == null)
                 {
                     TipsWinManager.Instance.ShowTips("不是标准的SpacePlayer资源", 0f);
+                    request.Dispose();
                     yield break;
                 }
                 _spaceSrc.srcGO = _spaceSourceObj.gameObject;
