@@ -144,7 +144,7 @@ namespace SpacePlayer
                 {
                     Directory.CreateDirectory(desktopPath);
                 }
-                string filePath = Path.Combine(desktopPath, "SpacePlayerScreenShot_" + DateTime.Now.ToString("yyMMddhhmmss") + ".png");
+                string filePath = Path.Combine(desktopPath, "SpacePlayerScreenShot_" + DateTime.Now.ToString("yyMMddHHmmss") + ".png");
                 File.WriteAllBytes(filePath, texture.EncodeToPNG());
                 Destroy(texture);
                 Debug.Log("Screenshot saved to: " + filePath);

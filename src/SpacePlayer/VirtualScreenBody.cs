@@ -148,7 +148,7 @@ namespace SpacePlayer {
 
                 // 获取桌面路径
                 string desktopPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-                string filePath = desktopPath + "/SpacePlayerScreenShot_" + System.DateTime.Now.ToString("yyMMddhhmmss")+".png";
+                string filePath = desktopPath + "/SpacePlayerScreenShot_" + System.DateTime.Now.ToString("yyMMddHHmmss")+".png";
 
                 // 保存到本地
                 System.IO.File.WriteAllBytes(filePath, pngData);
