@@ -178,6 +178,12 @@ namespace Wormhole
 
             for (int i = 0; i < audioData.Length; i++)
             {
+                if (bitsPerSample == 8)
+                {
+                    byteArray[byteArrayIndex] = (byte)(audioData[i] * 127 + 128); // 8位为无符号整数
+                    byteArrayIndex += 1;
+                    continue;
+                }
                 short sample = (short)(audioData[i] * 32767); // 转换为16位整数
                 byteArray[byteArrayIndex] = (byte)(sample & 0xFF);
                 byteArray[byteArrayIndex + 1] = (byte)((sample >> 8) & 0xFF);

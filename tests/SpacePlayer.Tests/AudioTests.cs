@@ -157,6 +157,10 @@ namespace SpacePlayer.Tests
             var floats = new float[tone.Length];
             SoundUtility.ByteArrayToFloatArray(pcm, floats, 1, 16);
             Assert.Equal(tone, floats, (a, b) => Math.Abs(a - b) < 1e-4f);
+            var pcm8 = SoundUtility.ConvertFloatArrayToByteArray(tone, 8);     // one unsigned byte a sample
+            Assert.Equal(tone.Length, pcm8.Length);
+            SoundUtility.ByteArrayToFloatArray(pcm8, floats, 1, 8);
+            Assert.Equal(tone, floats, (a, b) => Math.Abs(a - b) < 1 / 64f);
             Assert.False(SoundUtility.IsSilent(tone, 0.4f));
             Assert.True(SoundUtility.IsSilent(tone, 0.6f));
         }
