@@ -282,7 +282,7 @@ namespace Wormhole
             InterruptReceive();
         }
         /// <summary>
-        /// 关闭当前 WebSocket 连接；未创建或已关闭时不做处理，关闭异常仅记录日志。
+        /// 关闭当前 WebSocket 连接；未创建或已关闭时不做处理，关闭异常时记录日志并释放套接字。
         /// </summary>
         public override void ClosePort()
         {
@@ -296,6 +296,7 @@ namespace Wormhole
                 }
                 catch (Exception e)
                 {
+                    webSocket.Dispose();
                     Debug.Log("数据站套接字关闭." + e.Message);
                 }
                 

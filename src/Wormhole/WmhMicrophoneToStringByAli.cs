@@ -239,6 +239,8 @@ namespace Wormhole
             }, (str) =>
             {
                Debug.LogError("启动指令发送失败. " + str);
+               dataPort.ClosePort();//启动指令没有发出，先关闭连接，EndTransData便不再发送结束指令而直接重置
+               EndTransData();
             }));
         }
 

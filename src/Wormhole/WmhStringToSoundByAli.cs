@@ -230,6 +230,7 @@ namespace Wormhole
                 , (str) =>
                 {
                     Debug.LogError("Error sending run-task instruction: " + str);
+                    EndTransData();
                 }));
         }
 

@@ -43,11 +43,12 @@ namespace SpacePlayer.Tests
         readonly WebApplication server;
         readonly string baseUrl;
         Func<WebSocket, Task> script;   // what the DashScope socket at /api-ws/scripted says
+        HttpContext scripted;           // the request the scripted socket came with
 
         public AliAiTests()
         {
             server = Servers.SpacePlayerServers.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            server.Map("/api-ws/scripted", (RequestDelegate)(async c => { using var ws = await c.WebSockets.AcceptWebSocketAsync(); await script(ws); }));
+            server.Map("/api-ws/scripted", (RequestDelegate)(async c => { scripted = c; using var ws = await c.WebSockets.AcceptWebSocketAsync(); await script(ws); }));
             server.StartAsync().GetAwaiter().GetResult();
             baseUrl = server.Urls.First();
         }
@@ -253,6 +254,45 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
             Assert.Equal(0, probe.firsts);
             Assert.Null(tts.GetComponent<AudioSource>().clip);
+        }
+
+        [Fact]
+        public void SpeechWormholesEndWhenTheRunTaskCannotBeSent()
+        {
+            TaskCompletionSource reset = null;
+            script = async ws =>
+            {
+                await Task.Delay(300);   // connected; then the connection is reset
+                var socket = scripted.Features.Get<Microsoft.AspNetCore.Connections.Features.IConnectionSocketFeature>().Socket;
+                socket.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+                socket.Close();
+                reset.SetResult();
+            };
+            var (tts, p1, s1) = Scene<WmhStringToSoundByAli>();
+            var (asr, p2, s2) = Scene<WmhMicrophoneToStringByAli>();
+            p1.Wire(ending: tts.endingEvent); p2.Wire(ending: asr.endingEvent);
+            s1.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/scripted", "cosyvoice-v1"));
+            s2.SetWormholeAPIConfig(asr.GetAIWormholeType(), Cfg("/api-ws/scripted"));
+            void StartThenReset(Action start)
+            {
+                reset = new TaskCompletionSource();
+                start();
+                Assert.True(reset.Task.Wait(5000));
+                System.Threading.Thread.Sleep(300);
+            }
+            var errors = Errors(_ =>
+            {
+                for (int i = 1; i <= 2; i++)   // ended, and the entry is open again
+                {
+                    StartThenReset(() => tts.StartTransData("你好"));
+                    Assert.True(EngineLoop.RunUntil(() => p1.endings == i, 5));
+                    StartThenReset(() => asr.StartTransData());
+                    Assert.True(EngineLoop.RunUntil(() => p2.endings == i, 5));
+                }
+            });
+            Assert.Contains(errors, e => e.StartsWith("Error sending run-task instruction"));
+            Assert.Contains(errors, e => e.StartsWith("启动指令发送失败"));
+            Assert.False(Microphone.IsRecording(null));
         }
 
         [Fact]
