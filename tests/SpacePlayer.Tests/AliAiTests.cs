@@ -282,7 +282,7 @@ namespace SpacePlayer.Tests
             }
             var errors = Errors(_ =>
             {
-                for (int i = 1; i <= 2; i++)   // ended, and the entry is open again
+                for (int i = 1; i <= 2; i++)   // ended; the entry is open again and connects anew
                 {
                     StartThenReset(() => tts.StartTransData("你好"));
                     Assert.True(EngineLoop.RunUntil(() => p1.endings == i, 5));
