@@ -103,9 +103,9 @@ namespace Wormhole
             if (null != Instance)
             {
                 Debug.Log("1.2");
-                if (IsOpen)
+                if (Instance.IsOpen)
                 {
-                    ClosePort();
+                    Instance.ClosePort();
                 }
 
                 Debug.Log("1.3");

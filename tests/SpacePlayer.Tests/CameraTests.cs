@@ -126,6 +126,26 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void APortAwakingClosesTheCameraTheEarlierPortLeftPlaying()
+        {
+            var stream = new GameObject("Stream").AddComponent<WmhCameraToTextureStream>();
+            EngineLoop.Step();
+            stream.StartTransData();
+            var first = stream.GetComponent<WebCameraDataPort>();
+            Assert.True(first.IsOpen);
+            var second = new GameObject("Port").AddComponent<WebCameraDataPort>();
+            Assert.False(first.IsOpen);
+            Assert.Same(second, WebCameraDataPort.Instance);
+
+            var cv = new GameObject("CvCam").AddComponent<CvCameraPort>();
+            cv.InitializePort(0, true, false);
+            typeof(CvCameraPort).GetMethod("OpenPort", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cv, new object[] { false });
+            Assert.True(cv.IsOpen);
+            new GameObject("CvPort").AddComponent<CvCameraPort>();
+            Assert.False(cv.IsOpen);
+        }
+
+        [Fact]
         public void OpenCvPortMirrorsFramesOntoItsRenderer()
         {
             var go = new GameObject("CvCam");

@@ -118,9 +118,9 @@ namespace Wormhole.CameraInter
             {
                 Debug.Log("1.2");
                 //如果存在数据站则关闭
-                if (IsOpen)
+                if (Instance.IsOpen)
                 {
-                    ClosePort();
+                    Instance.ClosePort();
                 }
                 Debug.Log("1.3");
                 Instance = null;
