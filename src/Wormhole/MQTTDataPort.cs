@@ -292,6 +292,7 @@ namespace Wormhole
                 mqttClient.ApplicationMessageReceivedAsync -= OnApplicationMessageReceivedAsync;
                 mqttClient.ConnectedAsync -= OnConnectedAsync;
                 mqttClient.DisconnectedAsync -= OnDisconnectedAsync;
+                mqttClient.Dispose();
             }
 
             var factory = new MqttClientFactory();

@@ -37,6 +37,7 @@ namespace SpacePlayer.Tests
             server.StartAsync().GetAwaiter().GetResult();
         }
         public void Stop() { server.StopAsync().GetAwaiter().GetResult(); server.Dispose(); }
+        public int Clients => server.GetClientsAsync().GetAwaiter().GetResult().Count;
         public void Dispose() => Stop();
 
         /// <summary>A plain MQTTnet client of the test's own, connected as admin/admin.</summary>
@@ -167,6 +168,19 @@ namespace SpacePlayer.Tests
             broker.Publish(pub, "new", "fresh");
             Assert.True(EngineLoop.RunUntil(() => label.text == "fresh", 5f));
             Assert.False(broker.Subscribed.ContainsKey("old"));
+
+        }
+
+        [Fact]
+        public void ReinitialisingAConnectedPortLetsItsOldConnectionGo()
+        {
+            var (wmh, label) = Subscriber("again");
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("again"), 3f));
+            int clients = broker.Clients;
+            wmh.GetComponent<MQTTDataPort>().InitializePort(broker.Url);
+            Assert.True(EngineLoop.RunUntil(() => broker.Clients == clients - 1, 3f), broker.Clients + " of " + clients);
         }
 
         [Fact]
