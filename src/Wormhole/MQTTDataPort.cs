@@ -67,7 +67,7 @@ namespace Wormhole
             }
 
             MQTTDataPort mqttDataPort = gameObject.GetComponent<MQTTDataPort>();
-            if (mqttDataPort == null) {
+            if (mqttDataPort == null || dicBrokerToMQTTDataPorts.ContainsValue(mqttDataPort)) {
                 mqttDataPort = gameObject.AddComponent<MQTTDataPort>();
             }
 

@@ -78,7 +78,7 @@ namespace Wormhole
             if (string.IsNullOrEmpty(key)) key = "default";
             if (dicKeyToModbusDataPorts.TryGetValue(key, out var mb) && mb != null) return mb;
             var dp = gameObject.GetComponent<Wormhole.ModbusDataPort>();
-            if (dp == null) dp = gameObject.AddComponent<Wormhole.ModbusDataPort>();
+            if (dp == null || dicKeyToModbusDataPorts.ContainsValue(dp)) dp = gameObject.AddComponent<Wormhole.ModbusDataPort>();
             dicKeyToModbusDataPorts[key] = dp;
             return dp;
         }

@@ -131,7 +131,7 @@ asyncio.run(main())
                 wmh.SetReadRange((ushort)start, (ushort)count);
                 Assert.True(EngineLoop.RunUntil(() => Text(disp) == text, 5), kind + ": " + Text(disp));
             }
-            var port = wmh.GetComponent<ModbusDataPort>();
+            var port = ModbusDataPort.dicKeyToModbusDataPorts[address];        // the port of the address set
             wmh.EndTransData();
             Assert.False(port.IsOpen);
         }
@@ -148,7 +148,7 @@ asyncio.run(main())
             wmh.SetReadRange(4, 2);
             wmh.StartTransData();
             Assert.True(EngineLoop.RunUntil(() => Text(disp) == "321,654", 3));
-            Assert.Equal(ModbusTransportMode.Rtu, wmh.GetComponent<ModbusDataPort>().transportMode);
+            Assert.Equal(ModbusTransportMode.Rtu, ModbusDataPort.dicKeyToModbusDataPorts[line.App + "_9600"].transportMode);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -181,6 +182,30 @@ namespace SpacePlayer.Tests
             int clients = broker.Clients;
             wmh.GetComponent<MQTTDataPort>().InitializePort(broker.Url);
             Assert.True(EngineLoop.RunUntil(() => broker.Clients == clients - 1, 3f), broker.Clients + " of " + clients);
+        }
+
+        [Fact]
+        public void SubscriberAndOutOnOneObjectKeepTheirOwnBrokers()
+        {
+            using var other = new MqttBroker();
+            var received = new ConcurrentQueue<string>();
+            using var sub = other.Client();
+            sub.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
+            sub.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("relay/out").Build()).GetAwaiter().GetResult();
+
+            var (wmh, label) = Subscriber("relay/in");
+            var wout = wmh.gameObject.AddComponent<WOutDataStringToMQTTBroker>();
+            wout.brokerAddress = other.Url;
+            wout.topic = "relay/out";
+            EngineLoop.Step();
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("relay/in"), 3f));
+            using var pub = broker.Client();
+            broker.Publish(pub, "relay/in", "in");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "in", 5f));
+            wout.Out("out");
+            Assert.True(EngineLoop.RunUntil(() => received.Count == 1, 3f));
+            Assert.Equal("out#", received.Single());
         }
 
         [Fact]
