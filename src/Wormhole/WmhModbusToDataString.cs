@@ -102,6 +102,11 @@ namespace Wormhole
             {
                 modbusDataPort.InitializeRtu(comPort, baudRate, slaveId);
             }
+
+            if (lockIn)
+            {
+                modbusDataPort.OpenPort();//传输进行中更换了数据站，打开后继续轮询
+            }
         }
 
         /// <summary>启动transData，将虫洞装满状态，开始处理输入数据（StartTransData）</summary>

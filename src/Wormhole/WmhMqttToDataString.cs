@@ -88,6 +88,10 @@ namespace Wormhole
             if (mqttDataPort != null)
             {
                 mqttDataPort.InitializePort(brokerAddress, username, password, topic);
+                if (lockIn)
+                {
+                    mqttDataPort.OpenPort();//传输进行中重新初始化了数据站，连接后继续接收
+                }
             }
         }
 

@@ -203,6 +203,20 @@ asyncio.run(main())
         }
 
         [Fact]
+        public void WormholeMovedToAnotherSlaveWhileItRunsReadsThatSlave()
+        {
+            using var slaveA = ModbusSlave.Tcp(out string addressA);
+            using var slaveB = ModbusSlave.Tcp(out string addressB);
+            slaveA.Do("set hr 0 1"); slaveB.Do("set hr 0 2");
+            var (wmh, disp) = NewWormhole();
+            wmh.SetHostAddress(addressA);
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "1", 3));
+            wmh.SetHostAddress(addressB);
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "2", 3));
+        }
+
+        [Fact]
         public void OutWritesRegistersAndCoilsAndRefusesInputKinds()
         {
             using var slave = ModbusSlave.Tcp(out string address);

@@ -170,6 +170,10 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => label.text == "fresh", 5f));
             Assert.False(broker.Subscribed.ContainsKey("old"));
 
+            wmh.SetTopic("newer");                                  // while it runs
+            Assert.True(EngineLoop.RunUntil(() => broker.Subscribed.ContainsKey("newer"), 3f));
+            broker.Publish(pub, "newer", "newest");
+            Assert.True(EngineLoop.RunUntil(() => label.text == "newest", 5f));
         }
 
         [Fact]
