@@ -277,6 +277,10 @@ namespace Wormhole
                   }
                   , (str) =>
                   {
+                      if (clip == null)//连接在音频到来之前就断开了，结束本次传输
+                      {
+                          EndTransData();
+                      }
                   }
                   , true, chunkSize));
         }

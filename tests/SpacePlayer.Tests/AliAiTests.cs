@@ -257,6 +257,17 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void TextToSpeechEndsWhenTheConnectionDropsBeforeAnyAudio()
+        {
+            var (tts, probe, src) = Scene<WmhStringToSoundByAli>();
+            probe.Wire(ending: tts.endingEvent);
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/scripted", "cosyvoice-v1"));
+            script = async ws => { await Receive(ws); await Send(ws, Event("task-started")); ws.Abort(); };
+            tts.StartTransData("你好");
+            Assert.True(EngineLoop.RunUntil(() => probe.endings == 1, 8));
+        }
+
+        [Fact]
         public void SpeechWormholesEndWhenTheRunTaskCannotBeSent()
         {
             TaskCompletionSource reset = null;
