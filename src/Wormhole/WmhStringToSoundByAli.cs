@@ -195,7 +195,7 @@ namespace Wormhole
                 StopCoroutine(audioCoroutine);
             }
             OnStartTransData();
-            audioLengthSec = _content.Length / 2;
+            audioLengthSec = Mathf.Max(1, _content.Length / 2);
             bytesList.Clear();
             floatSampleList.Clear();
             playingAudioSource.Stop();

@@ -257,6 +257,18 @@ namespace SpacePlayer.Tests
         }
 
         [Fact]
+        public void TextToSpeechSpeaksASingleCharacter()
+        {
+            var (tts, probe, src) = Scene<WmhStringToSoundByAli>();
+            UnityEventTools.AddObjectPersistentListener<AudioClip>(tts.drivingEventAllways, probe.Clip, null);
+            probe.Wire(ending: tts.endingEvent);
+            src.SetWormholeAPIConfig(tts.GetAIWormholeType(), Cfg("/api-ws/v1/inference", "cosyvoice-v1"));
+            tts.StartTransData("好");
+            Assert.True(EngineLoop.RunUntil(() => probe.endings > 0, 8));
+            Assert.Single(probe.clips);
+        }
+
+        [Fact]
         public void TextToSpeechEndsWhenTheConnectionDropsBeforeAnyAudio()
         {
             var (tts, probe, src) = Scene<WmhStringToSoundByAli>();
