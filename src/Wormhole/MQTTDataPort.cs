@@ -67,7 +67,7 @@ namespace Wormhole
             }
 
             MQTTDataPort mqttDataPort = gameObject.GetComponent<MQTTDataPort>();
-            if (mqttDataPort == null) {
+            if (mqttDataPort == null || dicBrokerToMQTTDataPorts.ContainsValue(mqttDataPort)) {
                 mqttDataPort = gameObject.AddComponent<MQTTDataPort>();
             }
 
@@ -292,6 +292,7 @@ namespace Wormhole
                 mqttClient.ApplicationMessageReceivedAsync -= OnApplicationMessageReceivedAsync;
                 mqttClient.ConnectedAsync -= OnConnectedAsync;
                 mqttClient.DisconnectedAsync -= OnDisconnectedAsync;
+                mqttClient.Dispose();
             }
 
             var factory = new MqttClientFactory();

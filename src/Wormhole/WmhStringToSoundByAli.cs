@@ -195,7 +195,7 @@ namespace Wormhole
                 StopCoroutine(audioCoroutine);
             }
             OnStartTransData();
-            audioLengthSec = _content.Length / 2;
+            audioLengthSec = Mathf.Max(1, _content.Length / 2);
             bytesList.Clear();
             floatSampleList.Clear();
             playingAudioSource.Stop();
@@ -230,6 +230,7 @@ namespace Wormhole
                 , (str) =>
                 {
                     Debug.LogError("Error sending run-task instruction: " + str);
+                    EndTransData();
                 }));
         }
 
@@ -276,6 +277,10 @@ namespace Wormhole
                   }
                   , (str) =>
                   {
+                      if (clip == null)//连接在音频到来之前就断开了，结束本次传输
+                      {
+                          EndTransData();
+                      }
                   }
                   , true, chunkSize));
         }

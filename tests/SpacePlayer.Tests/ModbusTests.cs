@@ -131,7 +131,7 @@ asyncio.run(main())
                 wmh.SetReadRange((ushort)start, (ushort)count);
                 Assert.True(EngineLoop.RunUntil(() => Text(disp) == text, 5), kind + ": " + Text(disp));
             }
-            var port = wmh.GetComponent<ModbusDataPort>();
+            var port = ModbusDataPort.dicKeyToModbusDataPorts[address];        // the port of the address set
             wmh.EndTransData();
             Assert.False(port.IsOpen);
         }
@@ -148,7 +148,7 @@ asyncio.run(main())
             wmh.SetReadRange(4, 2);
             wmh.StartTransData();
             Assert.True(EngineLoop.RunUntil(() => Text(disp) == "321,654", 3));
-            Assert.Equal(ModbusTransportMode.Rtu, wmh.GetComponent<ModbusDataPort>().transportMode);
+            Assert.Equal(ModbusTransportMode.Rtu, ModbusDataPort.dicKeyToModbusDataPorts[line.App + "_9600"].transportMode);
         }
 
         [Fact]
@@ -200,6 +200,20 @@ asyncio.run(main())
             EngineLoop.Step();
             var textAgain = Start(addressA, out _);
             Assert.True(EngineLoop.RunUntil(() => Text(textAgain) == "3", 3));
+        }
+
+        [Fact]
+        public void WormholeMovedToAnotherSlaveWhileItRunsReadsThatSlave()
+        {
+            using var slaveA = ModbusSlave.Tcp(out string addressA);
+            using var slaveB = ModbusSlave.Tcp(out string addressB);
+            slaveA.Do("set hr 0 1"); slaveB.Do("set hr 0 2");
+            var (wmh, disp) = NewWormhole();
+            wmh.SetHostAddress(addressA);
+            wmh.StartTransData();
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "1", 3));
+            wmh.SetHostAddress(addressB);
+            Assert.True(EngineLoop.RunUntil(() => Text(disp) == "2", 3));
         }
 
         [Fact]
