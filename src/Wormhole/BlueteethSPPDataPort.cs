@@ -64,7 +64,7 @@ namespace Wormhole
             }
 
             var port = gameObject.GetComponent<BlueteethSPPDataPort>();
-            if (port == null)
+            if (port == null || dicDeviceToBlueteethDataPorts.ContainsValue(port))
             {
                 port = gameObject.AddComponent<BlueteethSPPDataPort>();
             }

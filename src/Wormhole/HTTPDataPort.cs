@@ -36,7 +36,7 @@ namespace Wormhole
             if (string.IsNullOrEmpty(urlKey)) urlKey = "default";
             if (dicUrlToHTTPDataPorts.TryGetValue(urlKey, out Wormhole.HTTPDataPort http)) return http;
             var dp = gameObject.GetComponent<Wormhole.HTTPDataPort>();
-            if (dp == null) dp = gameObject.AddComponent<Wormhole.HTTPDataPort>();
+            if (dp == null || dicUrlToHTTPDataPorts.ContainsValue(dp)) dp = gameObject.AddComponent<Wormhole.HTTPDataPort>();
             dicUrlToHTTPDataPorts.Add(urlKey, dp);
             return dp;
         }

@@ -129,6 +129,7 @@ namespace SpacePlayer.Tests
             var a = HTTPDataPort.GetHTTPDataPort(new GameObject("HttpA"), "net-a");
             a.InitializePort(server.Http, null, 5);
             var b = HTTPDataPort.GetHTTPDataPort(new GameObject("HttpB"), "net-b");
+            Assert.NotSame(b, HTTPDataPort.GetHTTPDataPort(b.gameObject, "net-c")); // another key on the same object gets its own port
             Run(a, a.SendGet("echo", null, null, done, texts.Add));
             Assert.Equal("GET  auth= x= type= body=", texts.Single());
 

@@ -256,6 +256,7 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => Text(textB) == "b", 5));
             lineA.Send("\nc#");
             Assert.True(EngineLoop.RunUntil(() => Text(textA) == "c", 5));      // the second device left the first one open
+            Assert.NotSame(a.GetComponent<BlueteethSPPDataPort>(), BlueteethSPPDataPort.GetBlueteethDataPort(a.gameObject, "other")); // another device on the same object gets its own port
 
             UnityEngine.Object.Destroy(a.gameObject);                            // its scene unloaded, then loaded again
             EngineLoop.Step();
