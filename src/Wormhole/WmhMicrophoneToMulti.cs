@@ -206,7 +206,7 @@ namespace Wormhole
             //语音录制保存
             if (voiceRecord)
             {
-                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, gameObject.name + System.DateTime.Now.ToString("yyyyMMddhhmmss") + ".wav"), bytesList.ToArray(), sampleRate, 1, bitsPerSample);
+                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, gameObject.name + System.DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, 1, bitsPerSample);
             }
         }
 

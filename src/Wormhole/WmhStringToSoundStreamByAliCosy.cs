@@ -369,7 +369,7 @@ namespace Wormhole
                                         ResetEvent();
                                         if (voiceRecord)
                                         {
-                                            SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddhhmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
+                                            SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
                                             bytesList.Clear();
                                         }
                                     }
@@ -550,7 +550,7 @@ namespace Wormhole
             Debug.Log("持续空闲时间超过2秒，数据已经基本结束（服务器不再推新数据），或者声音播完了，或者超过单音频最长时长，结束音频播放");
             if (voiceRecord)
             {
-                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddhhmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
+                SoundUtility.SaveWav(Path.Combine(Application.persistentDataPath, dirNameForRecordingFile, DateTime.Now.ToString("yyyyMMddHHmmss") + ".wav"), bytesList.ToArray(), sampleRate, channels, bitsPerSample);
                 bytesList.Clear();
             }
             ResetEvent();
