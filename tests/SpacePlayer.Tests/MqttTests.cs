@@ -48,6 +48,14 @@ namespace SpacePlayer.Tests
             c.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", Port).WithCredentials("admin", "admin").Build()).GetAwaiter().GetResult();
             return c;
         }
+        /// <summary>A client of the test's own subscribed to the topic filter; it keeps each message as "topic=payload".</summary>
+        public IMqttClient Listen(string topicFilter, ConcurrentQueue<string> received)
+        {
+            var c = Client();
+            c.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.Topic + "=" + e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
+            c.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topicFilter).Build()).GetAwaiter().GetResult();
+            return c;
+        }
         public void Publish(IMqttClient c, string topic, string payload) =>
             c.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).Build()).GetAwaiter().GetResult();
 
@@ -193,9 +201,7 @@ namespace SpacePlayer.Tests
         {
             using var other = new MqttBroker();
             var received = new ConcurrentQueue<string>();
-            using var sub = other.Client();
-            sub.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
-            sub.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("relay/out").Build()).GetAwaiter().GetResult();
+            using var sub = other.Listen("relay/out", received);
 
             var (wmh, label) = Subscriber("relay/in");
             var wout = wmh.gameObject.AddComponent<WOutDataStringToMQTTBroker>();
@@ -209,7 +215,7 @@ namespace SpacePlayer.Tests
             Assert.True(EngineLoop.RunUntil(() => label.text == "in", 5f));
             wout.Out("out");
             Assert.True(EngineLoop.RunUntil(() => received.Count == 1, 3f));
-            Assert.Equal("out#", received.Single());
+            Assert.Equal("relay/out=out#", received.Single());
         }
 
         [Fact]
@@ -250,9 +256,7 @@ namespace SpacePlayer.Tests
         public void OutPublishesHeadDataEndToASubscriber()
         {
             var received = new ConcurrentQueue<string>();
-            using var sub = broker.Client();
-            sub.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.Topic + "=" + e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
-            sub.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("out/#").Build()).GetAwaiter().GetResult();
+            using var sub = broker.Listen("out/#", received);
 
             var wout = new GameObject("Out").AddComponent<WOutDataStringToMQTTBroker>();
             wout.brokerAddress = broker.Url;
